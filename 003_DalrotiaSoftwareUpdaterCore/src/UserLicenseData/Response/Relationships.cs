@@ -1,0 +1,21 @@
+using System.Runtime.Serialization;
+
+namespace Dalrotia.SoftwareUpdater.Core.UserLicenseData.Response
+{
+    /// <summary>
+    /// Binds the relationships block of a single license. The JSON key "activation-code" contains a
+    /// hyphen, so its DataMember name differs from the property name.
+    /// </summary>
+    [DataContract]
+    public class Relationships
+    {
+        [DataMember(Name = "activation-code")]
+        public ActivationCode activation_code { get; set; }
+
+        [DataMember(Name = "app")]
+        public App app { get; set; }
+
+        [DataMember(Name = "user")]
+        public User user { get; set; }
+    }
+}

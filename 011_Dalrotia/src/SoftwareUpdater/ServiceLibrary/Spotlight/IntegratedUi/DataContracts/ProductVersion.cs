@@ -1,0 +1,16 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.Serialization;
+
+namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight.IntegratedUi.DataContracts
+{
+    /// <summary>
+    /// NOTE: This should be a DTO object only. So avoid adding any methotd inside.
+    /// </summary>
+    [SuppressMessage("ReSharper", "UnusedAutoPropertyAccessor.Global", Justification = "It's WCF contract class.")]
+    [DataContract]
+    public class ProductVersion
+    {
+        [DataMember]
+        public string DisplayVersion { get; set; }
+    }
+}
