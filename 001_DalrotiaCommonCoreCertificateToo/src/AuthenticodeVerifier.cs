@@ -252,13 +252,22 @@ namespace Dalrotia.Common.Core.CertificateTools
 
         private WinVerifyTrustDelegate LoadVerifyTrustDelegate()
         {
-            var wintrust = NativeMethods.LoadLibraryEx(Path.Combine(Environment.SystemDirectory, "wintrust.dll"), IntPtr.Zero, 0);
-            if (wintrust == IntPtr.Zero)
+            IntPtr wintrust, functionPointer;
+            try
             {
+                wintrust = NativeMethods.LoadLibraryEx(Path.Combine(Environment.SystemDirectory, "wintrust.dll"), IntPtr.Zero, 0);
+                if (wintrust == IntPtr.Zero)
+                {
+                    return null;
+                }
+
+                functionPointer = NativeMethods.GetProcAddress(wintrust, "WinVerifyTrust");
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // No loader to reach wintrust: the same as a wintrust that cannot be loaded.
                 return null;
             }
-
-            var functionPointer = NativeMethods.GetProcAddress(wintrust, "WinVerifyTrust");
 
             return functionPointer == IntPtr.Zero ? null : (WinVerifyTrustDelegate) Marshal.GetDelegateForFunctionPointer(functionPointer, typeof (WinVerifyTrustDelegate));
         }

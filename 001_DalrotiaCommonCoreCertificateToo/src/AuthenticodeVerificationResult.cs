@@ -1,6 +1,14 @@
 using System.Security.Cryptography.X509Certificates;
 
+// One source for the three assemblies that check signatures: Dalrotia.Common.Core, Core and the
+// service host each compile it into their own CertificateTools namespace.
+#if COMMON_CORE
+namespace Dalrotia.Common.Core.CertificateTools
+#elif SERVICEHOST
+namespace Dalrotia.SoftwareUpdater.ServiceHost.CertificateTools
+#else
 namespace Dalrotia.SoftwareUpdater.Core.CertificateTools
+#endif
 {
     internal class AuthenticodeVerificationResult
     {

@@ -1,0 +1,8 @@
+namespace Dalrotia.Common.Core.Networking
+{
+    public enum InternetConnectionStatus
+    {
+        Disconnected = 0,
+        Connected = 1
+    }
+}
