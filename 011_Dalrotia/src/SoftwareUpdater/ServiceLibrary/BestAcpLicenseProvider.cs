@@ -6,7 +6,6 @@ using Dalrotia.Acp;
 using Dalrotia.Acp.Endpoints.NamedPipe;
 using Dalrotia.Acp.Messages;
 using Dalrotia.Acp.Messages.JsonApi;
-using Dalrotia.OE.WinCore.Interface;
 using Dalrotia.SoftwareUpdater.Core.Licensing;
 using Dalrotia.SoftwareUpdater.Core.Utils;
 using Dalrotia.SoftwareUpdater.Licensing;

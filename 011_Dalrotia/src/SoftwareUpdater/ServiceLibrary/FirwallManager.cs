@@ -5,7 +5,6 @@ using System.IO;
 using Dalrotia.Acp;
 using Dalrotia.Acp.Endpoints.NamedPipe;
 using Dalrotia.Acp.Messages;
-using Dalrotia.OE.WinCore.Interface;
 using Dalrotia.SoftwareUpdater.Core.Licensing;
 using Dalrotia.SoftwareUpdater.Core.Utils;
 using Dalrotia.SoftwareUpdater.Licensing;

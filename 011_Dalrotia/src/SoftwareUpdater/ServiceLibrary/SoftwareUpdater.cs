@@ -17,7 +17,6 @@ using Dalrotia.SoftwareUpdater.Core;
 using Dalrotia.SoftwareUpdater.Core.Base;
 using Dalrotia.SoftwareUpdater.Core.Enums;
 using Dalrotia.SoftwareUpdater.Core.Impersonation;
-using Dalrotia.SoftwareUpdater.Licensing.Helpers;
 using Dalrotia.SoftwareUpdater.Core.Licensing;
 using Dalrotia.SoftwareUpdater.Core.Retriever;
 using Dalrotia.SoftwareUpdater.Core.Utils;

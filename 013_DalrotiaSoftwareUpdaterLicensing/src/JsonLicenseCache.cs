@@ -3,12 +3,12 @@ using System.IO;
 using System.Security.Principal;
 using Dalrotia.SoftwareUpdater.Licensing;
 
-namespace Dalrotia.SoftwareUpdater.Core.Licensing
+namespace Dalrotia.SoftwareUpdater.Licensing
 {
     /// <summary>
     /// Threads safe license cache reader
     /// </summary>
-    public class LicenseCacheReader
+    public class JsonLicenseCache
     {
         /// <summary>
         /// Null is allowed; Update then skips the access rights step.
@@ -29,15 +29,15 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
             WellKnownSidType.BuiltinAdministratorsSid
         };
 
-        private LicenseCacheReader()
+        private JsonLicenseCache()
         {
         }
 
-        public LicenseCacheReader(FileInfo licenseCacheFileInfo) : this(licenseCacheFileInfo, new JsonParser(), new FileAccessRights())
+        public JsonLicenseCache(FileInfo licenseCacheFileInfo) : this(licenseCacheFileInfo, new JsonParser(), new FileAccessRights())
         {
         }
 
-        public LicenseCacheReader(FileInfo licenseCacheFileInfo, IJsonParser jsonParser) : this(licenseCacheFileInfo, jsonParser, new FileAccessRights())
+        public JsonLicenseCache(FileInfo licenseCacheFileInfo, IJsonParser jsonParser) : this(licenseCacheFileInfo, jsonParser, new FileAccessRights())
         {
         }
 
@@ -45,7 +45,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
         /// Only the file info is checked for null. A null jsonParser fails later, inside Update or
         /// TryGet.
         /// </summary>
-        public LicenseCacheReader(FileInfo licenseCacheFileInfo, IJsonParser jsonParser, IFileAccessRights fileAccessRights)
+        public JsonLicenseCache(FileInfo licenseCacheFileInfo, IJsonParser jsonParser, IFileAccessRights fileAccessRights)
         {
             this.licenseCacheFileInfo = licenseCacheFileInfo;
             if (licenseCacheFileInfo == null)
