@@ -1,4 +1,3 @@
-using Dalrotia.SoftwareUpdater.Core.Exceptions;
 using Dalrotia.SoftwareUpdater.Core.Utils;
 using Microsoft.Win32.SafeHandles;
 using NLog;

@@ -95,14 +95,24 @@ namespace Dalrotia.SoftwareUpdater.Core
 
             All,
 
-            Selection
+            Selection,
+
+            // Names the service uses for the same three modes; the values stay as saved.
+            Manual = None,
+            Automatic = All,
+            Selected = Selection
         }
 
         public enum NewVersionDisplayInfoMode
         {
             Initial,
             Display,
-            Done
+            Done,
+
+            // A detected new version waits to be shown (Display) until it has been (Done).
+            Pending = Display,
+            NotShownButDetected = Display,
+            Shown = Done
         }
 
         [OnDeserializing()]

@@ -8,7 +8,6 @@ using Dalrotia.SoftwareUpdater.Core;
 using CefSharp;
 using NLog;
 using CefSharp.WinForms;
-using CefSharp.SchemeHandler;
 using ServiceStack.Text;
 using Dalrotia.SoftwareUpdater.WebUI.Scheme;
 using Dalrotia.SoftwareUpdater.Core.Licensing;

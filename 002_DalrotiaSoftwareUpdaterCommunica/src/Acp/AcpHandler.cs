@@ -5,7 +5,6 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.Acp
     using System.Threading;
     using ABTestResponse = Dalrotia.SoftwareUpdater.Core.ABTests.DataObjects.Response;
     using BundleResponse = Dalrotia.SoftwareUpdater.Core.Bundle.DataObjects.Response;
-    using Dalrotia.SoftwareUpdater.Core.Environment;
     using NLog;
 
     using Dalrotia.Acp;

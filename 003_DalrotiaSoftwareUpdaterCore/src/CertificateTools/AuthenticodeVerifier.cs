@@ -171,14 +171,23 @@ namespace Dalrotia.SoftwareUpdater.Core.CertificateTools
 
         private WinVerifyTrustDelegate LoadVerifyTrustDelegate()
         {
-            var handle = NativeMethods.LoadLibraryEx(Path.Combine(Environment.SystemDirectory, "wintrust.dll"), IntPtr.Zero, 0);
-
-            if (handle == IntPtr.Zero)
+            IntPtr handle, ptr;
+            try
             {
+                handle = NativeMethods.LoadLibraryEx(Path.Combine(Environment.SystemDirectory, "wintrust.dll"), IntPtr.Zero, 0);
+
+                if (handle == IntPtr.Zero)
+                {
+                    return null;
+                }
+
+                ptr = NativeMethods.GetProcAddress(handle, "WinVerifyTrust");
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // No loader to reach wintrust: the same as a wintrust that cannot be loaded.
                 return null;
             }
-
-            var ptr = NativeMethods.GetProcAddress(handle, "WinVerifyTrust");
 
             if (ptr == IntPtr.Zero)
             {

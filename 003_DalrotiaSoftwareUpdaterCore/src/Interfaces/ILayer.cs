@@ -27,7 +27,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Interfaces
         /// </summary>
         TypedJobContext<IEnumerable<Product>> ListOfInstalledApplicationsAsync(string id, bool delegateToService, EApplicationTypes applicationType, int timeout = -1);
 
-        VoidJobContext ChangeProductAsync(string id, bool delegateToService, Product product, EProductModficationType type, bool silent, int timeout = -1);
+        VoidJobContext ChangeProductAsync(string id, bool delegateToService, Product product, EProductModficationType type, bool silent = false, int timeout = -1);
 
         IEnumerable<Product> ListOfInstalledApplications(EApplicationTypes applicationType);
 
@@ -50,9 +50,9 @@ namespace Dalrotia.SoftwareUpdater.Core.Interfaces
 
         VoidJobContext ScanListOfDriversAsync(string id, bool delegateToService = true, bool startImmediately = true, int timeout = -1);
 
-        TypedJobContext<IEnumerable<ProductInstallInfo>> DownloadProductAsync(string id, bool delegateToService, Product product, string destinationFolder, bool startImmediately, int timeout = -1);
+        TypedJobContext<IEnumerable<ProductInstallInfo>> DownloadProductAsync(string id, bool delegateToService, Product product, string destinationFolder = null, bool startImmediately = false, int timeout = -1);
 
-        TypedJobContext<IEnumerable<ProductInstallInfo>> DownloadProductAndInstallAsync(string id, bool delegateToService, Product product, string destinationFolder, bool silent, int timeout = -1);
+        TypedJobContext<IEnumerable<ProductInstallInfo>> DownloadProductAndInstallAsync(string id, bool delegateToService, Product product, string destinationFolder = null, bool silent = false, int timeout = -1);
 
         /// <summary>
         /// Cancels by job id. The overload below cancels by job type and product when the caller

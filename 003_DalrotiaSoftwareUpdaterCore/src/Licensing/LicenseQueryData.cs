@@ -25,6 +25,13 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
         public Data4 data { get; set; }
     }
 
+    /// <summary>
+    /// The activation code a licence relates to; the same shape as App.
+    /// </summary>
+    public class ActivationCode : App
+    {
+    }
+
     public class Data5
     {
         public string id { get; set; }

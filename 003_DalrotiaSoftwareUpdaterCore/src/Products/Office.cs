@@ -262,7 +262,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Products
 				p.ProductIcon = p.ProductIcon.IsEmpty() ? fullPath : p.ProductIcon;
 				p.DisplayVersion = p.DisplayVersion.IsEmpty() ? BinaryFileManager.GetVersionInformation(fullPath) : p.DisplayVersion;
 				p.Publisher = p.Publisher.IsEmpty() ? BinaryFileManager.GetPublisher(fullPath) : p.Publisher;
-				p.Version = p.Version.IsEmpty() ? DisplayVersion : p.Version;
+				p.Version = p.Version.IsEmpty() ? p.DisplayVersion : p.Version;
 				p.ProductDefaultUrl = "https://www.microsoft.com/download";
 			}
 		}

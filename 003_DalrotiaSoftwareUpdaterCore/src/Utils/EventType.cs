@@ -34,6 +34,24 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
         NotificationOpen,
         Test,
         UpsellPageShown,
-        ErrorPatchDeploy
+        ErrorPatchDeploy,
+        UpdateDevelopment,
+
+        // Names other parts use for the events above.
+        Activation = LicenseActivate,
+        AppUpsellFree = UpsellPageShown,
+        ConfigurationUpdates = ConfigurationUpdate,
+        DriverClickUpdateClicked = UpdateDriverClicked,
+        DriverScanClicked = ScanDriverClicked,
+        DriverScanDone = ScanDriverDone,
+        Open = UiOpened,
+        SoftwareClickUpdateClicked = UpdatePackageClicked,
+        SoftwareDownloadAll = DownloadAllClicked,
+        SoftwareDownloadClicked = DownloadPackageClicked,
+        SoftwareInstallClicked = InstallPackageClicked,
+        SoftwareUpdateAll = UpdateAllClicked,
+        SoftwareUpdateVendorClick = VendorUrlOpened,
+        ToastNotificationPopupShown = NotificationOpen,
+        UpdaterHeartBeat = Heartbeat
     }
 }

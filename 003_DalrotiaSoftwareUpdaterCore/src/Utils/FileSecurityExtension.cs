@@ -145,7 +145,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
             return false;
         }
 
-        public static bool SaveSecure(ServiceWrapper service, string fileName, string content, bool appendOnly, bool async)
+        public static bool SaveSecure(this ServiceWrapper service, string fileName, string content, bool appendOnly, bool async)
         {
             try
             {

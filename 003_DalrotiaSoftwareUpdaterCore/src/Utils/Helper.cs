@@ -19,7 +19,7 @@ using System.Text.RegularExpressions;
 using Dalrotia.SoftwareUpdater.Core.Base;
 using Microsoft.Win32;
 using NLog;
-using ProductInfo = Dalrotia.SoftwareUpdater.Core.Base.ProductInfo;
+using ProductInfo = Dalrotia.SoftwareUpdater.Core.ProductInfo;
 
 namespace Dalrotia.SoftwareUpdater.Core.Utils
 {
@@ -767,12 +767,17 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
             return null;
         }
 
-        public static object DeserializeObject<TE>(string obj)
+        public static string SerializeObject<TE>(TE obj)
+        {
+            return SerializeObject<TE>((object)obj);
+        }
+
+        public static TE DeserializeObject<TE>(string obj)
         {
             if (string.IsNullOrWhiteSpace(obj))
             {
                 Logger.Error("DeserializeObject<TE>: obj is null or empty!");
-                return null;
+                return default(TE);
             }
             try
             {
@@ -788,7 +793,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
             {
                 Logger.Error(exception);
             }
-            return null;
+            return default(TE);
         }
 
         public static object DeserializeObject(string serializedResult, string typeName)

@@ -122,10 +122,9 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                 // the key.
                 var regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"Software\Dalrotia\SoftwareUpdater");
 
-                // When the key is missing, ?. short-circuits the whole chain and both values are
-                // null.
-                string bundle = regKey?.GetValue("bundle").ToString();
-                string download = regKey?.GetValue("download").ToString();
+                // A missing key or value gives null.
+                string bundle = regKey?.GetValue("bundle")?.ToString();
+                string download = regKey?.GetValue("download")?.ToString();
 
                 properties.Add("bundle", bundle);
                 properties.Add("download", download);
@@ -270,6 +269,15 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
 
                 case EventType.UpsellPageShown:
                     return "Upsell Page Shown";
+
+                case EventType.DownloadPackageClicked:
+                    return "Package Download Clicked";
+
+                case EventType.DownloadAllClicked:
+                    return "Package Download All Clicked";
+
+                case EventType.UpdateDevelopment:
+                    return "Update Development";
             }
 
             return "Error";

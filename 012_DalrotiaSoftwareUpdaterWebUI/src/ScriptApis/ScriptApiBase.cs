@@ -1238,8 +1238,8 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
             // not from the requested modification.
             result.Completed += (sender, args)
                 => ProductChanged(
-                        args.State.StateValue == (int)JobState.Completed ? EProductChangeState.Updated
-                            : args.State.StateValue == (int)JobState.Cancelled ? EProductChangeState.Cancelled : EProductChangeState.Abort,
+                        args.State.StateValue == (int)EJobState.Finished ? EProductChangeState.Updated
+                            : args.State.StateValue == (int)EJobState.Cancelled ? EProductChangeState.Cancelled : EProductChangeState.Abort,
                         args.State.ErrorMessage, (EJobType)args.State.CurrentJobTypeValue);
 
             // Always returns an empty string. The outcome arrives later through ProductChanged.

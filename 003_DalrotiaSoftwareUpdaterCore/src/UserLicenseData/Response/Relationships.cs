@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using Dalrotia.SoftwareUpdater.Core.Licensing;
 
 namespace Dalrotia.SoftwareUpdater.Core.UserLicenseData.Response
 {
