@@ -17,10 +17,10 @@ namespace Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer
         private ManifestManager _manifestManager;
         private string _downloadDirectory = ProductInfo.ShavlikFolderPath;
         /// <summary>
-        /// The trace level is set to -1, a value outside the named enum members, and is passed on
-        /// as that raw int to every manager call.
+        /// The trace level is set to -1 (all bits, PatchTraceLevelEnum.All), and is passed on as
+        /// that raw int to every manager call.
         /// </summary>
-        private PatchTraceLevelEnum _traceLevel = (PatchTraceLevelEnum)(-1);
+        private PatchTraceLevelEnum _traceLevel = unchecked((PatchTraceLevelEnum)(-1));
         private string _traceFilePath = ProductInfo.ShavlikSynTraceFilePath;
         private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
 

@@ -36,6 +36,11 @@ namespace ST.Engines.Metadata
         public bool Uninstallable { get; set; }
 
         public IReadOnlyList<LanguageDownload> LanguageDownloads { get; set; } = new List<LanguageDownload>();
+
+        // Catalog data the scanner uses: the product the patch belongs to and the version that fixes it.
+        internal uint ProductId { get; set; }
+
+        internal Version FixedVersion { get; set; }
     }
 
     /// <summary>The installer of a patch for one language.</summary>

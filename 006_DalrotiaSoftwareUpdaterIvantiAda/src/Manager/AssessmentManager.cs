@@ -180,7 +180,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
         private ScanRunParameters CreateRunParameters(SeverityLevelEnum[] securityPatchesSeverity, SeverityLevelEnum[] nonSecurityPatchesSeverity)
         {
             ScanRunParameters runParameters = new ScanRunParameters();
-            var serializedContent = Helpers.SerializeObject("Token content.");
+            var serializedContent = Core.Utils.Helper.SerializeObject("Token content.");
             runParameters.CompletionToken = new CompletionToken(serializedContent);
             // Each security class gets its own severity filter. Both filters are always added,
             // even if an input array is empty.

@@ -1,10 +1,8 @@
 using Dalrotia.SoftwareUpdater.Core;
 using Dalrotia.SoftwareUpdater.IvantiAdapter.Utils;
-using Dalrotia.SoftwareUpdater.Patch.Entities.Enums.OnlineStatus;
 using Dalrotia.SoftwareUpdater.Patch.Entities.Models.Packaging;
 using ST.Deployment.Packaging;
 using Dalrotia.SoftwareUpdater.Patch.Entities.Enums;
-using Dalrotia.SoftwareUpdater.IvantiAdapter.Utils.Io;
 using System.Security.Principal;
 using NLog;
 using System.Collections.Concurrent;

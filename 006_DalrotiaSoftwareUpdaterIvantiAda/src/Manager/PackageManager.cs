@@ -1,6 +1,5 @@
 using Dalrotia.SoftwareUpdater.Core;
 using Dalrotia.SoftwareUpdater.Core.Utils;
-using Dalrotia.SoftwareUpdater.Patch.Entities.Enums.OnlineStatus;
 using Dalrotia.SoftwareUpdater.Patch.Entities.Models.Packaging;
 using NLog;
 using ST.Deployment.Packaging;

@@ -16,6 +16,7 @@ namespace Dalrotia.SoftwareUpdater.Patch.Entities.Enums
         Critical,
         Important,
         Moderate,
-        Low
+        Low,
+        All
     }
 }
