@@ -34,7 +34,8 @@
 //
 // SCAN (ST.Engines.Interop.Patch.PatchScanner): the installed products are the DisplayName, DisplayVersion
 // and (optional, DWORD) Language values of the subkeys of HKLM\Software\Microsoft\Windows\CurrentVersion\
-// Uninstall and of HKLM\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall. An entry is a
+// Uninstall and of HKLM\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall, and the DriverDesc and
+// DriverVersion of the installed drivers' keys HKLM\SYSTEM\CurrentControlSet\Control\Class\{class}\NNNN. An entry is a
 // catalog product when its DisplayName starts with the product's searchCriteria (case-insensitive). It misses
 // each of the product's patches whose fixedVersion is above DisplayVersion (its first run of digits and dots)
 // and whose type and severity pass the scan's filters; the patch's language is the download matching the
