@@ -18,7 +18,7 @@ namespace Dalrotia.SoftwareUpdater.Core
         public static readonly string FullDiaryFilePath = Path.Combine(FullAppDataPath, "Dalrotia.SoftwareUpdater.Diary.json");
         public static readonly string FullSoftwareUpdaterConfigurationFilePath = Path.Combine(FullAppDataPath, "DalrotiaSoftwareUpdater.Data.json");
         public static readonly string FullLicenseFilePath = Path.Combine(FullAppDataPath, "DalrotiaSoftwareUpdater.License");
-        public static readonly string FullTempRepositoryPath = Path.Combine(FullAppDataPath, "Temp");
+        public static readonly string FullTempRepositoryPath = Path.Combine(FullAppDataPath, "TempRepository");
         public static readonly string FullUpdateHelperWorkingPath = Path.Combine(FullAppDataPath, "UpdateHelper");
         public static readonly string FullNewWCFAPIMockedScanResultFilePath = Path.Combine(FullAppDataPath, "NewWCFAPIMockedScanResult.json");
         public static readonly string FullNewWCFAPIMockedUpdateResultFilePath = Path.Combine(FullAppDataPath, "NewWCFAPIMockedUpdateResult.json");

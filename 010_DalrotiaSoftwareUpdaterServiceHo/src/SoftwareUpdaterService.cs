@@ -7,6 +7,7 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using Dalrotia.SoftwareUpdater.Core;
+using Dalrotia.SoftwareUpdater.Core.CertificateTools;
 using Dalrotia.SoftwareUpdater.Core.Utils;
 using Dalrotia.SoftwareUpdater.ServiceHost.CertificateTools;
 using Dalrotia.SoftwareUpdater.ServiceLibrary;
@@ -62,7 +63,9 @@ namespace Dalrotia.SoftwareUpdater.ServiceHost
                 ReceiveTimeout = TimeSpan.MaxValue
             };
 
-            var serviceHost = new System.ServiceModel.ServiceHost(typeof(global::Dalrotia.SoftwareUpdater.ServiceLibrary.SoftwareUpdater), new[] { new Uri(baseAddress) });
+            // The singleton is handed to the host, so the service starts with the host on every
+            // runtime (Mono's WCF would create it only at the first call).
+            var serviceHost = new System.ServiceModel.ServiceHost(new global::Dalrotia.SoftwareUpdater.ServiceLibrary.SoftwareUpdater(), new[] { new Uri(baseAddress) });
             var serviceEndpoint = serviceHost.AddServiceEndpoint(typeof(SoftwareUpdater.Core.Interfaces.ISoftwareUpdaterWithCallBack), netNamedPipeBinding, baseAddress);
             serviceEndpoint.Behaviors.Add(new ServiceMessageInspector.WcfMessageEndpointBehavior());
             return serviceHost;
@@ -190,6 +193,10 @@ namespace Dalrotia.SoftwareUpdater.ServiceHost
             if (_startServiceTask.Wait(TimeSpan.FromSeconds(30)))
             {
                 serviceHost?.Close();
+
+                // WCF leaves a singleton handed to the host alone: its own hosts, scheduler and job
+                // queue are released here.
+                (serviceHost?.SingletonInstance as ServiceLibrary.SoftwareUpdater)?.Dispose();
 
                 // The toast bridge process is matched only by name, without its .exe extension;
                 // only the first match is killed.

@@ -36,7 +36,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                 // Create the FwPolicy2 object.
                 INetFwPolicy2 fwPolicy2 = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
                 string ruleName = "Dalrotia.SoftwareUpdater.ToastNotificationsBridge";
-                string ruleForThisInstance = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "avirasoftwareupdatertoastnotificationsbridge.exe");
+                string ruleForThisInstance = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "DalrotiaSoftwareUpdaterToastNotificationsBridge.exe");
                 SoftwareUpdater.Profiles[] profiles = { SoftwareUpdater.Profiles.Public, SoftwareUpdater.Profiles.Domain, SoftwareUpdater.Profiles.Private };
                 int ruleCount = 0, expectedCount = profiles.Length;
 
@@ -97,7 +97,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                 // Create the FwPolicy2 object.
                 INetFwPolicy2 fwPolicy2 = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
                 string ruleName = "Dalrotia.SoftwareUpdater.ToastNotificationsBridge";
-                string ruleForThisInstance = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "avirasoftwareupdatertoastnotificationsbridge.exe");
+                string ruleForThisInstance = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "DalrotiaSoftwareUpdaterToastNotificationsBridge.exe");
                 // Create a new Firewall Rule object.
                 foreach (SoftwareUpdater.Profiles profile in new[] { SoftwareUpdater.Profiles.Public, SoftwareUpdater.Profiles.Domain, SoftwareUpdater.Profiles.Private })
                 { 

@@ -32,6 +32,7 @@ using Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight.IntegratedUi.Wcf;
 using Dalrotia.Spotlight.Service.Plugin.SoftwareUpdater.SwuNotificationService;
 using Microsoft.Win32;
 using NLog;
+using ServiceStack;
 using ServiceStack.Text;
 
 namespace Dalrotia.SoftwareUpdater.ServiceLibrary
@@ -1193,9 +1194,9 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
 
         #region SpotlightService
 
-        private ServiceHost oldWcfApiHost;
+        private System.ServiceModel.ServiceHost oldWcfApiHost;
 
-        private ServiceHost newWcfApiHost;
+        private System.ServiceModel.ServiceHost newWcfApiHost;
 
         public enum Profiles
         {
@@ -1215,7 +1216,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
 
         private void StartSpotlightOldWcfApiServices()
         {
-            oldWcfApiHost = new ServiceHost(typeof(SwuSpotlightService), new Uri("net.pipe://localhost/2"));
+            oldWcfApiHost = new System.ServiceModel.ServiceHost(typeof(SwuSpotlightService), new Uri("net.pipe://localhost/2"));
             oldWcfApiHost.AddServiceEndpoint(typeof(ISwuSpotlightService), new NetNamedPipeBinding(), "SwuSpotlightService" + Helper.GetMacGuid());
             Logger.Info("SWU-Spotlight Started: " + Helper.GetMacGuid());
             oldWcfApiHost.Open();
@@ -1223,7 +1224,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
 
         private void StartSpotlightNewWcfApiServices()
         {
-            newWcfApiHost = new ServiceHost(typeof(SpotlightIntegratedSwuService), new Uri("net.pipe://localhost/4"));
+            newWcfApiHost = new System.ServiceModel.ServiceHost(typeof(SpotlightIntegratedSwuService), new Uri("net.pipe://localhost/4"));
             newWcfApiHost.AddServiceEndpoint(typeof(ISpotlightIntegratedSwuService), new NetNamedPipeBinding(), "SpotlightIntegratedSwuService");
             Logger.Info("New WCF API SWU-Spotlight Started");
             newWcfApiHost.Open();
@@ -1307,6 +1308,15 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                     Logger.Info("Notification to Spotlight has been sent");
                 }
             });
+        }
+
+        /// <summary>
+        /// Spotlight's one-way answer on the notification channel; the notification is already
+        /// sent when it arrives, so nothing is left to do.
+        /// </summary>
+        public void NotifyClient()
+        {
+            Logger.Debug("Spotlight notified the client");
         }
 
         #endregion

@@ -10,6 +10,7 @@ using Dalrotia.SoftwareUpdater.Core.Utils;
 using Dalrotia.Spotlight.Common.Interface.Issues;
 using Dalrotia.Spotlight.Common.Interface.Issues.Details;
 using NLog;
+using ServiceStack;
 using System;
 using System.Collections.Generic;
 using System.Linq;

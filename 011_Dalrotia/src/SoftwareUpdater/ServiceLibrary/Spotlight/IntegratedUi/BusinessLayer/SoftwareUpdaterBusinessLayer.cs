@@ -204,7 +204,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight.IntegratedUi.Busines
                     }
                 }
 
-                if (scanResult.StateCode == ResultStateCode.Success)
+                if (scanResult.StateCode == ResultStateCode.Successful)
                 {
                     // Locks on the inspector's scanIsRunning object while the product list is read
                     // after a successful scan.
@@ -268,7 +268,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight.IntegratedUi.Busines
 
                     // A successful mocked update marks the product as updated, so later mocked
                     // scan results reflect it.
-                    if (mockedUpdateResult.StateCode == ResultStateCode.Success)
+                    if (mockedUpdateResult.StateCode == ResultStateCode.Successful)
                     {
                         mockedResultProvider.MarkApplicationAsUpdatedInScanResult(productIdentifier);
                     }
