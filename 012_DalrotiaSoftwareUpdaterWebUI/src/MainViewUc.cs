@@ -12,7 +12,6 @@ using ServiceStack.Text;
 using Dalrotia.SoftwareUpdater.WebUI.Scheme;
 using Dalrotia.SoftwareUpdater.Core.Licensing;
 using Dalrotia.SoftwareUpdater.Core.Interfaces;
-using Dalrotia.SoftwareUpdater.WebUI.Utils;
 
 
 namespace Dalrotia.SoftwareUpdater.WebUI

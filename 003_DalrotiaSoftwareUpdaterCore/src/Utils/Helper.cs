@@ -127,13 +127,12 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
         /// </summary>
         public static Point GetCurrentSystemDpi()
         {
-            Point dpi = new Point();
-            // The screen DC must be released after the reads, or it leaks on every call.
-            IntPtr desktop = NativeMethods.GetDC(IntPtr.Zero);
-            dpi.X = NativeMethods.GetDeviceCaps(desktop, LOGPIXELSX);
-            dpi.Y = NativeMethods.GetDeviceCaps(desktop, LOGPIXELSY);
-            NativeMethods.ReleaseDC(IntPtr.Zero, desktop);
-            return dpi;
+            // The screen's graphics (GetDC of the desktop, read with GetDeviceCaps LOGPIXELSX/Y) must be
+            // released after the reads, or it leaks on every call.
+            using (Graphics desktop = Graphics.FromHwnd(IntPtr.Zero))
+            {
+                return new Point((int)desktop.DpiX, (int)desktop.DpiY);
+            }
         }
 
         /// <summary>
@@ -415,12 +414,18 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
         {
             try
             {
+                // Checked before the key is opened: IsTrialExpired opens and closes the same key,
+                // which under Mono also closes a handle still open on it.
+                if (IsTrialExpired())
+                {
+                    return;
+                }
                 using (
                     RegistryKey rk =
                         RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)
                             .CreateSubKey(@"Software\Dalrotia\SoftwareUpdater"))
                 {
-                    if (rk == null || IsTrialExpired())
+                    if (rk == null)
                     {
                         return;
                     }

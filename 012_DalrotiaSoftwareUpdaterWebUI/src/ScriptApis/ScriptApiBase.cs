@@ -76,7 +76,6 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
         /// tables and fallback icon. Only then is this instance exposed to script as "external" and
         /// subscribed to RegisterForAction.
         /// </summary>
-        [ComVisible(false)]
         protected ScriptApiBase(IApplicationController applicationController, IBrowserControl browser, string pageId)
             : this()
         {
@@ -126,7 +125,6 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
         /// Standard constructor (chaining this in the hope, that the api dispatch order is
         /// the order of chaining, which quite sure is.)
         /// </summary>
-        [ComVisible(false)]
         private ScriptApiBase()
         {
             // 209715200 is 200 * 1024 * 1024 characters. Serializing a longer JSON string with
