@@ -81,12 +81,11 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Tests
         public static RegistryKey ProductKey() => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"Software\Dalrotia\SoftwareUpdater");
 
         /// <summary>
-        /// The service stays up (OnStop would end the process-wide Executer that later test assemblies
-        /// use); only its scheduler is stopped.
+        /// Stops the service as the service runner does, so its hosts are closed before the process ends.
         /// </summary>
         public void Dispose()
         {
-            Field<IDisposable>(Service, "scheduler").Dispose();
+            typeof(SoftwareUpdaterService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Host, null);
             BusinessLayerFactory.DisposeMetadataManagerandPatchScanner();
             Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
             File.Delete(ProductInfo.ShavlikCatalogPath);
