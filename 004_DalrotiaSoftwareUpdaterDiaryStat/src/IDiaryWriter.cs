@@ -6,7 +6,6 @@ namespace Dalrotia.SoftwareUpdater.DiaryStats
     public interface IDiaryWriter
     {
         void AddAllUptodateEntry();
-        void AddProductLinkClicked(string productDisplayName, string productDisplayVersion, string productDefaultUrl);
         void AddProductModifyTriggeredEntry(string productName, string productVersion, string nameAndArchitecture);
         void AddProductOutdatedEntry(string productName, string currentProductVersion, string newProductVersion, string nameAndArchitecture);
         void AddDriverOutdatedEntry(string driverName, string currentDriverVersion, string newDriverVersion, string nameAndArchitecture);

@@ -29,7 +29,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI
 
         /// <summary>
         /// An embedded file named by its path below src ('\', '/' or '.' between the parts, any case;
-        /// '-' in folder names as MSBuild keeps it, '_'); null when there is none.
+        /// a '-' in a folder name stands for the '_' MSBuild makes of it); null when there is none.
         /// </summary>
         internal static Stream GetResourceStream(string path)
         {

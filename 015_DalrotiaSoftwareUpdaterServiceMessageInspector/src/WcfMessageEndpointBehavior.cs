@@ -71,7 +71,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceMessageInspector
         /// Throws when the message names no sender or a sender whose executable is not signed by
         /// Dalrotia; the call then fails on this end.
         /// </summary>
-        internal static void VerifySender(Message message)
+        private static void VerifySender(Message message)
         {
             if (message == null)
             {

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace CefSharp.WinForms
 {
-    public class ChromiumWebBrowser : Control, IWebBrowser, IBrowser, IBrowserHost, IFrame
+    public class ChromiumWebBrowser : Control, IWebBrowser, IBrowser, IBrowserHost
     {
         public ChromiumWebBrowser(string address)
         {
@@ -33,11 +33,7 @@ namespace CefSharp.WinForms
         /// </summary>
         public List<string> ExecutedScripts { get; } = new List<string>();
 
-        public double ZoomLevel { get; private set; }
-
         public JavascriptObjectRepository JavascriptObjectRepository { get; } = new JavascriptObjectRepository();
-
-        string IFrame.Url => Address;
 
         public IBrowser GetBrowser()
         {
@@ -55,7 +51,6 @@ namespace CefSharp.WinForms
 
         void IBrowserHost.SetZoomLevel(double zoomLevel)
         {
-            ZoomLevel = zoomLevel;
         }
 
         /// <summary>
@@ -69,7 +64,7 @@ namespace CefSharp.WinForms
             var factory = IsBrowserInitialized
                 ? Cef.Settings?.CefCustomSchemes.FirstOrDefault(s => string.Equals(s.SchemeName, scheme, StringComparison.OrdinalIgnoreCase))?.SchemeHandlerFactory
                 : null;
-            if ((factory?.Create(this, this, scheme, new Request { Url = url }) as ResourceHandler)?.Stream is Stream stream)
+            if ((factory?.Create(this, null, scheme, new Request { Url = url }) as ResourceHandler)?.Stream is Stream stream)
             {
                 using (var reader = new StreamReader(stream))
                 {
@@ -81,7 +76,7 @@ namespace CefSharp.WinForms
         public void LoadHtml(string html)
         {
             LoadedHtml = html;
-            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(this, this, 200));
+            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs());
         }
 
         public void ExecuteScriptAsync(string script)

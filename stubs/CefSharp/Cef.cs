@@ -51,7 +51,6 @@ namespace CefSharp
 
     public enum LogSeverity
     {
-        Default = 0,
         Disable = 99
     }
 }

@@ -25,26 +25,10 @@ namespace CefSharp
 
     public interface IFrame
     {
-        string Url { get; }
     }
 
     public class FrameLoadEndEventArgs : EventArgs
     {
-        public FrameLoadEndEventArgs(IBrowser browser, IFrame frame, int httpStatusCode)
-        {
-            Browser = browser;
-            Frame = frame;
-            Url = frame.Url;
-            HttpStatusCode = httpStatusCode;
-        }
-
-        public IBrowser Browser { get; }
-
-        public IFrame Frame { get; }
-
-        public string Url { get; }
-
-        public int HttpStatusCode { get; }
     }
 
     public static class WebBrowserExtensions
@@ -62,7 +46,7 @@ namespace CefSharp
     {
         public Dictionary<string, object> Objects { get; } = new Dictionary<string, object>();
 
-        public void Register(string name, object objectToBind, bool isAsync = false)
+        public void Register(string name, object objectToBind)
         {
             Objects[name] = objectToBind;
         }

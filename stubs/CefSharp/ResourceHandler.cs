@@ -1,6 +1,5 @@
 // Plain stand-in for the CefSharp browser (nothing is rendered): scheme handlers hand the browser a stream.
 using System.IO;
-using System.Text;
 
 namespace CefSharp
 {
@@ -28,20 +27,13 @@ namespace CefSharp
     /// </summary>
     public class ResourceHandler : IResourceHandler
     {
-        public const string DefaultMimeType = "text/html";
-
         public Stream Stream { get; set; }
 
         public string MimeType { get; set; }
 
-        public static ResourceHandler FromStream(Stream stream, string mimeType = DefaultMimeType)
+        public static ResourceHandler FromStream(Stream stream, string mimeType)
         {
             return new ResourceHandler { Stream = stream, MimeType = mimeType };
-        }
-
-        public static ResourceHandler FromString(string text, string mimeType = DefaultMimeType)
-        {
-            return FromStream(new MemoryStream(Encoding.UTF8.GetBytes(text)), mimeType);
         }
     }
 }

@@ -16,10 +16,6 @@ namespace Dalrotia.Acp
 
     public interface IAcpMessageBroker
     {
-        string HostName { get; }
-
-        string RegisterResource<T>(ResourceLocation location, RequestHandler<T> handler) where T : class;
-
         void DispatchRequest(Request request, ResponseHandler handler);
 
         void DispatchRequest<T>(Request request, CollectionResponseHandler<T> handler);

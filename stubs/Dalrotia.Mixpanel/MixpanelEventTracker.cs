@@ -9,9 +9,6 @@ namespace Dalrotia.Mixpanel
 {
     public interface IMixpanelAvailabilityMonitor
     {
-        event EventHandler<EventArgs> AvailabilityChanged;
-
-        bool IsAvailable { get; }
     }
 
     public class MixpanelEventTracker : IDisposable

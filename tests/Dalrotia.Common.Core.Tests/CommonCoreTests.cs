@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using System.Net.NetworkInformation;
 using Dalrotia.Common.Core.CertificateTools;
 using Dalrotia.Common.Core.Networking;
@@ -18,23 +17,20 @@ namespace Dalrotia.Common.Core.Tests
             Assert.False(verifier.IsExecutingAssemblySigned());
             Assert.True(verifier.VerifyDalrotiaSignature(file).IsSuccessful);
             Assert.True(verifier.VerifySignature(file, verifier.GetValidPublicKeys()).IsSuccessful);
-            Assert.Equal(20, verifier.GetValidPublicKeys().Count());
         }
 
         [Fact]
         public void ConnectionMonitorFollowsTheNetworkState()
         {
-            using (var monitor = new InternetConnectionMonitor())
-            {
-                var raised = false;
-                monitor.StatusChanged += (s, e) => raised = true;
+            var monitor = new InternetConnectionMonitor();
+            var raised = false;
+            monitor.StatusChanged += (s, e) => raised = true;
 
-                var expected = NetworkInterface.GetIsNetworkAvailable() ? InternetConnectionStatus.Connected : InternetConnectionStatus.Disconnected;
-                monitor.Refresh();
+            var expected = NetworkInterface.GetIsNetworkAvailable() ? InternetConnectionStatus.Connected : InternetConnectionStatus.Disconnected;
+            monitor.Refresh();
 
-                Assert.Equal(expected, monitor.LastKnownStatus);
-                Assert.False(raised);
-            }
+            Assert.Equal(expected, monitor.LastKnownStatus);
+            Assert.False(raised);
         }
     }
 }

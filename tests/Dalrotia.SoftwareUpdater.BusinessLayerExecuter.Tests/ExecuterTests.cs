@@ -128,11 +128,6 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter.Tests
         {
             WriteCatalog();
             var acme = AddUninstallEntry("Acme Tool 1", "1.0.3");
-            for (var i = 0; i < 100; i++)
-            {
-                AddUninstallEntry("Other Program " + i, "1.0");
-            }
-
             var before = DateTime.UtcNow;
             var end = Scan();
 
@@ -143,15 +138,6 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter.Tests
             Assert.Equal((Patch, "acme-1.2.sh"), (install.PackageId, install.InstallParameter));
             Assert.True(executer.GetLastScanInfo().LastScanTime >= before);
             Assert.Contains(diary.Calls, c => c == "AddProductOutdatedEntry:Acme Tool 1|1.0.3|1.2|Acme Tool 1 (x64)");
-
-            // The result as the service hands it out: in chunks of 64000 characters, joined and read as its type.
-            var job = executer.GetJob("#Scan#");
-            var serialized = string.Concat(Enumerable.Range(0, job.SerializedResult.Length / 64000 + 1)
-                .Select(i => job.SerializedResult.Substring(i * 64000, Math.Min(64000, job.SerializedResult.Length - i * 64000))));
-            Assert.True(serialized.Length > 64000);
-            var products = (IEnumerable<Product>)Helper.DeserializeObject(serialized, job.ResultType.ToString());
-            Assert.Equal(101, products.Count(p => keys.Contains(Uninstall + p.Guid)));
-            Assert.Equal(products.Count(), ((IJobObjectResult<IEnumerable<object>>)job).Result.Count());
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Dalrotia.Acp;
 using Dalrotia.Acp.Messages.JsonApi;
-using Dalrotia.SoftwareUpdater.Licensing;
 using Dalrotia.SoftwareUpdater.Licensing.ResourceTypes;
 using Xunit;
 

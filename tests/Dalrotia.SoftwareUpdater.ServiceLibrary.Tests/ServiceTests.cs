@@ -114,15 +114,39 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Tests
         [Fact]
         public void ScanJobGivesItsProductsAndTheLastScanInfo()
         {
-            var started = DateTime.Now.AddSeconds(-1);
-            var id = service.ScanListOfApplicationsAsync("service-test-scan", -1);
-            Assert.True(service.StartJob(id));
-            ServiceFixture.WaitFor(() => service.GetListOfJobs(false).All(j => j.Id != id));
+            // Enough programs for a result of more than one chunk (64000 characters).
+            const string others = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ServiceTestOther";
+            for (var i = 0; i < 150; i++)
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(others + i))
+                {
+                    key.SetValue("DisplayName", "Other Program " + i);
+                    key.SetValue("DisplayVersion", "1.0");
+                }
+            }
 
-            var json = string.Concat(Enumerable.Range(0, 10).Select(i => service.GetSerializedJobResult(id, i)).TakeWhile(part => part != null));
-            var acme = Assert.Single((List<Core.Products.Product>)Helper.DeserializeObject<List<Core.Products.Product>>(json), p => p.DisplayName == ServiceFixture.Acme);
-            Assert.True(acme.IsOutDated);
-            Assert.True(service.GetLastScanInfo().LastScanTime >= started);
+            try
+            {
+                var started = DateTime.Now.AddSeconds(-1);
+                var id = service.ScanListOfApplicationsAsync("service-test-scan", -1);
+                Assert.True(service.StartJob(id));
+                ServiceFixture.WaitFor(() => service.GetListOfJobs(false).All(j => j.Id != id));
+
+                // As the client layer reads it: the parts joined, read as the type the service names.
+                var parts = Enumerable.Range(0, 10).Select(i => service.GetSerializedJobResult(id, i)).TakeWhile(part => part != null).ToList();
+                Assert.True(parts.Count > 1);
+                var products = (List<Core.Products.Product>)Helper.DeserializeObject(string.Concat(parts), service.GetSerializedJobResultType(id));
+                Assert.Equal(products.Count, service.GetJobResult(id).Count());
+                Assert.True(Assert.Single(products, p => p.DisplayName == ServiceFixture.Acme).IsOutDated);
+                Assert.True(service.GetLastScanInfo().LastScanTime >= started);
+            }
+            finally
+            {
+                for (var i = 0; i < 150; i++)
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(others + i, false);
+                }
+            }
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace Dalrotia.Common.Core.Networking
     /// Follows the machine's network state: connected while a network interface other than
     /// loopback or a tunnel is up. StatusChanged is raised only when that status flips.
     /// </summary>
-    public sealed class InternetConnectionMonitor : IInternetConnectionMonitor, IDisposable
+    public sealed class InternetConnectionMonitor : IInternetConnectionMonitor
     {
         private readonly object sync = new object();
         private InternetConnectionStatus lastKnownStatus;
@@ -50,12 +50,6 @@ namespace Dalrotia.Common.Core.Networking
             }
 
             StatusChanged?.Invoke(this, EventArgs.Empty);
-        }
-
-        public void Dispose()
-        {
-            NetworkChange.NetworkAvailabilityChanged -= OnNetworkChanged;
-            NetworkChange.NetworkAddressChanged -= OnNetworkChanged;
         }
 
         private void OnNetworkChanged(object sender, EventArgs e)

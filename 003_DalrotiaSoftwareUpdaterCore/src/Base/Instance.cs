@@ -1,5 +1,4 @@
 using System;
-using System.ServiceModel;
 using System.ServiceModel.Description;
 using Dalrotia.SoftwareUpdater.Core.Interfaces;
 using Dalrotia.SoftwareUpdater.Core.Utils;

@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Diagnostics;
-
 // One source for Core and the service host, as 001's shared CertificateTools files.
 #if SERVICEHOST
 namespace Dalrotia.SoftwareUpdater.ServiceHost.CertificateTools
@@ -10,8 +7,5 @@ namespace Dalrotia.SoftwareUpdater.Core.CertificateTools
 {
     internal interface IAuthenticodeVerifier
     {
-        AuthenticodeVerificationResult VerifySignature(string file, IEnumerable<string> validCommonNames);
-
-        AuthenticodeVerificationResult VerifySignature(Process process, IEnumerable<string> validCommonNames);
     }
 }

@@ -8,18 +8,13 @@ namespace Dalrotia.SoftwareUpdater.Core.Interfaces
     public interface IJobProgress
     {
         string Id { get; }
-        string CustomText { get; set; }
-        bool FromService { get; set; }
         int CurrentJobTypeValue { get; set; }
         int StateValue { get; set; }
-        long TotalCount { get; set; }
         long CurrentCount { get; set; }
         int ProgressPercentage { get; set; }
         int ErrorId { get; set; }
         string ErrorMessage { get; set; }
-        string ErrorExceptionType { get; set; }
         string ObjectId { get; set; }
-        bool HasSuccessorJob { get; set; }
 
         bool SuccessfullEnd();
     }
@@ -29,17 +24,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Interfaces
     /// </summary>
     public interface IJobObject : IJobProgress
     {
-        string Name { get; set; }
-        string Description { get; set; }
-        string ChildJobId { get; set; }
-        string SerializedParameters { get; set; }
         string SerializedResult { get; set; }
-        string SerializedResultType { get; set; }
         Type ResultType { get; set; }
-        DateTime? Begin { get; set; }
-        DateTime? End { get; set; }
-
-        bool JobEnded();
     }
 
     /// <summary>
