@@ -11,6 +11,8 @@ using CefSharp;
 using CefSharp.WinForms;
 using Dalrotia.SoftwareUpdater.BusinessLayerExecuter;
 using Dalrotia.SoftwareUpdater.Core;
+using Dalrotia.SoftwareUpdater.Core.Enums;
+using Dalrotia.SoftwareUpdater.Core.Products;
 using Dalrotia.SoftwareUpdater.Core.Interfaces;
 using Dalrotia.SoftwareUpdater.Core.Utils;
 using Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer;
@@ -178,6 +180,13 @@ namespace Dalrotia.SoftwareUpdater.WebUI.Tests
                 host.Api.SendProductCommand("update", "{\"UniqueId\":\"acme\",\"ProgramName\":\"Acme\"}");
                 Pump(1500);
                 Assert.DoesNotContain(host.Browser.ExecutedScripts, s => s.Contains("8192"));
+
+                // The product commands' actions, sent as SendProductCommand sends them, reach the page.
+                var product = new Product { UniqueId = "acme" };
+                host.Api.SendActionEvent(new UiActionEventArgs(EuiActionName.UpdateBegin, product));
+                host.Api.SendActionEvent(new UiActionEventArgs(EuiActionName.DownloadAndInstallBegin, product));
+                Assert.True(host.Sent("ExternalSetProductActionState({\"id\":\"acme\",\"state\":8192 })"));
+                Assert.True(host.Sent("ExternalSetProductActionState({\"id\":\"acme\",\"state\":2 })"));
             }
         }
 

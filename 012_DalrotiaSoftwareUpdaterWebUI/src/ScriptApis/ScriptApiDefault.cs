@@ -1,5 +1,6 @@
 using Dalrotia.SoftwareUpdater.Core.Enums;
 using Dalrotia.SoftwareUpdater.Core.JobFunctionality;
+using Dalrotia.SoftwareUpdater.Core.Products;
 
 namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
 {
@@ -16,13 +17,15 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
 
         protected override void HandleActionExtension(object sender, UiActionEventArgs actionArgs)
         {
+            // The product commands send their product as the action's arguments.
+            var product = actionArgs.Product ?? actionArgs.Arguments as Product;
             switch (actionArgs.Action)
             {
                 case EuiActionName.UpdateBegin:
-                    UiActionsHelper.HandleActionPreparing(this, actionArgs.Product);
+                    UiActionsHelper.HandleActionPreparing(this, product);
                     break;
                 case EuiActionName.DownloadAndInstallBegin:
-                    UiActionsHelper.HandleActionDownloadStarted(this, actionArgs.Product);
+                    UiActionsHelper.HandleActionDownloadStarted(this, product);
                     break;
                 case EuiActionName.DownloadAndInstallAbort:
                     UiActionsHelper.HandleActionDownloadProgressing(this, (StateChangedEventArgs)actionArgs.Arguments);
