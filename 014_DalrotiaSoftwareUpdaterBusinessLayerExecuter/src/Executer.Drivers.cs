@@ -41,26 +41,34 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
         {
             return AddJob<List<Product>>(id, progressCallback, timeoutInSecond, fromService, "ScanInstalledDrivers", job =>
             {
-                job.Report(EJobState.InProgress, 0, 3);
-                var found = Inspector.GetInstalledDrivers();
-                var scan = BusinessLayerFactory.GetAssessment(null, false, BusinessLayerFactory.GetTraceFilePath()).StartScan(new[] { SeverityLevelEnum.All }, new[] { SeverityLevelEnum.All });
-                if (!string.IsNullOrEmpty(scan.Error))
+                try
                 {
-                    throw new InvalidOperationException(scan.Error);
-                }
+                    job.Report(EJobState.InProgress, 0, 3);
+                    var found = Inspector.GetInstalledDrivers();
+                    var scan = BusinessLayerFactory.GetAssessment(null, false, BusinessLayerFactory.GetTraceFilePath()).StartScan(new[] { SeverityLevelEnum.All }, new[] { SeverityLevelEnum.All });
+                    if (!string.IsNullOrEmpty(scan.Error))
+                    {
+                        throw new InvalidOperationException(scan.Error);
+                    }
 
-                job.Report(EJobState.InProgress, 1, 3);
-                Inspector.ApplyScanResults(found, scan, Metadata());
-                var outdated = found.Where(d => d.IsOutDated).ToList();
-                new BackendDataManager().FillInstallInfoAll(outdated);
-                lock (Inspector.scanIsRunning)
+                    job.Report(EJobState.InProgress, 1, 3);
+                    Inspector.ApplyScanResults(found, scan, Metadata());
+                    var outdated = found.Where(d => d.IsOutDated).ToList();
+                    new BackendDataManager().FillInstallInfoAll(outdated);
+                    lock (Inspector.scanIsRunning)
+                    {
+                        drivers = found;
+                    }
+
+                    outdated.ForEach(d => Diary.AddDriverOutdatedEntry(d.DisplayName, d.DisplayVersion, d.NewVersion, d.NameAndArchitecture));
+                    Diary.AddDriversOutdatedCount(outdated.Count.ToString(), outdated.Count);
+                    return found;
+                }
+                finally
                 {
-                    drivers = found;
+                    // The scan has ended: the launcher's scan action is usable again.
+                    RaiseStatus(AppState.GlobalScanDetect);
                 }
-
-                outdated.ForEach(d => Diary.AddDriverOutdatedEntry(d.DisplayName, d.DisplayVersion, d.NewVersion, d.NameAndArchitecture));
-                Diary.AddDriversOutdatedCount(outdated.Count.ToString(), outdated.Count);
-                return found;
             });
         }
 
@@ -69,11 +77,11 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
         /// </summary>
         public string UpdateDriversAsync(string id, JobStateChanged progressCallback, List<Product> drivers, bool silent, bool fromService, int timeoutInSecond)
         {
-            return AddJob<DriverUpdateResultInfo>(id, progressCallback, timeoutInSecond, fromService, "UpdateDrivers", job =>
+            return AddJob<DriverUpdateResultInfo>(id, progressCallback, timeoutInSecond, fromService, "UpdateDrivers", job => WhileBusy(() =>
             {
                 UpdateAll(job, drivers, silent, out var updated, true);
                 return new DriverUpdateResultInfo { DeviceIds = updated.ToArray() };
-            }, EJobType.DownloadAndInstall, true);
+            }), EJobType.DownloadAndInstall, true);
         }
 
         /// <summary>
@@ -93,7 +101,7 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
                 url = key?.GetValue("PatchManifestUrl") as string;
             }
 
-            var stored = new BackendDataManager(url).UpdateConfiguration(force) && !files().All(before.Contains);
+            var stored = WhileBusy(() => new BackendDataManager(url).UpdateConfiguration(force)) && !files().All(before.Contains);
             if (stored)
             {
                 // The engine keeps the catalog it read; the next scan reads the new one.

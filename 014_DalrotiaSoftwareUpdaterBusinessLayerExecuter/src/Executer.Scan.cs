@@ -102,12 +102,19 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
                     RaiseMessage(EMessageType.General, EMessage.UpdateFound);
                 }
 
+                RaiseStatus(AppState.GlobalScanDetect);
                 RaiseStatus(AppState.Ready);
                 return products;
             }
-            catch (Exception e) when (!(e is OperationCanceledException))
+            catch (Exception e)
             {
-                RaiseStatus(AppState.Error, e.Message);
+                // A failed or cancelled scan has ended too: the launcher's scan action is usable again.
+                RaiseStatus(AppState.GlobalScanDetect);
+                if (!(e is OperationCanceledException))
+                {
+                    RaiseStatus(AppState.Error, e.Message);
+                }
+
                 throw;
             }
         }

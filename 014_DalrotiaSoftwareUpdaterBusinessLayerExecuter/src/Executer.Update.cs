@@ -33,13 +33,13 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
         public string InstallProductAsync(string id, JobStateChanged progressCallback, Product product, bool silent, bool fromService, int timeoutInSecond)
         {
             return AddJob<List<ProductInstallInfo>>(id ?? JobProgress.CreateJobId(EJobType.Install, product.UniqueId), progressCallback, timeoutInSecond, fromService,
-                "InstallProduct", job => Install(job, product, silent), EJobType.Install, true);
+                "InstallProduct", job => WhileBusy(() => Install(job, product, silent)), EJobType.Install, true);
         }
 
         public string DownloadProductAndInstallAsync(string id, JobStateChanged progressCallback, Product product, string destinationPath = null, bool silent = true, bool fromService = true, int timeoutInSecond = -1, bool fromSpotlight = false)
         {
             return AddJob<List<ProductInstallInfo>>(id ?? JobProgress.CreateJobId(EJobType.DownloadAndInstall, product.UniqueId), progressCallback, timeoutInSecond, fromService,
-                "DownloadProductAndInstall", job => DownloadAndInstall(job, product, destinationPath, silent), EJobType.DownloadAndInstall, true, fromSpotlight);
+                "DownloadProductAndInstall", job => WhileBusy(() => DownloadAndInstall(job, product, destinationPath, silent)), EJobType.DownloadAndInstall, true, fromSpotlight);
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
         public string BeginUpdateApplicationsAsync(string id, JobStateChanged progressCallback, List<Product> products, bool silent, bool fromService, int timeoutInSecond)
         {
             var jobId = AddJob<List<ProductInstallInfo>>(id, progressCallback, timeoutInSecond, fromService, "BeginUpdateApplications",
-                job => UpdateAll(job, products, silent, out _), EJobType.DownloadAndInstall, true);
+                job => WhileBusy(() => UpdateAll(job, products, silent, out _)), EJobType.DownloadAndInstall, true);
             StartJob(jobId);
             return jobId;
         }
@@ -62,7 +62,7 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
         {
             var jobType = type == EProductModficationType.Modification ? EJobType.Modification : type == EProductModficationType.Repair ? EJobType.Repair : EJobType.Deinstallation;
             return AddJob<object>(id ?? JobProgress.CreateJobId(jobType, product.UniqueId), progressCallback, timeoutInSecond, fromService,
-                "ChangeProduct", job => Change(job, product, type, jobType, silent), jobType);
+                "ChangeProduct", job => WhileBusy(() => Change(job, product, type, jobType, silent)), jobType);
         }
 
         public bool ValidedDownloadedFile(Product product) => new BackendDataManager().ValidateProductDownloads(product, new StringBuilder());
@@ -75,55 +75,67 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
         private List<ProductInstallInfo> Download(ExecuterJob job, Product product, string destinationPath)
         {
             RaiseStatus(AppState.Download);
-            var backend = new BackendDataManager();
-            if (!(product.InstallInfos?.Count > 0))
+            List<ProductInstallInfo> infos;
+            try
             {
-                backend.FillInstallInfoAll(new List<Product> { product });
-            }
-
-            var infos = (product.InstallInfos ?? new List<ProductInstallInfo>()).Where(i => i.DownloadMethod == DownloadMethod.AutomatedDownload).ToList();
-            if (infos.Count == 0)
-            {
-                throw new InvalidOperationException($"No download for {product.DisplayName}");
-            }
-
-            var folder = destinationPath ?? ProductInfo.ShavlikPatchesPath;
-            Directory.CreateDirectory(folder);
-            long total = infos.Sum(i => i.DownloadSize), done = 0;
-            foreach (var info in infos)
-            {
-                var path = Path.Combine(folder, info.InstallParameter);
-                var log = new StringBuilder();
-                if (!File.Exists(path) || !backend.ValidatePatch(info.PackageId, int.Parse(info.Language), path, log))
+                var backend = new BackendDataManager();
+                if (!(product.InstallInfos?.Count > 0))
                 {
-                    using (var source = WebRequest.Create(info.Url).GetResponse().GetResponseStream())
-                    using (var target = File.Create(path))
+                    backend.FillInstallInfoAll(new List<Product> { product });
+                }
+
+                infos = (product.InstallInfos ?? new List<ProductInstallInfo>()).Where(i => i.DownloadMethod == DownloadMethod.AutomatedDownload).ToList();
+                if (infos.Count == 0)
+                {
+                    throw new InvalidOperationException($"No download for {product.DisplayName}");
+                }
+
+                var folder = destinationPath ?? ProductInfo.ShavlikPatchesPath;
+                Directory.CreateDirectory(folder);
+                long total = infos.Sum(i => i.DownloadSize), done = 0;
+                foreach (var info in infos)
+                {
+                    var path = Path.Combine(folder, info.InstallParameter);
+                    var log = new StringBuilder();
+                    if (!File.Exists(path) || !backend.ValidatePatch(info.PackageId, int.Parse(info.Language), path, log))
                     {
-                        var buffer = new byte[81920];
-                        int read;
-                        while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                        using (var source = WebRequest.Create(info.Url).GetResponse().GetResponseStream())
+                        using (var target = File.Create(path))
                         {
-                            target.Write(buffer, 0, read);
-                            job.Report(EJobState.Downloading, done += read, total);
+                            var buffer = new byte[81920];
+                            int read;
+                            while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                            {
+                                target.Write(buffer, 0, read);
+                                job.Report(EJobState.Downloading, done += read, total);
+                            }
+                        }
+
+                        if (!backend.ValidatePatch(info.PackageId, int.Parse(info.Language), path, log))
+                        {
+                            File.Delete(path);
+                            throw new InvalidDataException($"The download {info.Url} fails the check: {log}");
                         }
                     }
-
-                    if (!backend.ValidatePatch(info.PackageId, int.Parse(info.Language), path, log))
+                    else
                     {
-                        File.Delete(path);
-                        throw new InvalidDataException($"The download {info.Url} fails the check: {log}");
+                        done += info.DownloadSize;
                     }
-                }
-                else
-                {
-                    done += info.DownloadSize;
+
+                    info.LocalPath = path;
+                    info.DownloadExists = true;
                 }
 
-                info.LocalPath = path;
-                info.DownloadExists = true;
+                job.Report(EJobState.Downloaded, total, total);
+            }
+            catch
+            {
+                // A failed or cancelled download has ended too: the launcher's scan action is usable again.
+                RaiseStatus(AppState.GlobalScanDetect);
+                throw;
             }
 
-            job.Report(EJobState.Downloaded, total, total);
+            RaiseStatus(AppState.GlobalScanDetect);
             RaiseStatus(AppState.Ready);
             return infos;
         }

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Dalrotia.SoftwareUpdater.Core.Base;
 using Dalrotia.SoftwareUpdater.Core.Enums;
 using Dalrotia.SoftwareUpdater.Core.Interfaces;
+using Dalrotia.SoftwareUpdater.Core.Utils;
 using Dalrotia.SoftwareUpdater.DiaryStats;
 using Dalrotia.SoftwareUpdater.Patch.BusinessLayer;
 using Dalrotia.SoftwareUpdater.Patch.Entities.Interfaces;
@@ -27,6 +28,9 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
 
         private readonly Dictionary<string, ExecuterJob> jobs = new Dictionary<string, ExecuterJob>();
         private readonly BlockingCollection<ExecuterJob> queue = new BlockingCollection<ExecuterJob>();
+        private readonly object busyLock = new object();
+        private Semaphore busy;
+        private int busyCount;
         private Thread consumer;
         private IDiaryWriter diary;
 
@@ -221,6 +225,37 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
                 };
                 jobs[job.Id] = job;
                 return job.Id;
+            }
+        }
+
+        /// <summary>
+        /// Runs the work while this process holds the machine-wide busy semaphore
+        /// (GlobalSemaphoreHelper.IsBusy); works that overlap share one hold.
+        /// </summary>
+        private T WhileBusy<T>(Func<T> work)
+        {
+            lock (busyLock)
+            {
+                if (busyCount++ == 0)
+                {
+                    busy = busy ?? new Semaphore(1, 1, GlobalSemaphoreHelper.BusySemaphoreName);
+                    busy.WaitOne();
+                }
+            }
+
+            try
+            {
+                return work();
+            }
+            finally
+            {
+                lock (busyLock)
+                {
+                    if (--busyCount == 0)
+                    {
+                        busy.Release();
+                    }
+                }
             }
         }
 

@@ -10,6 +10,7 @@ using System.Runtime.Remoting.Proxies;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Dalrotia.SoftwareUpdater.Core;
 using Dalrotia.SoftwareUpdater.Core.Base;
 using Dalrotia.SoftwareUpdater.Core.Enums;
@@ -220,15 +221,30 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter.Tests
         }
 
         [Fact]
-        public void FailingPackageFailsTheJob()
+        public void FailingPackageFailsTheJobThatHeldTheBusyFlag()
         {
-            WriteCatalog("#!/bin/sh\nexit 5\n");
+            // The package waits for the test to see the program busy.
+            var go = Path.Combine(dir, "go");
+            WriteCatalog($"#!/bin/sh\nwhile [ ! -f '{go}' ]; do sleep 0.1; done\nexit 5\n");
             var product = ScannedAcme();
             var patch = Path.Combine(ProductInfo.ShavlikPatchesPath, "acme-1.2.sh");
             File.Copy(Path.Combine(dir, "acme-1.2.sh"), patch, true);
             MakeExecutable(patch);
 
+            var busyWhileRunning = Task.Run(() =>
+            {
+                for (var i = 0; i < 300 && !GlobalSemaphoreHelper.IsBusy(); i++)
+                {
+                    Thread.Sleep(100);
+                }
+
+                var busy = GlobalSemaphoreHelper.IsBusy();
+                File.WriteAllText(go, "");
+                return busy;
+            });
             var end = Run(cb => executer.InstallProductAsync(null, cb, product, true, true, -1));
+            Assert.True(busyWhileRunning.Result);
+            Assert.False(GlobalSemaphoreHelper.IsBusy());
             Assert.Equal(((int)EJobState.Error, 5), (end.StateValue, end.ErrorId));
             Assert.Contains(executer.ListOfInstalledApplications(EApplicationTypes.Outdated), p => p.Guid == product.Guid);
         }

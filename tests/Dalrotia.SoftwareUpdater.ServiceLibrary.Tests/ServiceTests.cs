@@ -8,6 +8,8 @@ using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Dalrotia.Acp.Messages;
+using Dalrotia.Acp.Messages.JsonApi;
+using Dalrotia.Acp.Resources;
 using Dalrotia.SoftwareUpdater.BusinessLayerExecuter;
 using Dalrotia.SoftwareUpdater.Core;
 using Dalrotia.SoftwareUpdater.Core.Licensing;
@@ -150,16 +152,21 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Tests
         }
 
         [Fact]
-        public void LaunchersScanActionStartsTheBackgroundScan()
+        public void LaunchersScanActionStartsTheBackgroundScanAndIsUsableAgainAfterIt()
         {
+            var broker = BestAcpLicenseProvider._messageBroker;
             var before = Executer.Instance.GetJob("#Scan#");
-            BestAcpLicenseProvider._messageBroker.DispatchRequest(new Request
+            broker.DispatchRequest(new Request
             {
                 Verb = "POST", Host = "updater", Path = "/swu-actions",
                 Body = "{\"data\":{\"type\":\"swu-action\",\"attributes\":{\"command\":\"scan\",\"id\":\"1\"}}}"
             }, response => { });
 
             ServiceFixture.WaitFor(() => Executer.Instance.GetJob("#Scan#") is var scan && scan != before && scan.SerializedResult != null);
+            CollectionResponse<QuickAction> actions = null;
+            broker.DispatchRequest<QuickAction>(Request.Create("GET", "updater", "/quickactions"), r => actions = r);
+            ServiceFixture.WaitFor(() => actions != null);
+            Assert.True(actions.Payload.Data.Single().Attributes.Enabled);
         }
 
         [Fact]
