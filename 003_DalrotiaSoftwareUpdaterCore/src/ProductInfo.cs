@@ -48,8 +48,7 @@ namespace Dalrotia.SoftwareUpdater.Core
         public static readonly string ShavlikDeployDeepTraceFilePath = Path.Combine(FullLogfilePath, "ShavlikDeploy.trace.log");
 
         /// <summary>
-        /// The patch engine's licence code lives in a hidden resource that is not part of this
-        /// source; without it there is none, and the engine refuses to start.
+        /// The patch engine's licence code; it is empty, so the engine refuses to start.
         /// </summary>
         public static readonly string ShavlikLicensingPwd = string.Empty;
 

@@ -16,8 +16,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI
         }
 
         /// <summary>
-        /// The text of an embedded file; throws when there is none. The callers always pass true:
-        /// what false meant is not known.
+        /// The text of an embedded file; throws when there is none. flag is not read.
         /// </summary>
         public static string GetFileContentFromResource(string name, bool flag)
         {

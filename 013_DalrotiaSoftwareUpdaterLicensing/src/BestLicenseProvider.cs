@@ -38,7 +38,8 @@ namespace Dalrotia.SoftwareUpdater.Licensing
         }
 
         /// <summary>
-        /// Raised when the launcher answers with a licence other than the cached one (null: the app has none).
+        /// Raised when the launcher answers with a licence while the cache held none, or with none (null) while
+        /// it held one; a change from one licence to another is raised by the service, which compares them.
         /// </summary>
         public event EventHandler<LicenseChangedEventArgs> OnLicenseUpdated;
 
@@ -86,7 +87,10 @@ namespace Dalrotia.SoftwareUpdater.Licensing
                 {
                     Logger.Error(ex, "Licence cache not updated");
                 }
-                OnLicenseUpdated?.Invoke(this, new LicenseChangedEventArgs(license));
+                if (known == null || license == null)
+                {
+                    OnLicenseUpdated?.Invoke(this, new LicenseChangedEventArgs(license));
+                }
             }
             return license;
         }

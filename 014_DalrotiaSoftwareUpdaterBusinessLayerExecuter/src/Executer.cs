@@ -55,9 +55,7 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter
         public bool lastUpdateRebootRequired => rebootRequired;
 
         /// <summary>
-        /// The patch engine's catalog data (for the blacklist); in the program it comes from the
-        /// factory, whose licence code is empty, so the engine refuses it, as it refuses the
-        /// factory's assessment before: scans end with that error.
+        /// The patch engine's catalog data (for the blacklist), from the factory.
         /// </summary>
         internal Func<IMetadata> Metadata { get; set; } = BusinessLayerFactory.GetMetadata;
 

@@ -24,7 +24,7 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayer
     /// this layer being its callback) or in this process through the Executer; either way its
     /// progress reaches its job context as StateChanged and its end, with the result, as Completed.
     /// Calls without that choice are the service's own operations: when the service cannot be
-    /// reached they are logged and answer as failed (false, null, 0; the free licence).
+    /// reached they are logged and answer as failed (false, null, 0; the free licence; an expired trial).
     /// </summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class ClientLayer : ILayer, ISoftwareUpdaterServiceCallback
@@ -162,8 +162,8 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayer
         }
 
         /// <summary>
-        /// The launcher opens the dashboard (ELauncherExecuteCommands); nothing in this repository
-        /// talks to it, so this fails as when the launcher cannot be reached.
+        /// The launcher opens the dashboard (ELauncherExecuteCommands); this layer has no channel
+        /// to the launcher, so this fails as when the launcher cannot be reached.
         /// </summary>
         public void OpenDashboard()
         {
@@ -298,9 +298,12 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayer
             return Service(s => s.GetUpdateableApplicationsCount());
         }
 
+        /// <summary>
+        /// True also when the service can't be asked, as Core's own trial check answers then.
+        /// </summary>
         public bool IsTrialPeriodExpired()
         {
-            return Service(s => s.IsTrialPeriodExpired());
+            return Service(s => s.IsTrialPeriodExpired(), true);
         }
 
         public bool TriggerDataPackager(string desktopPath)
@@ -478,7 +481,10 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayer
             return result;
         }
 
-        private T Service<T>(Func<ISoftwareUpdater, T> call)
+        /// <summary>
+        /// The service's answer to the call, else failure.
+        /// </summary>
+        private T Service<T>(Func<ISoftwareUpdater, T> call, T failure = default(T))
         {
             try
             {
@@ -496,7 +502,7 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayer
                 Logger.Error(ex, "The service cannot be reached.");
             }
 
-            return default(T);
+            return failure;
         }
 
         private void Service(Action<ISoftwareUpdater> call)

@@ -35,18 +35,28 @@ namespace Dalrotia.SoftwareUpdater.Licensing.Tests
         }
 
         [Fact]
-        public void LauncherAnswerReachesProviderAndCache()
+        public void LauncherAnswerReachesProviderAndCacheWithOneEventPerChange()
         {
             var broker = new AcpMessageBroker("launcher");
             Register(broker);
             var provider = new BestLicenseProvider("updater", broker, cache);
-            LicenseChangedEventArgs changed = null;
-            provider.OnLicenseUpdated += (s, e) => changed = e;
+            var changes = new List<LicenseType?>();
+            provider.OnLicenseUpdated += (s, e) => changes.Add(e.License?.Type);
 
+            // Another licence than the cached one: the service, comparing the two, raises that change.
             Assert.True(provider.GetLicenseAsync().Wait(2000));
-            Assert.Equal(LicenseType.Basic, changed.License.Type);
+            Assert.Empty(changes);
             Assert.Equal(LicenseType.Basic, provider.GetLastKnownLicense().Type);
             Assert.Equal("filter[app]=updater", launcher.Filter);
+
+            // The service raises none for a first licence or for none: here each change raises the event once.
+            cache.Clear();
+            Assert.True(provider.GetLicenseAsync().Wait(2000));
+            Assert.True(provider.GetLicenseAsync().Wait(2000));
+            launcher.License = null;
+            Assert.True(provider.GetLicenseAsync().Wait(2000));
+            Assert.Equal(new LicenseType?[] { LicenseType.Basic, null }, changes);
+            Assert.Null(provider.GetLastKnownLicense());
         }
 
         [Fact]

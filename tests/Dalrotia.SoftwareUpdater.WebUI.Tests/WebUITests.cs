@@ -173,7 +173,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.Tests
                 Assert.Contains("UpdateHeight False", host.Calls);
                 Assert.False(host.Api.IsProVersion());
                 Assert.Equal("", host.Api.GetLicenceExpirationDate());
-                Assert.False(host.Api.IsTrialPeriodExpired());
+                Assert.True(host.Api.IsTrialPeriodExpired()); // the service can't be asked
                 Assert.Equal(0, host.Api.GetUpdateableApplicationsCount());
 
                 // The update feature is not enabled for this free user: the update never begins.

@@ -25,8 +25,6 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
 {
     public static class Helper
     {
-        private static readonly int LOGPIXELSX = 88;
-        private static readonly int LOGPIXELSY = 90;
         private static readonly Dictionary<string, string> ListOfLanguages = new Dictionary<string, string>();
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private static readonly ConcurrentDictionary<int, string> LcidToCultureList = new ConcurrentDictionary<int, string>();
@@ -127,8 +125,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
         /// </summary>
         public static Point GetCurrentSystemDpi()
         {
-            // The screen's graphics (GetDC of the desktop, read with GetDeviceCaps LOGPIXELSX/Y) must be
-            // released after the reads, or it leaks on every call.
+            // The screen's graphics must be released after the reads, or it leaks on every call.
             using (Graphics desktop = Graphics.FromHwnd(IntPtr.Zero))
             {
                 return new Point((int)desktop.DpiX, (int)desktop.DpiY);
