@@ -11,9 +11,11 @@ using CefSharp;
 using CefSharp.WinForms;
 using Dalrotia.SoftwareUpdater.BusinessLayerExecuter;
 using Dalrotia.SoftwareUpdater.Core;
+using Dalrotia.SoftwareUpdater.Core.Base;
 using Dalrotia.SoftwareUpdater.Core.Enums;
 using Dalrotia.SoftwareUpdater.Core.Products;
 using Dalrotia.SoftwareUpdater.Core.Interfaces;
+using Dalrotia.SoftwareUpdater.Core.JobFunctionality;
 using Dalrotia.SoftwareUpdater.Core.Utils;
 using Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer;
 using Dalrotia.SoftwareUpdater.Patch.BusinessLayer;
@@ -187,6 +189,19 @@ namespace Dalrotia.SoftwareUpdater.WebUI.Tests
                 host.Api.SendActionEvent(new UiActionEventArgs(EuiActionName.DownloadAndInstallBegin, product));
                 Assert.True(host.Sent("ExternalSetProductActionState({\"id\":\"acme\",\"state\":8192 })"));
                 Assert.True(host.Sent("ExternalSetProductActionState({\"id\":\"acme\",\"state\":2 })"));
+
+                // The update job's end, as the service hands it to the job the page registered.
+                bool Ended(EJobState state, string text)
+                {
+                    var job = new TypedJobContext<IEnumerable<ProductInstallInfo>>();
+                    host.Api.RegisterUpdateNotifications(job);
+                    job.Complete(new JobProgress(JobProgress.CreateJobId(EJobType.Install, "acme")) { StateValue = (int)state, CurrentJobTypeValue = (int)EJobType.Install });
+                    return host.Browser.ExecutedScripts.Any(s => s.Contains($"\"Text\":\"{text}\""));
+                }
+
+                Assert.True(Ended(EJobState.Finished, "Installed successfully."));
+                Assert.DoesNotContain(host.Browser.ExecutedScripts, s => s.Contains("The installation failed."));
+                Assert.True(Ended(EJobState.Error, "The installation failed."));
             }
         }
 

@@ -74,9 +74,9 @@ namespace Dalrotia.SoftwareUpdater.Core.Enums
     public enum EProductChangeState
     {
         None = 0,
-        Completed = 1,
         Installed = 2,
         Updated = 4,
+        Completed = Updated,
         UpdatedAndInstalled = Updated | Installed,
         RebootRequired = 8,
         AdminRightsNeeded = 16,
