@@ -1,20 +1,28 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using Dalrotia.SoftwareUpdater.BusinessLayerExecuter;
+using Dalrotia.SoftwareUpdater.CommunicationManager.Command;
 using Dalrotia.SoftwareUpdater.Core.Base;
+using Dalrotia.SoftwareUpdater.Core.Base.NotificationMessage;
 using Dalrotia.SoftwareUpdater.Core.Enums;
+using Dalrotia.SoftwareUpdater.Core.Extensions;
 using Dalrotia.SoftwareUpdater.Core.Interfaces;
 using Dalrotia.SoftwareUpdater.Core.JobFunctionality;
 using Dalrotia.SoftwareUpdater.Core.Licensing;
+using Dalrotia.SoftwareUpdater.Core.NamedPipe;
 using Dalrotia.SoftwareUpdater.Core.Products;
 using Dalrotia.SoftwareUpdater.Core.Utils;
 using Dalrotia.SoftwareUpdater.ServiceMessageInspector;
 using NLog;
+using ServiceStack;
 using ServiceStack.Text;
 
 namespace Dalrotia.SoftwareUpdater.BusinessLayer
@@ -162,21 +170,51 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayer
         }
 
         /// <summary>
-        /// The launcher opens the dashboard (ELauncherExecuteCommands); this layer has no channel
-        /// to the launcher, so this fails as when the launcher cannot be reached.
+        /// The launcher opens its dashboard; throws when the launcher takes no connection.
         /// </summary>
         public void OpenDashboard()
         {
-            throw new InvalidOperationException("The launcher cannot be reached to open the dashboard.");
+            SendToLauncher(ELauncherExecuteCommands.OpenDashboard, PipeDirection.Out).Dispose();
         }
 
         /// <summary>
-        /// The launcher gives the upgrade link (ELauncherExecuteCommands.GetUpgradeLink); see OpenDashboard.
+        /// The launcher answers with the upgrade link, one line; it is opened when it is a URL.
         /// </summary>
         public bool OpenUpgradeLink()
         {
-            Logger.Error("The launcher cannot be reached for the upgrade link.");
+            try
+            {
+                using (var pipe = SendToLauncher(ELauncherExecuteCommands.GetUpgradeLink, PipeDirection.InOut))
+                {
+                    var answer = new StreamReader(pipe).ReadLineAsync();
+                    var link = answer.Wait(SendNotificationCommand.ConnectTimeoutMs) ? answer.Result : null;
+                    if (link.IsUrl())
+                    {
+                        Process.Start(link);
+                        return true;
+                    }
+
+                    Logger.Error("The launcher gave no upgrade link: {0}", link);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "The upgrade link could not be opened.");
+            }
+
             return false;
+        }
+
+        /// <summary>
+        /// Writes the command to the launcher's pipe as SendNotificationCommand does, by its number.
+        /// </summary>
+        private static NamedPipeClientStream SendToLauncher(ELauncherExecuteCommands command, PipeDirection direction)
+        {
+            var pipe = new NamedPipeClientStream(".", SendNotificationCommand.PipeName, direction);
+            pipe.Connect(SendNotificationCommand.ConnectTimeoutMs);
+            var line = Encoding.UTF8.GetBytes(new LauncherNotification { Command = ((int)command).ToString() }.ToJson() + "\n");
+            pipe.Write(line, 0, line.Length);
+            return pipe;
         }
 
         public IEnumerable<ClientJobObject> GetAllJobs(bool delegateToService, bool allJobs)

@@ -2,14 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using CefSharp;
 using CefSharp.WinForms;
+using Dalrotia.SoftwareUpdater.BusinessLayer;
 using Dalrotia.SoftwareUpdater.BusinessLayerExecuter;
+using Dalrotia.SoftwareUpdater.CommunicationManager.Command;
 using Dalrotia.SoftwareUpdater.Core;
 using Dalrotia.SoftwareUpdater.Core.Base;
 using Dalrotia.SoftwareUpdater.Core.Enums;
@@ -203,6 +207,45 @@ namespace Dalrotia.SoftwareUpdater.WebUI.Tests
                 Assert.DoesNotContain(host.Browser.ExecutedScripts, s => s.Contains("The installation failed."));
                 Assert.True(Ended(EJobState.Error, "The installation failed."));
             }
+        }
+
+        [Fact]
+        public void UserButtonAndUpgradeLinkGoToTheLaunchersPipe()
+        {
+            // Plays the launcher on its pipe: takes one command line and answers the given line.
+            Task<string> Launcher(string answer) => Task.Run(() =>
+            {
+                using (var pipe = new NamedPipeServerStream(SendNotificationCommand.PipeName, PipeDirection.InOut))
+                {
+                    pipe.WaitForConnection();
+                    var command = new StreamReader(pipe).ReadLine();
+                    if (answer != null)
+                    {
+                        var writer = new StreamWriter(pipe);
+                        writer.WriteLine(answer);
+                        writer.Flush();
+                    }
+
+                    return command;
+                }
+            });
+            string Received(Task<string> launcher) => launcher.Wait(5000) ? launcher.Result : null;
+
+            using (var host = new Host())
+            {
+                var dashboard = Launcher(null);
+                host.Api.OnUserClicked();
+                Assert.Equal("{\"c\":\"0\"}", Received(dashboard));
+                Assert.DoesNotContain(host.Browser.ExecutedScripts, s => s.Contains("global.error.noConnection"));
+                host.Api.OnUserClicked();
+                Assert.Contains(host.Browser.ExecutedScripts, s => s.Contains("global.error.noConnection"));
+            }
+
+            ILayer layer = new ClientLayer();
+            var upgrade = Launcher("no link");
+            Assert.False(layer.OpenUpgradeLink());
+            Assert.Equal("{\"c\":\"3\"}", Received(upgrade));
+            Assert.False(layer.OpenUpgradeLink());
         }
 
         [Fact]

@@ -17,9 +17,9 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.Command
         /// <summary>
         /// The launcher's pipe, named like the mutex it holds while it runs.
         /// </summary>
-        private const string PipeName = "038E5EF6-2C1B-4FA1-B082-99E9BB4B85A1";
+        public const string PipeName = "038E5EF6-2C1B-4FA1-B082-99E9BB4B85A1";
 
-        private const int ConnectTimeoutMs = 2000;
+        public const int ConnectTimeoutMs = 2000;
 
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
