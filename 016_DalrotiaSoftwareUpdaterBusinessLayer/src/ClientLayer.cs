@@ -22,7 +22,6 @@ using Dalrotia.SoftwareUpdater.Core.Products;
 using Dalrotia.SoftwareUpdater.Core.Utils;
 using Dalrotia.SoftwareUpdater.ServiceMessageInspector;
 using NLog;
-using ServiceStack;
 using ServiceStack.Text;
 
 namespace Dalrotia.SoftwareUpdater.BusinessLayer
@@ -206,15 +205,11 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayer
         }
 
         /// <summary>
-        /// Writes the command to the launcher's pipe as SendNotificationCommand does, by its number.
+        /// Sends the command to the launcher's pipe by its number.
         /// </summary>
         private static NamedPipeClientStream SendToLauncher(ELauncherExecuteCommands command, PipeDirection direction)
         {
-            var pipe = new NamedPipeClientStream(".", SendNotificationCommand.PipeName, direction);
-            pipe.Connect(SendNotificationCommand.ConnectTimeoutMs);
-            var line = Encoding.UTF8.GetBytes(new LauncherNotification { Command = ((int)command).ToString() }.ToJson() + "\n");
-            pipe.Write(line, 0, line.Length);
-            return pipe;
+            return SendNotificationCommand.Send(new LauncherNotification { Command = ((int)command).ToString() }, direction);
         }
 
         public IEnumerable<ClientJobObject> GetAllJobs(bool delegateToService, bool allJobs)

@@ -32,18 +32,26 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.Command
             };
             try
             {
-                using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out))
-                {
-                    pipe.Connect(ConnectTimeoutMs);
-                    var line = Encoding.UTF8.GetBytes(notification.ToJson() + "\n");
-                    pipe.Write(line, 0, line.Length);
-                }
+                Send(notification, PipeDirection.Out).Dispose();
                 Logger.Info("Notification sent to the launcher");
             }
             catch (Exception ex)
             {
                 Logger.Error("Failed to send the notification to the launcher: {0}", ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Connects to the launcher's pipe and writes the notification as one JSON line; the pipe
+        /// is handed back open, for an answer where it is opened both ways.
+        /// </summary>
+        public static NamedPipeClientStream Send(LauncherNotification notification, PipeDirection direction)
+        {
+            var pipe = new NamedPipeClientStream(".", PipeName, direction);
+            pipe.Connect(ConnectTimeoutMs);
+            var line = Encoding.UTF8.GetBytes(notification.ToJson() + "\n");
+            pipe.Write(line, 0, line.Length);
+            return pipe;
         }
     }
 }
