@@ -112,12 +112,10 @@ namespace Dalrotia.SoftwareUpdater.DiaryStats
                     // file may not be accessible .. we really want to delete if possible
                     try
                     {
-                        // Only IOException is swallowed here; other failures, such as missing
-                        // access rights, reach the catch in ReadDiaryFile, which still returns an
-                        // empty array.
+                        // A failed delete, such as missing access rights, still returns nothing.
                         File.Delete(diaryFilePathToUse);
                     }
-                    catch (IOException)
+                    catch (Exception)
                     {
 
                     }

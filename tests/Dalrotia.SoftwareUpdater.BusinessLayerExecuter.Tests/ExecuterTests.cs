@@ -188,6 +188,18 @@ namespace Dalrotia.SoftwareUpdater.BusinessLayerExecuter.Tests
             File.AppendAllText(file, "{\"Product\":\"<script>\"}\n");
             Assert.Empty(new DiaryReader().LoadDiaryEntries(file));
             Assert.False(File.Exists(file));
+
+            // A flagged file that can't be deleted (immutable: access denied even to root) yields nothing too.
+            File.WriteAllLines(file, new[] { Line(DiaryEntryType.ProductUpdated), "{\"Product\":\"<script>\"}" });
+            Process.Start("chattr", $"+i {file}").WaitForExit();
+            try
+            {
+                Assert.Empty(new DiaryReader().LoadDiaryEntries(file));
+            }
+            finally
+            {
+                Process.Start("chattr", $"-i {file}").WaitForExit();
+            }
         }
 
         [Fact]
