@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -67,6 +68,18 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.Tests
             Assert.Equal(sevenZip, File.ReadAllBytes(ProductInfo.ShavlikManifest7zPath));
             Assert.Equal(cl5New, File.ReadAllBytes(ProductInfo.ShavlikManifestcl5Path));
             Assert.False(File.Exists(Path.Combine(ProductInfo.ShavlikFolderPath, "cl5-1-2.delta")));
+
+            // Not enforced: the first sync of a new day runs, and one at the day's limit is skipped.
+            ProductSettings.Instance.SaveIvantiPingsPerDay(0);
+            ProductSettings.Instance.SaveIvantiToday("01.01.2000");
+            File.Delete(ProductInfo.ShavlikManifest7zPath);
+            Assert.True(new BackendDataManager(new Uri(manifest).ToString()).UpdateConfiguration(false));
+            Assert.Equal(sevenZip, File.ReadAllBytes(ProductInfo.ShavlikManifest7zPath));
+            ProductSettings.Instance.SaveIvantiPingsPerDay(2);
+            ProductSettings.Instance.SaveIvantiToday(DateTime.Today.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture));
+            File.Delete(ProductInfo.ShavlikManifest7zPath);
+            Assert.True(new BackendDataManager(new Uri(manifest).ToString()).UpdateConfiguration(false));
+            Assert.False(File.Exists(ProductInfo.ShavlikManifest7zPath));
         }
 
         [Fact]
@@ -99,6 +112,12 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.Tests
 
                 var info = product.InstallInfos.Single();
                 Assert.Equal(("acme", Patch, "acme-1.2.exe", "1033", "file:///srv/acme-1.2.exe", 10L, 1), (info.UniqueId, info.PackageId, info.InstallParameter, info.Language, info.Url, info.DownloadSize, info.Severity));
+
+                // A batch fill (it asks the factory's assessment for the download method) skips a product that has no scan results and fills the others.
+                typeof(BusinessLayerFactory).GetField("ivantiAssessment", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, assessment);
+                var batched = new Product { UniqueId = "acme", ShavlikInformationJsonSerialized = product.ShavlikInformationJsonSerialized };
+                new BackendDataManager().FillInstallInfoAll(new List<Product> { new Product { UniqueId = "none" }, batched });
+                Assert.Equal(Patch, batched.InstallInfos.Single().PackageId);
             }
             finally
             {

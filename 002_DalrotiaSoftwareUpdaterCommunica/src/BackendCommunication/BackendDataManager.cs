@@ -177,14 +177,19 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
             // passed to the cache as parallel arrays.
             foreach (var product in productsList)
             {
+                // A product without scan results is left for the second pass to skip.
+                if (string.IsNullOrWhiteSpace(product.ShavlikInformationJsonSerialized))
+                {
+                    continue;
+                }
                 var scanResults = jsonSerializer.Deserialize<ProductScanResult>(product.ShavlikInformationJsonSerialized);
                 if (scanResults?.MissingPatches != null)
                 {
                     foreach (var missingPatch in scanResults.MissingPatches)
                     {
-                        packageIds.Add(missingPatch?.PatchId.ToString());
                         if (missingPatch != null)
                         {
+                            packageIds.Add(missingPatch.PatchId.ToString());
                             regions.Add(missingPatch.Region);
                         }
                     }
@@ -318,7 +323,7 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
             }
 
             stopWatch.Stop();
-            Logger.Info("Update configuration {1}: Time elapsed: {0}", !success.Contains(false), stopWatch.Elapsed);
+            Logger.Info("Update configuration {0}: Time elapsed: {1}", !success.Contains(false), stopWatch.Elapsed);
 
             // True when every dependency file exists. Missing files fail the result even when
             // every sync succeeded.
@@ -621,10 +626,9 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
                 ProductSettingsInstance.SaveIvantiToday(_today);
             }
 
-            bool isCallsNumberNotLimitedPerDay = lastIvantiDate != _today || ivantiPingsPerDay > MaxIvantiCallPerDay;
+            bool isCallsNumberLimitedPerDay = lastIvantiDate == _today && ivantiPingsPerDay >= MaxIvantiCallPerDay;
             // The counter is saved only while it stays at or below the limit, so this method never
-            // stores more than 2. Calls past the limit still raise the in-memory value, and that
-            // makes later checks return true.
+            // stores more than 2, which holds the limit for the rest of the day.
             var numberOfIvantiCallsPerDay = ++_settings.IvantiPingsPerDay;
             if (numberOfIvantiCallsPerDay <= MaxIvantiCallPerDay)
             {
@@ -632,7 +636,7 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
                 ProductSettingsInstance.SaveIvantiToday(_today);
             }
 
-            return isCallsNumberNotLimitedPerDay;
+            return isCallsNumberLimitedPerDay;
         }
 
         /// <summary>
@@ -834,9 +838,8 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
                 {
                     try
                     {
-                        // Because of the post-increment, the break fires when the counter already
-                        // reads 21, so up to 21 missing patches per product are looked up.
-                        if (patchesProcessed++ > MaxPatchesPerApplication)
+                        // Up to MaxPatchesPerApplication missing patches per product are looked up.
+                        if (patchesProcessed++ >= MaxPatchesPerApplication)
                         {
                             break;
                         }
@@ -927,7 +930,7 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
                 {
                     try
                     {
-                        if (patchesProcessed++ > MaxPatchesPerApplication)
+                        if (patchesProcessed++ >= MaxPatchesPerApplication)
                         {
                             break;
                         }
