@@ -56,9 +56,8 @@ namespace Dalrotia.SoftwareUpdater.WebUI
         {
             try
             {
-                // The base name must be set before the path is built below, which interpolates
-                // AdBannerUrl into the file name.
-                AdBannerUrl = "SWU-banner";
+                // The base name of the image; AdBannerUrl changes only once the path is built below.
+                var bannerName = "SWU-banner";
                 // If the language lookup returns null, lngUi is null and the index throws; the
                 // empty catch absorbs that.
                 string[] lngUi = Helper.CalculateCurrentLanguage()?.Split('-');
@@ -72,7 +71,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI
                 this.xmasAdUrl = $"http://eepurl.com/c_{xmasKundenStandardGroup}";
                 // Only the five listed languages have their own image; any other falls back to the
                 // EN file, e.g. "NL" gives Images\xmas\SWU-banner-EN.jpg.
-                AdBannerUrl = Array.Exists(lngDif, c => c == lng) ? $@"Images\xmas\{AdBannerUrl}-{lng}.jpg" : $@"Images\xmas\{AdBannerUrl}-EN.jpg";
+                AdBannerUrl = Array.Exists(lngDif, c => c == lng) ? $@"Images\xmas\{bannerName}-{lng}.jpg" : $@"Images\xmas\{bannerName}-EN.jpg";
 
                 // Rounded to two places so the DPI range checks elsewhere compare against stable
                 // values.
@@ -148,12 +147,12 @@ namespace Dalrotia.SoftwareUpdater.WebUI
 
         /// <summary>
         /// The controller is static, so disposing any instance tears down the shared controller.
-        /// Cef.Shutdown runs last, after the controls that use CEF are disposed, and runs on every
-        /// Dispose call, disposing or not.
+        /// Cef.Shutdown runs last, after the controls that use CEF are disposed. A finalized
+        /// instance (disposing false) leaves both alone.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            if (ApplicationController != null)
+            if (disposing && ApplicationController != null)
             {
                 (ApplicationController as SwuApplicationController).Dispose();
                 ApplicationController = null;
@@ -164,7 +163,10 @@ namespace Dalrotia.SoftwareUpdater.WebUI
                 this.components.Dispose();
             }
             base.Dispose(disposing);
-            Cef.Shutdown();
+            if (disposing)
+            {
+                Cef.Shutdown();
+            }
         }
 
 

@@ -86,6 +86,12 @@ namespace Dalrotia.SoftwareUpdater.WebUI.Tests
                 // The page's first scan: the service cannot be reached, so the page gets error state 1.
                 Assert.False(host.Api.ScanApplications(true));
                 Assert.True(host.Sent("ExternalSetErrorState(1)"));
+
+                // Another control that is only finalized, never disposed, leaves the browser engine to this one.
+                new Action(() => new MainViewUc())();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.True(Cef.IsInitialized);
             }
         }
 

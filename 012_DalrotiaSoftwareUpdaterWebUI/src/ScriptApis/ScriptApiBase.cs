@@ -1824,6 +1824,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                     else if (productChangeState == EProductChangeState.RebootRequired)
                     {
                         type = EMessageType.Warning;
+                        overlay = true;
                         resourceId = "global.rebootRequiredMessage";
                         resourceIdTitle = "global.rebootRequired";
                         resourceIdButton = "global.button.ok";
