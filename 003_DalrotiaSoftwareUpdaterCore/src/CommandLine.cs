@@ -26,7 +26,7 @@ namespace Dalrotia.SoftwareUpdater.Core
         public List<string> Parameters { get; private set; }
         public string ParameterString
         {
-            get { return Parameters.Aggregate((current, next) => current + " " + next); }
+            get { return string.Join(" ", Parameters); }
         }
 
         private static class NativeMethods

@@ -62,9 +62,12 @@ namespace Dalrotia.SoftwareUpdater.Core
 
                                 if (dotnetVersion != string.Empty && install == "1")
                                     dotNetVersions.Add(dotnetVersion);
+                                subRegKey.Close();
                             }
                         }
+                        subkey.Close();
                     }
+                    masterRegKey.Close();
                 }
 
             }

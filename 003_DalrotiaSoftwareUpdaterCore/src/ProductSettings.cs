@@ -129,6 +129,7 @@ namespace Dalrotia.SoftwareUpdater.Core
                 Setting.TimeStampUiOpened = savedSettings.TimeStampUiOpened;
                 Setting.MixPanelTracking = savedSettings.MixPanelTracking;
                 Setting.IvantiPingsPerDay = savedSettings.IvantiPingsPerDay;
+                Setting.IvantiToday = savedSettings.IvantiToday;
                 Setting.UIOpenToday = savedSettings.UIOpenToday;
                 if (savedSettings.AutoUpdate != null)
                 {
@@ -229,7 +230,7 @@ namespace Dalrotia.SoftwareUpdater.Core
                             if (cultureInfo.Name.StartsWith("it"))
                                 language = "it-IT";
                             if (cultureInfo.Name.StartsWith("ja"))
-                                language = "ja-JA";
+                                language = "ja-JP";
                             if (cultureInfo.Name.StartsWith("nl"))
                                 language = "nl-NL";
                             if (cultureInfo.Name.StartsWith("pl"))
@@ -485,7 +486,7 @@ namespace Dalrotia.SoftwareUpdater.Core
             if (!Directory.Exists(path) && !File.Exists(path))
                 throw new IOException("Path not found");
             var target = new DirectoryInfo(path).FullName;
-            SafeFileHandle handle = CreateFile(target, 0, 2, IntPtr.Zero, CREATION_DISPOSITION_OPEN_EXISTING,
+            using SafeFileHandle handle = CreateFile(target, 0, 2, IntPtr.Zero, CREATION_DISPOSITION_OPEN_EXISTING,
                 FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
             if (handle.IsInvalid)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -501,7 +502,9 @@ namespace Dalrotia.SoftwareUpdater.Core
             //    and the function should therefore be called recursively.
             //    Custom Redirections:This function will always return the "real" path, regardless of the mapping used to access the object.Redirections to files, 
             //    such as DefineDosDevice results, are not successful, unless they represent some alternative path to a file.
-            if (GetFinalPathNameByHandle(handle.DangerousGetHandle(), sb, sb.Capacity, 0) < 0)
+            // 0 is a failure, and a result past the buffer is the size it would need.
+            var length = GetFinalPathNameByHandle(handle.DangerousGetHandle(), sb, sb.Capacity, 0);
+            if (length == 0 || length >= sb.Capacity)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
 
             // strip the/"\\?\"

@@ -5,6 +5,7 @@ using System.Threading;
 using Dalrotia.Mixpanel;
 using Dalrotia.SoftwareUpdater.Core.Base;
 using Dalrotia.SoftwareUpdater.Core.Enums;
+using Dalrotia.SoftwareUpdater.Core.FunctionalGrouping;
 using Dalrotia.SoftwareUpdater.Core.Licensing;
 using Dalrotia.SoftwareUpdater.Core.Products;
 using Dalrotia.SoftwareUpdater.Core.Utils;
@@ -62,6 +63,39 @@ namespace Dalrotia.SoftwareUpdater.Core.Tests
             var settings = new ProductSettings(folder);
             Assert.Equal(ProductSettingsEntity.ProductAutoUpdateMode.Selected, settings.GetAutoUpdateMode());
             Assert.Equal(new[] { "a", "b" }, settings.GetAutoUpdateIdList());
+
+            settings.SaveIvantiToday("01.02.2020");
+            Assert.Equal("01.02.2020", new ProductSettings(folder).Setting.IvantiToday);
+        }
+
+        [Fact]
+        public void CommandLineWithoutParametersHasAnEmptyParameterString()
+        {
+            Assert.Equal(string.Empty, new CommandLine(string.Empty).ParameterString);
+        }
+
+        [Fact]
+        public void AppPathsEntryWithOnlyAPathValueGivesThatFolder()
+        {
+            var folder = NewFolder();
+            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\coretests.exe"))
+            {
+                key.SetValue("path", folder + Path.DirectorySeparatorChar);
+            }
+
+            Assert.Equal(folder, RegistryUtils.GetInstalledExeLocationFromRegistry("coretests"));
+        }
+
+        [Fact]
+        public void AppPathsListHoldsTheEntriesOf32BitPrograms()
+        {
+            var file = Path.Combine(NewFolder(), "coretests32.exe");
+            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\App Paths\coretests32.exe"))
+            {
+                key.SetValue(string.Empty, file);
+            }
+
+            Assert.Contains(RegistryUtils.GetListOfRegistryAppInfo(), info => info.FilePath == file.ToLower() && !info.X64);
         }
 
         [Fact]
@@ -135,6 +169,14 @@ namespace Dalrotia.SoftwareUpdater.Core.Tests
 
             Assert.True(received.Wait(5000));
             Assert.Equal(new[] { "Package Update All Clicked/core-tests-machine" }, sent);
+        }
+
+        [Fact]
+        public void MachineGetsAnABTestGroup()
+        {
+            // The machine id, "core-tests-machine" or the fixed fallback id, packs to a number
+            // whose two leading digits (17 or 11) fall in group A.
+            Assert.Equal(EGroupIdentifierType.GroupA, new GroupingSplitter().Identifier);
         }
     }
 }

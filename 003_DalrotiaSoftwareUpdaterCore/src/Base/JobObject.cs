@@ -172,7 +172,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Base
                 // before CallbackChange or Completed run.
                 Task.Run(() =>
                 {
-                    CallbackChange(this);
+                    CallbackChange?.Invoke(this);
 
                     // The callback is released unless a successor job still needs it.
                     if (!HasSuccessorJob) CallbackChange = null;

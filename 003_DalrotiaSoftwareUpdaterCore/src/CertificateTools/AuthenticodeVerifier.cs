@@ -171,7 +171,7 @@ namespace Dalrotia.SoftwareUpdater.Core.CertificateTools
         private bool IsSignatureValid(string file, out uint trustCheckResult, out int lastWin32Error, bool preventOnlineCheck)
         {
             trustCheckResult = WinVerifyTrustNativeMethods.WinVerifyTrust(file, winVerifyTrustDelegate, out lastWin32Error, preventOnlineCheck);
-            return trustCheckResult == 0 || trustCheckResult == 0x80096001u;
+            return trustCheckResult == 0 || trustCheckResult == 0x800B0101u;
         }
 
         private WinVerifyTrustDelegate LoadVerifyTrustDelegate()

@@ -14,7 +14,7 @@ namespace Dalrotia.SoftwareUpdater.Core.FunctionalGrouping
             string machineId = DeviceInfo.GetMachineId();
             byte[] bytes = System.Text.Encoding.ASCII.GetBytes(machineId);
 
-            int number = TakeNDigits(bytes[0] | (bytes[1] << 8) | (bytes[2] << 16) | (bytes[3] << 24), 3);
+            int number = TakeNDigits(bytes[0] | (bytes[1] << 8) | (bytes[2] << 16) | (bytes[3] << 24), 2);
             var groupIdentifier = EGroupIdentifierType.GroupA;
 
             if (number > 20 && number < 40)

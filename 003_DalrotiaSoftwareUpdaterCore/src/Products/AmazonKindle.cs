@@ -49,6 +49,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Products {
         if (rootKey != null && rootKey.GetValueNames().Where(name => rootKey.Name.Contains(@"Amazon\Kindle\Install")).Any()) {
           try {
             var installDir = Registry.GetValue(rootKey.Name, "InstallDir", string.Empty) as string;
+            foreach (var key in que) key?.Close();
+            rootKey.Close();
             return !string.IsNullOrEmpty(installDir) ? installDir : string.Empty;
           } catch (Exception) { }
         }
@@ -68,6 +70,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Products {
           }
         }
         catch (IOException) { }
+
+        rootKey.Close();
       }
 
       return string.Empty;

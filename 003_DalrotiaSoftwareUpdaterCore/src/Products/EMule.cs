@@ -50,6 +50,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Products {
         if (rootKey != null && rootKey.GetValueNames().Where(name => rootKey.Name.Contains(@"eMule")).Any()) {
           try {
             var installPath = Registry.GetValue(rootKey.Name, "Install Path", string.Empty) as string;
+            foreach (var key in que) key?.Close();
+            rootKey.Close();
 
             return !string.IsNullOrEmpty(installPath) ? installPath : string.Empty;
           } catch (Exception) { }
@@ -66,6 +68,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Products {
           }
         }
         catch (IOException) { }
+
+        rootKey.Close();
       }
 
       return string.Empty;

@@ -65,6 +65,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Products
 			}
 			catch { }
 
+			componentLocator?.Close();
 			componentLocator = Registry.LocalMachine;
 
 			if (string.IsNullOrEmpty(registryPath))
@@ -212,10 +213,11 @@ namespace Dalrotia.SoftwareUpdater.Core.Products
 						ProgramIcon = path
 					};
 
-					if (!fileSystemObjects.Contains(fso))
-					{
-						fileSystemObjects.Add(fso);
-					}
+					lock (fileSystemObjects)
+						if (!fileSystemObjects.Contains(fso))
+						{
+							fileSystemObjects.Add(fso);
+						}
 				}
 			}
 		}
@@ -225,23 +227,24 @@ namespace Dalrotia.SoftwareUpdater.Core.Products
 		/// </summary>
 		internal void TryGetFileFromFileSystem(OfficeComponent component, ref string fullPath)
 		{
-			foreach (var obj in fileSystemObjects)
-			{
-				var exeName = Path.GetFileName(obj.ProgramIcon);
-
-				if (exeName == null)
+			lock (fileSystemObjects)
+				foreach (var obj in fileSystemObjects)
 				{
-					return;
-				}
+					var exeName = Path.GetFileName(obj.ProgramIcon);
 
-				// Substring test on the mapped name: an executable whose name is contained in it,
-				// e.g. "word.exe" inside "winword.exe", also matches.
-				if (officeExeMap[component].Contains(exeName.ToLower()))
-				{
-					fullPath = obj.ProgramIcon;
-					return;
+					if (exeName == null)
+					{
+						return;
+					}
+
+					// Substring test on the mapped name: an executable whose name is contained in it,
+					// e.g. "word.exe" inside "winword.exe", also matches.
+					if (officeExeMap[component].Contains(exeName.ToLower()))
+					{
+						fullPath = obj.ProgramIcon;
+						return;
+					}
 				}
-			}
 		}
 
 		private void ExtractInformation(Product p)

@@ -56,11 +56,16 @@ namespace Dalrotia.SoftwareUpdater.Core.Retriever {
           // "ProgramData.A.x.log".
           var destinationFileName = file.Replace(this.systemDrive, string.Empty);
           destinationFileName = destinationFileName.Replace("\\", ".");
-          File.Copy(file, this.destinationDirectory + destinationFileName);
+          try {
+            File.Copy(file, this.destinationDirectory + destinationFileName);
+          } catch (Exception ex) {
+            // A file that cannot be copied leaves a text file named after it, and the loop goes on.
+            File.WriteAllText(this.destinationDirectory + destinationFileName + ".txt", $"Failure copying file by file ... {ex}");
+          }
         }
       } catch (Exception ex) {
-        // On any failure a text file named after the folder records the exception, so the archive
-        // still shows what was missed.
+        // A folder that cannot be listed leaves a text file named after it that records the
+        // exception, so the archive still shows what was missed.
         File.WriteAllText(this.destinationDirectory + fileName.Replace("*CopyDirectoryContent*", string.Empty).Replace("\\", ".") + ".txt", $"Failure copying file by file ... {ex}");
       }
     }

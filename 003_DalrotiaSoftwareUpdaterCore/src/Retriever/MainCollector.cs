@@ -35,20 +35,24 @@ namespace Dalrotia.SoftwareUpdater.Core.Retriever {
       DESKTOP_FOLDER = desktopFolder;
 
       if (tempFolderName != null) {
-        if (fileList != null && fileList.Count > 0) {
-          var fileCollector = new FileCollector(fileList, tempFolderName);
-          fileCollector.Collect();
-        }
+        try {
+          if (fileList != null && fileList.Count > 0) {
+            var fileCollector = new FileCollector(fileList, tempFolderName);
+            fileCollector.Collect();
+          }
 
-        if (registryList != null && registryList.Count > 0) {
-          var registryCollector = new RegistryCollector(registryList, tempFolderName);
-          registryCollector.Collect();
-        }
+          if (registryList != null && registryList.Count > 0) {
+            var registryCollector = new RegistryCollector(registryList, tempFolderName);
+            registryCollector.Collect();
+          }
 
-        // Runs only after both collectors finish, so the archive holds every collected file and
-        // placeholder.
-        this.CreateZipArchive(tempFolderName);
-        this.CleanupTempFolder(tempFolderName);
+          // Runs only after both collectors finish, so the archive holds every collected file and
+          // placeholder.
+          this.CreateZipArchive(tempFolderName);
+        } finally {
+          // The temp folder is removed also when collecting or zipping throws.
+          this.CleanupTempFolder(tempFolderName);
+        }
       }
     }
     

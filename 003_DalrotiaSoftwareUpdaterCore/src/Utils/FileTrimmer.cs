@@ -63,7 +63,9 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                             // a 5 MB target is read from 7 MB onward.
                             filestream.Seek(-targetFileSize, SeekOrigin.End);
                             var buffer = new byte[targetFileSize];
-                            filestream.Read(buffer, 0, targetFileSize);
+                            int offset = 0, read;
+                            while (offset < targetFileSize && (read = filestream.Read(buffer, offset, targetFileSize - offset)) > 0)
+                                offset += read;
                             memorystream.Write(buffer, 0, targetFileSize);
                             // The tail is buffered in memory because the file is then shortened
                             // and rewritten from its start, which would overwrite bytes not yet

@@ -931,7 +931,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                 {
                     if (image == null && !string.IsNullOrEmpty(extendedPath))
                     {
-                        image = (Image) converter.ConvertFrom(Icon.ExtractAssociatedIcon(extendedPath));
+                        using (var icon = Icon.ExtractAssociatedIcon(extendedPath))
+                            image = (Image) converter.ConvertFrom(icon);
                     }
                 }
                 catch (Exception exception)
@@ -942,7 +943,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                 {
                     if (image == null && !string.IsNullOrEmpty(extendedPath) && extendedPath.Contains(".ico"))
                     {
-                        image = (Image) converter.ConvertFrom(extendedPath);
+                        image = (Image) converter.ConvertFrom(File.ReadAllBytes(extendedPath));
                     }
                 }
                 catch(Exception exception)
@@ -1121,7 +1122,9 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                 ms.Position = 0;
                 using (var gzip = new GZipStream(ms, CompressionMode.Decompress))
                 {
-                    gzip.Read(buffer, 0, buffer.Length);
+                    int offset = 0, read;
+                    while (offset < buffer.Length && (read = gzip.Read(buffer, offset, buffer.Length - offset)) > 0)
+                        offset += read;
                 }
 
                 return Encoding.UTF8.GetString(buffer);

@@ -57,19 +57,19 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
             if (exeRegKey != null)
             {
                 // The key's default value holds the full path of the executable.
-                exeLoc = exeRegKey.GetValue(string.Empty).ToString();
+                exeLoc = exeRegKey.GetValue(string.Empty)?.ToString();
             }
 
             if (string.IsNullOrEmpty(exeLoc))
             {
-                // The "path" value holds a folder; the file name is appended directly, e.g.
-                // "C:\Tools\" plus "app.exe" gives "C:\Tools\app.exe", and the step below returns
+                // The "path" value holds a folder; the file name is joined to it, e.g.
+                // "C:\Tools" and "app.exe" give "C:\Tools\app.exe", and the step below returns
                 // "C:\Tools".
                 exeLoc = GetValueFromRegistry<string>($@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\App Paths\{executableName}.exe", "path", string.Empty);
 
                 if (!exeLoc.IsEmpty())
                 {
-                    exeLoc += $"{executableName}.exe";
+                    exeLoc = Path.Combine(exeLoc, $"{executableName}.exe");
                 }
             }
 
@@ -83,21 +83,18 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
         }
 
         /// <summary>
-        /// Lists App Paths entries from the native view and, on a 64-bit OS, also from WOW6432Node;
-        /// the same program can appear in both.
+        /// Lists App Paths entries from the process's own view and, in a 64-bit process, also from
+        /// WOW6432Node; the same program can appear in both.
         /// </summary>
         public static IList<RegistryAppInfo> GetListOfRegistryAppInfo()
         {
             var list = new List<RegistryAppInfo>();
 
-            //Check if your OS is x86 or x64.
-            bool x64 = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"));
+            // A 32-bit process sees only the redirected 32-bit view, so it reads it once.
+            bool x64 = Environment.Is64BitProcess;
 
-            //if OS is 32 bit do NOT get their 32bit registry keys under their 64 bit registry key directory
             GetListOfRegistryAppInfo(list, x64, false);
 
-            // x64 comes from PROCESSOR_ARCHITEW6432, which Windows sets only for a 32-bit process
-            // on 64-bit Windows; a 64-bit process leaves it unset and skips this branch.
             if (x64)
             {
                 //If OS is 64 bit - Get 32bit registry keys under their 64 bit registry key directory.

@@ -125,6 +125,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                 // A missing key or value gives null.
                 string bundle = regKey?.GetValue("bundle")?.ToString();
                 string download = regKey?.GetValue("download")?.ToString();
+                regKey?.Close();
 
                 properties.Add("bundle", bundle);
                 properties.Add("download", download);

@@ -4,9 +4,10 @@ using System.Runtime.Serialization;
 namespace Dalrotia.SoftwareUpdater.Core.Base.ConfigurationChangeResponse
 {
     /// <summary>
-    /// No DataContract on these classes, so the DataContract serializer ignores the DataMember
-    /// names and serializes every public property under its own name.
+    /// The DataContract makes the serializer take the dashed "Content-Type" key for ContentType;
+    /// the other classes have none and serialize every public property under its own name.
     /// </summary>
+    [DataContract]
     public class Headers
     {
         [DataMember(Name = "Content-Type")]
