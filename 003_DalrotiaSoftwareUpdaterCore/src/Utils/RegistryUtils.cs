@@ -46,8 +46,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
 
             try
             {
-                // Each level is opened with ?. so a missing key gives null instead of throwing.
-                exeRegKey = Registry.LocalMachine.OpenSubKey("Software")?.OpenSubKey("Microsoft")?.OpenSubKey("Windows")?.OpenSubKey("CurrentVersion")?.OpenSubKey("App Paths")?.OpenSubKey(executableName + ".exe");
+                // A missing key gives null instead of throwing.
+                exeRegKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\" + executableName + ".exe");
             }
             catch (Exception)
             {
@@ -58,6 +58,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
             {
                 // The key's default value holds the full path of the executable.
                 exeLoc = exeRegKey.GetValue(string.Empty)?.ToString();
+                exeRegKey.Close();
             }
 
             if (string.IsNullOrEmpty(exeLoc))
@@ -139,9 +140,10 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
 
                         if (key != null)
                         {
-                            // Entries without a default value, the executable path, are skipped.
-                            var filePath = (string)key.GetValue(null) ?? string.Empty;
-                            var path = (string)key.GetValue("Path") ?? string.Empty;
+                            // Entries without a string default value, the executable path, are
+                            // skipped.
+                            var filePath = key.GetValue(null) as string ?? string.Empty;
+                            var path = key.GetValue("Path") as string ?? string.Empty;
 
                             if (!string.IsNullOrWhiteSpace(filePath))
                             {

@@ -104,9 +104,11 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                 inParams["EventType"] = 100;//BEGIN_SYSTEM_CHANGE
 
                 // Execute the method and obtain the return values.
-                wmi.InvokeMethod("CreateRestorePoint", inParams, null);
+                var outParams = wmi.InvokeMethod("CreateRestorePoint", inParams, null);
+                if (Convert.ToUInt32(outParams["ReturnValue"]) != 0)
+                    return (int)RestoreFailTypes.CreationFailed;
 
-                // A positive result means the WMI call returned without an exception.
+                // A positive result means the WMI call returned 0 (success) without an exception.
                 return 10;
             }
             catch (Exception)
