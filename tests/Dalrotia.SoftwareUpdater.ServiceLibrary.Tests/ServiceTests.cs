@@ -70,14 +70,18 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Tests
 
         public static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
+        /// <summary>
+        /// Asks the condition until it holds, at most a minute; a condition that starts something is asked no more once it holds.
+        /// </summary>
         public static void WaitFor(Func<bool> condition)
         {
-            for (var i = 0; i < 600 && !condition(); i++)
+            var met = false;
+            for (var i = 0; i < 600 && !(met = condition()); i++)
             {
                 Thread.Sleep(100);
             }
 
-            Assert.True(condition());
+            Assert.True(met);
         }
 
         public static RegistryKey ProductKey() => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"Software\Dalrotia\SoftwareUpdater");
@@ -183,6 +187,22 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Tests
         }
 
         [Fact]
+        public void BundleRefreshThatFailsDoesNotThrowIntoTheStart()
+        {
+            var handler = typeof(SoftwareUpdater).GetField("_acpHandler", BindingFlags.NonPublic | BindingFlags.Instance);
+            var running = handler.GetValue(service);
+            handler.SetValue(service, new CommunicationManager.Acp.AcpHandler());
+            try
+            {
+                typeof(SoftwareUpdater).GetMethod("RefreshBundleInformationInRegistry", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            }
+            finally
+            {
+                handler.SetValue(service, running);
+            }
+        }
+
+        [Fact]
         public void UpdateFeatureFollowsTheTrialAndTheFreeUpdateCounter()
         {
             void NewTrial()
@@ -285,6 +305,32 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Tests
             }
         }
 
+        [Fact]
+        public void NewSpotlightApiSendsAScanOrUpdateThatThrowsAsFailedAndTakesTheNextOne()
+        {
+            var callback = new StatusCallback();
+            var api = new SpotlightIntegratedSwuService(new ThrowingLayer(), () => callback, callback);
+
+            Assert.True(api.InitiateScan());
+            Assert.Equal(ResultStateCode.Failed, callback.NextScanResult().StateCode);
+            ServiceFixture.WaitFor(() => api.InitiateUpdate(new ProductIdentifier("p")));
+            Assert.Equal(ResultStateCode.Failed, callback.Next().UpdateResult.StateCode);
+            ServiceFixture.WaitFor(() => api.InitiateScan());
+        }
+
+        private class ThrowingLayer : ISoftwareUpdaterBusinessLayer
+        {
+            public event EventHandler<DateTimeOffset> LastUpdateAttemptTimeStampChanged { add { } remove { } }
+
+            public ScanResult Scan(IProgress<int> progress) => throw new IOException("scan failed");
+
+            public UpdateResult Update(ProductIdentifier productIdentifier) => throw new IOException("update failed");
+
+            public ScanResult GetLastScanResults() => null;
+
+            public DateTimeOffset? GetLastUpdateAttemptTimeStamp() => null;
+        }
+
         private class PluginClient : ISoftwareUpdaterSpotlightClient
         {
             public void NotifyClient(int percentage)
@@ -293,17 +339,17 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Tests
         }
 
         /// <summary>
-        /// Spotlight's side of the new interface: keeps the finished scans it is told of.
+        /// Spotlight's side of the new interface: keeps the finished scans and updates it is told of.
         /// </summary>
         private class StatusCallback : ISpotlightIntegratedSwuCallbackService, ITaskRunner
         {
-            private readonly System.Collections.Concurrent.BlockingCollection<ScanResult> scans = new System.Collections.Concurrent.BlockingCollection<ScanResult>();
+            private readonly System.Collections.Concurrent.BlockingCollection<Status> finished = new System.Collections.Concurrent.BlockingCollection<Status>();
 
             public void OnStatusChanged(Status status)
             {
-                if (status.ScanResult != null)
+                if (status.OperationState == OperationState.Finished)
                 {
-                    scans.Add(status.ScanResult);
+                    finished.Add(status);
                 }
             }
 
@@ -313,10 +359,12 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Tests
 
             public Task RunOnThreadPoolThread(Action action) => Task.Run(action);
 
-            public ScanResult NextScanResult()
+            public ScanResult NextScanResult() => Next().ScanResult;
+
+            public Status Next()
             {
-                Assert.True(scans.TryTake(out var result, 60000));
-                return result;
+                Assert.True(finished.TryTake(out var status, 60000));
+                return status;
             }
         }
     }

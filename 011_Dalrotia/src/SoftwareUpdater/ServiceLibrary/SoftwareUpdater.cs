@@ -1241,7 +1241,6 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
             {
                 Logger.Warn("Try to init ACP !");
                 _acpHandler = new AcpHandler { MessageBroker = messageBroker as AcpMessageBroker };
-                _acpHandler.RegisterConnectCommunication();
                 if (!_acpHandler.RegisterConnectCommunication())
                 {
                     return false;
@@ -1397,16 +1396,18 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                 Logger.Debug($"Download: {jsonListOfBundleAttributes?.Payload?.Data?.FirstOrDefault()?.Attributes?._DownloadSource}");
                 bundle = (jsonListOfBundleAttributes?.Payload?.Data?.FirstOrDefault())?.Attributes?._BundleId;
                 download = (jsonListOfBundleAttributes?.Payload?.Data?.FirstOrDefault())?.Attributes?._DownloadSource;
-                RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"Software\Dalrotia\SoftwareUpdater", true);
-                if(bundle != null && bundle.Trim() != String.Empty)
-                    regKey?.SetValue("bundle", bundle);
-                if (download != null && download.Trim() != String.Empty)
-                    regKey?.SetValue("download", download);
+                using (RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"Software\Dalrotia\SoftwareUpdater", true))
+                {
+                    if(bundle != null && bundle.Trim() != String.Empty)
+                        regKey?.SetValue("bundle", bundle);
+                    if (download != null && download.Trim() != String.Empty)
+                        regKey?.SetValue("download", download);
+                }
             }
             catch (Exception e)
             {
+                // Only logged: the service's start and the scheduler's round go on without the bundle.
                 Logger.Debug(e, "RefreshBundleInformationInRegistry");
-                throw;
             }
         }
 
@@ -1637,7 +1638,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
 
             try
             {
-                if (Process.GetProcesses().FirstOrDefault(pr => pr.ProcessName == "DalrotiaSoftwareUpdaterToastNotificationsBridge") == null)
+                if (Process.GetProcessesByName("DalrotiaSoftwareUpdaterToastNotificationsBridge").Length == 0)
                 {
                     string bridgeDirectory = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
                     Logger.Info($"Starting {Path.Combine(bridgeDirectory, "DalrotiaSoftwareUpdaterToastNotificationsBridge.exe")}");
@@ -1645,17 +1646,21 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                     using (var impersonation = new DalrotiaUserImpersonation(!Environment.UserInteractive))
                     {
                         Logger.Info("Creating initializer and terminator event  ");
-                        EventWaitHandle initializerEvent = CreateEvent(GlobalConstants.ToastNotificationsInitializer);
-                        EventWaitHandle terminatorEvent = CreateEvent(GlobalConstants.ToastNotificationsTerminator);
+                        using (EventWaitHandle initializerEvent = CreateEvent(GlobalConstants.ToastNotificationsInitializer))
+                        using (EventWaitHandle terminatorEvent = CreateEvent(GlobalConstants.ToastNotificationsTerminator))
+                        {
+                            impersonation.CreateProcessAsUser("DalrotiaSoftwareUpdaterToastNotificationsBridge.exe", bridgeDirectory);
 
-                        impersonation.CreateProcessAsUser("DalrotiaSoftwareUpdaterToastNotificationsBridge.exe", bridgeDirectory);
+                            Logger.Info("Waiting initializer event");
+                            // A bridge that ends or hangs before signalling must not hold the bridge lock
+                            // for ever; the caller then falls back to the launcher.
+                            if (!initializerEvent.WaitOne(TimeSpan.FromSeconds(30)))
+                            {
+                                throw new TimeoutException("Initializer event not signaled");
+                            }
 
-                        Logger.Info("Waiting initializer event");
-                        initializerEvent.WaitOne();
-                        Logger.Info("Initializer event signaled");
-
-                        initializerEvent.Dispose();
-                        terminatorEvent.Dispose();
+                            Logger.Info("Initializer event signaled");
+                        }
                     }
                 }
             }
@@ -1887,6 +1892,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                     var result = fsClient.IsActiveUserRunsFullScreen();
 
                     ((ICommunicationObject)fsClient).Close();
+                    chanFactory.Close();
 
                     Logger.Debug("Fulllscreen is " + result);
 
@@ -1896,6 +1902,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                 {
                     Logger.Warn(ex.Message);
                     ((ICommunicationObject)fsClient)?.Abort();
+                    chanFactory.Abort();
                 }
             }
             catch (Exception ex)
@@ -1908,12 +1915,13 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         public bool ShowToastNotification(string message, string licenseType)
         {
             IToastNotifications toastNotifications = null;
+            ChannelFactory<IToastNotifications> chanFactory = null;
 
             try
             {
                 NetTcpBinding tcpBinding = new NetTcpBinding(SecurityMode.None);
                 EndpointAddress epAdd = new EndpointAddress("net.tcp://localhost:42001/SoftwareUpdater/ToastNotifications");
-                var chanFactory = new ChannelFactory<IToastNotifications>(tcpBinding, epAdd);
+                chanFactory = new ChannelFactory<IToastNotifications>(tcpBinding, epAdd);
                 toastNotifications = chanFactory.CreateChannel();
 
 
@@ -1921,11 +1929,13 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                 {
                     Logger.Error("Failure to Show Toast Notification Message \"{0}\" ! ", message);
                     ((ICommunicationObject)toastNotifications)?.Abort();
+                    chanFactory.Abort();
                     return false;
                 }
 
                 Logger.Info("Successfully Shown Toast Notification Message \"{0}\" ! ", message);
                 ((ICommunicationObject)toastNotifications).Close();
+                chanFactory.Close();
 
                 try
                 {
@@ -1951,6 +1961,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
             catch (Exception ex)
             {
                 ((ICommunicationObject)toastNotifications)?.Abort();
+                chanFactory?.Abort();
                 if (ex.InnerException != null)
                 {
                     Logger.Error($"Error sending message to toast notifications bridge: {ex.InnerException.ToString()}");
@@ -2131,7 +2142,10 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                     regkey = Registry.LocalMachine.CreateSubKey(keyPath, true);
                 }
 
-                regkey.SetValue(appkeyName, appkeyValue);
+                using (regkey)
+                {
+                    regkey.SetValue(appkeyName, appkeyValue);
+                }
             }
             catch (Exception ex)
             {

@@ -47,7 +47,15 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                     {
                         // A cached package that fails the signature check is removed so the next
                         // step fetches a fresh one from the server.
-                        File.Delete(selfUpdatePackagePath);
+                        try
+                        {
+                            File.Delete(selfUpdatePackagePath);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error(ex);
+                        }
+
                         selfUpdatePackagePath = null;
                     }
                 }
@@ -84,16 +92,18 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
             // Check if valid signature before updating
             using (var updateHelperHandle = FileLockHandle.CreateFileAndSetWithReadAccess(updatehelperPath))
             using (var nlogConfigHandle = FileLockHandle.CreateFileAndSetWithReadAccess(nlogPath))
+            using (var nlogConfigFileHandle = File.Exists(nlogConfigPath) ? FileLockHandle.CreateFileAndSetWithReadAccess(nlogConfigPath) : null)
             {
                 // The helper and NLog.dll are held open for read while checked, so the files
-                // verified are the files launched; the optional NLog config is not
-                // signature-checked.
+                // verified are the files launched; the optional NLog config, which carries no
+                // signature, is held open too, so the config copied is the one the helper reads.
                 if (!CheckValidFileSignature(updatehelperPath) || !CheckValidFileSignature(nlogPath))
                 {
                     // The handles are released first so the delete calls below can remove the
                     // files.
                     updateHelperHandle.Release();
                     nlogConfigHandle.Release();
+                    nlogConfigFileHandle?.Release();
 
                     try
                     {
@@ -394,6 +404,9 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
             catch (Exception e)
             {
                 Logger.Error(e);
+
+                if (DownloadStateChanged != null)
+                    DownloadStateChanged(this, EJobState.Failed);
 
                 return null;
             }

@@ -98,9 +98,10 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight.IntegratedUi.Wcf
                 TaskScheduler.Current)
             .ContinueWith(task =>
                 {
-                    // Reading task.Result rethrows if the scan failed; in that case none of the
-                    // steps below run.
-                    UpdateStatus(Status.ScanFinished(task.Result));
+                    // A scan that threw is sent as a failed result, so the steps below still run.
+                    UpdateStatus(Status.ScanFinished(task.IsFaulted
+                        ? new ScanResult { StateCode = ResultStateCode.Failed, Error = new ErrorInfo { Message = task.Exception.GetBaseException().Message } }
+                        : task.Result));
                     // Idle is sent after the finished status, so clients get the result before the
                     // state clears.
                     UpdateStatus(Status.Idle());
@@ -133,9 +134,10 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight.IntegratedUi.Wcf
                 TaskScheduler.Current)
             .ContinueWith(task =>
                 {
-                    // As with scan, a faulted update skips these steps, because task.Result throws
-                    // first.
-                    UpdateStatus(Status.UpdateFinished(task.Result));
+                    // As with scan, an update that threw is sent as a failed result.
+                    UpdateStatus(Status.UpdateFinished(task.IsFaulted
+                        ? new UpdateResult { Product = product, StateCode = ResultStateCode.Failed, Error = new ErrorInfo { Message = task.Exception.GetBaseException().Message } }
+                        : task.Result));
                     UpdateStatus(Status.Idle());
                     stateMachine.TrySetState(Operation.None);
                 });
