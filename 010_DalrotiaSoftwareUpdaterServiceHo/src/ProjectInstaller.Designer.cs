@@ -42,7 +42,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceHost
             // 
             // serviceInstaller1
             // 
-            this.serviceInstaller1.ServiceName = "Software Updater Service";
+            this.serviceInstaller1.ServiceName = "Dalrotia Software Updater ServiceHost";
             // 
             // ProjectInstaller
             // 

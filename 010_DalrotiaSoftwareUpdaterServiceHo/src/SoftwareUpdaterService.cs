@@ -113,8 +113,10 @@ namespace Dalrotia.SoftwareUpdater.ServiceHost
             {
                 Logger.Error(exception);
 
-                // Rethrown, so a failed Open faults the startup task; OnStop will still see the
-                // task as completed.
+                // The host that failed to open is aborted, so OnStop's Close finds it closed.
+                // Rethrown, so a failed Open faults the startup task; OnStop still sees the task as
+                // ended and stops the rest.
+                serviceHost.Abort();
                 throw;
             }
 
@@ -188,9 +190,10 @@ namespace Dalrotia.SoftwareUpdater.ServiceHost
         {
             Logger?.Info("SWU Service: OnStop");
 
-            // Waits up to 30 seconds for startup to finish before closing the host, so the host is
-            // not closed while Rest is still creating it.
-            if (_startServiceTask.Wait(TimeSpan.FromSeconds(30)))
+            // Waits up to 30 seconds for startup to end, also by failing, before closing the host,
+            // so the host is not closed while Rest is still creating it. WaitAny does not rethrow
+            // a failed startup.
+            if (Task.WaitAny(new[] { _startServiceTask }, TimeSpan.FromSeconds(30)) == 0)
             {
                 serviceHost?.Close();
 
@@ -198,9 +201,9 @@ namespace Dalrotia.SoftwareUpdater.ServiceHost
                 // queue are released here.
                 (serviceHost?.SingletonInstance as ServiceLibrary.SoftwareUpdater)?.Dispose();
 
-                // The toast bridge process is matched only by name, without its .exe extension;
-                // only the first match is killed.
-                var process = Process.GetProcesses().FirstOrDefault(pr => pr.ProcessName == "DalrotiaSoftwareUpdaterToastNotificationsBridge");
+                // The toast bridge process is matched only by name, without its .exe extension (a
+                // process that ends during the search is skipped); only the first match is killed.
+                var process = Process.GetProcessesByName("DalrotiaSoftwareUpdaterToastNotificationsBridge").FirstOrDefault();
                 process?.Kill();
 
                 Logger?.Info($"SWU Service: stopped, version: {ProductInfo.CurrentVersion}");

@@ -318,6 +318,19 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Tests
             ServiceFixture.WaitFor(() => api.InitiateScan());
         }
 
+        [Fact]
+        public void StopAfterTheHostFailedToOpenStillClosesIt()
+        {
+            // A host without an endpoint fails to open, as Rest's host may; the start task ends faulted.
+            var stopping = new SoftwareUpdaterService();
+            var host = new WcfHost(typeof(SwuSpotlightService));
+            typeof(SoftwareUpdaterService).GetField("serviceHost", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(stopping, host);
+            typeof(SoftwareUpdaterService).GetField("_startServiceTask", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(stopping, Task.Run(() => host.Open()));
+
+            typeof(SoftwareUpdaterService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(stopping, null);
+            Assert.Equal(CommunicationState.Closed, host.State);
+        }
+
         private class ThrowingLayer : ISoftwareUpdaterBusinessLayer
         {
             public event EventHandler<DateTimeOffset> LastUpdateAttemptTimeStampChanged { add { } remove { } }
