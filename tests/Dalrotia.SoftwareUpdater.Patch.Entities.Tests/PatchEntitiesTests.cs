@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using Dalrotia.SoftwareUpdater.Patch.Entities.Helpers;
+using Dalrotia.SoftwareUpdater.Patch.Entities.Models.Metadata;
 using Xunit;
 
 namespace Dalrotia.SoftwareUpdater.Patch.Entities.Tests
@@ -14,6 +16,19 @@ namespace Dalrotia.SoftwareUpdater.Patch.Entities.Tests
         public void CatalogDatesParseOnlyAsYearMonthDay(string text, int year, int month, int day)
         {
             Assert.Equal(new DateTime(year, month, day), DateTimeHelper.ShavlikDateStringtoDateTime(text));
+        }
+
+        [Fact]
+        public void MetadataResultsRoundTripThroughXml()
+        {
+            var results = new MetadataResults
+            {
+                ChangedBulletinDetails = new[] { new DalrotiaBulletinDetail { Id = "ACME-24-01", BulletinPage = new Uri("https://acme.example/24-01") } },
+                ChangedPatchesDetails = new[] { new DalrotiaPatchDetail93 { Name = "Acme Tool 1.2", CveIds = new[] { "CVE-2024-0001" } } }
+            };
+            var read = SerializationHelper.Deserialize<MetadataResults>(SerializationHelper.Serialize(results));
+            Assert.Equal(("https://acme.example/24-01", "Acme Tool 1.2", "CVE-2024-0001"),
+                (read.ChangedBulletinDetails.Single().BulletinPage.OriginalString, read.ChangedPatchesDetails.Single().Name, read.ChangedPatchesDetails.Single().CveIds.Single()));
         }
 
         [Fact]

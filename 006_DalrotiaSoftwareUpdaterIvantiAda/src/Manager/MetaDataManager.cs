@@ -156,7 +156,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
                             IsDownloadable = shavlikPatchDetail.IsDownloadable,
                             KBNumber = shavlikPatchDetail.KBNumber,
                             PatchType = shavlikPatchDetail.PatchType,
-                            CveIds = shavlikPatchDetail.CveIds,
+                            CveIds = shavlikPatchDetail.CveIds?.ToArray(),
                             IsSignedByVendor = shavlikPatchDetail.IsSignedByVendor,
                             DateReleased = shavlikPatchDetail.DateReleased,
                             LanguageDownloads = languageDownloadInfos.ToArray()
@@ -219,7 +219,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
                                     IsDownloadable = shavlikPatchDetail.IsDownloadable,
                                     KBNumber = shavlikPatchDetail.KBNumber,
                                     PatchType = shavlikPatchDetail.PatchType,
-                                    CveIds = shavlikPatchDetail.CveIds,
+                                    CveIds = shavlikPatchDetail.CveIds?.ToArray(),
                                     IsSignedByVendor = shavlikPatchDetail.IsSignedByVendor,
                                     DateReleased = shavlikPatchDetail.DateReleased,
                                     LanguageDownloads = shavlikPatchDetail.LanguageDownloads.Select(lang => new LanguageDownloadInfo
@@ -460,7 +460,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
 
                     var dalrotiaPatchDetail93 = new DalrotiaPatchDetail93
                     {
-                        CveIds = patchDetail.CveIds,
+                        CveIds = patchDetail.CveIds?.ToArray(),
                         DateReleased = patchDetail.DateReleased,
                         DateUpdated = patchDetail.DateUpdated,
                         InformationalComment = patchDetail.InformationalComment,

@@ -20,7 +20,7 @@ namespace Dalrotia.SoftwareUpdater.Patch.Entities.Models.Assessment
 
         public override string ToString()
         {
-            return String.Format("{0:d}.{1:d}.{2:d}.{3:d}", this.Major, this.Minor, this.Revision, this.Build);
+            return String.Format("{0:d}.{1:d}.{2:d}.{3:d}", this.Major, this.Minor, this.Build, this.Revision);
         }
 
         public string ToUiFormattedString()

@@ -7,8 +7,14 @@ namespace Dalrotia.SoftwareUpdater.Patch.Entities.Models.Metadata
     [Serializable]
     public class DalrotiaBulletinDetail
     {
-        [XmlElement("bulletinpage")]
+        [XmlIgnore]
         public Uri BulletinPage { get; set; }
+
+        /// <summary>
+        /// BulletinPage as the text of its bulletinpage element, as Uri itself can't be serialized.
+        /// </summary>
+        [XmlElement("bulletinpage")]
+        public string BulletinPageText { get => BulletinPage?.OriginalString; set => BulletinPage = value == null ? null : new Uri(value); }
 
         /// <summary>
         /// Not nullable, so a missing dateposted reads as DateTime.MinValue.

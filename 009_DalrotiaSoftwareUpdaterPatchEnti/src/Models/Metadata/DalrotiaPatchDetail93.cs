@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Xml.Serialization;
 
 namespace Dalrotia.SoftwareUpdater.Patch.Entities.Models.Metadata
 {
@@ -26,6 +27,7 @@ namespace Dalrotia.SoftwareUpdater.Patch.Entities.Models.Metadata
         /// <summary>
         /// set of replacement patches
         /// </summary>
+        [XmlIgnore]
         public IReadOnlyList<Guid> ReplacementPatches { get; set; }
 
         /// <summary>

@@ -12,16 +12,16 @@ namespace Dalrotia.SoftwareUpdater.Patch.Entities.Models.Metadata
     [XmlRoot("metadata")]
     public class MetadataResults
     {
-        [XmlArray("changedbulletins"), XmlArrayItem("changedbulletin", typeof(String))]
+        [XmlIgnore]
         public BulletinDetail[] ChangedBulletins { get; set; }
 
-        [XmlArray("changedbulletinsetails"), XmlArrayItem("bulletindetail", typeof(String))]
+        [XmlArray("changedbulletinsetails"), XmlArrayItem("bulletindetail", typeof(DalrotiaBulletinDetail))]
         public DalrotiaBulletinDetail[] ChangedBulletinDetails { get; set; }
 
-        [XmlArray("changedpatches"), XmlArrayItem("changedpatch", typeof(String))]
+        [XmlIgnore]
         public PatchDetail93[] ChangedPatches { get; set; }
 
-        [XmlArray("changedpatchesdetails"), XmlArrayItem("changedpatchedetail", typeof(String))]
+        [XmlArray("changedpatchesdetails"), XmlArrayItem("changedpatchedetail", typeof(DalrotiaPatchDetail93))]
         public DalrotiaPatchDetail93[] ChangedPatchesDetails { get; set; }
 
         [XmlArray("changedproducts"), XmlArrayItem("changedproduct", typeof(PatchProduct))]

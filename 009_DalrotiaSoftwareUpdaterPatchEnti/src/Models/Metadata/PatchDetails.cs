@@ -52,8 +52,8 @@ namespace Dalrotia.SoftwareUpdater.Patch.Entities.Models.Metadata
         /// <summary>
         /// Set also of CVE identifiers
         /// </summary>
-        [XmlArray("cveids"), XmlArrayItem("cveids", typeof(LanguageDownloadInfo))]
-        public IReadOnlyList<string> CveIds { get; set; }
+        [XmlArray("cveids"), XmlArrayItem("cveids", typeof(string))]
+        public string[] CveIds { get; set; }
 
         /// <summary>
         /// date the patch was publicly released
