@@ -15,8 +15,8 @@ namespace Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer
     public class IvantiMetadata : IMetadata, IDisposable
     {
         /// <summary>
-        /// Only the two-argument constructor sets the catalog path, and only the one-argument
-        /// constructor obtains the metadata manager.
+        /// Only the two-argument constructor sets the catalog path; the one-argument constructor
+        /// obtains the metadata manager, the two-argument one leaves it to the first call.
         /// </summary>
         private string _catalogPath;
         private string _licensingPassword;
@@ -28,6 +28,12 @@ namespace Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer
         /// file.
         /// </summary>
         private string _traceLogPath = ProductInfo.ShavlikMetTraceFilePath;
+
+        /// <summary>
+        /// The shared metadata manager, obtained here when no constructor did; an empty licence
+        /// code throws the argument-null exception that the calls report in Error.
+        /// </summary>
+        private MetaDataManager Manager => _metaDataManager ?? (_metaDataManager = MetaDataManager.GetSharedInstance(_licensingPassword));
 
         /// <summary>
         /// Constructor for IvantiCommunication
@@ -97,7 +103,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer
             {
                 // The manager's result is returned directly; the local result is used only when a
                 // null argument is reported.
-                return _metaDataManager.GetPatchDetails(_catalogPath, _licensingPassword, patchId, (int)_traceLevel, _traceLogPath);
+                return Manager.GetPatchDetails(_catalogPath, _licensingPassword, patchId, (int)_traceLevel, _traceLogPath);
             }
             catch (ArgumentNullException ex)
             {
@@ -116,7 +122,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer
 
             try
             {
-                result = _metaDataManager.GetPatchDetailsEx(_catalogPath, _licensingPassword, patchIds, (int)_traceLevel, _traceLogPath);
+                result = Manager.GetPatchDetailsEx(_catalogPath, _licensingPassword, patchIds, (int)_traceLevel, _traceLogPath);
             }
             catch (ArgumentNullException ex)
             {
@@ -138,7 +144,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer
             {
                 // The product ids come first here, before the catalog path and password, unlike
                 // the other metadata calls.
-                result = _metaDataManager.GetProductIdentifier(productIds, _catalogPath, _licensingPassword, (int)_traceLevel, _traceLogPath);
+                result = Manager.GetProductIdentifier(productIds, _catalogPath, _licensingPassword, (int)_traceLevel, _traceLogPath);
             }
             catch (ArgumentNullException ex)
             {
@@ -159,7 +165,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer
             {
                 // modifiedSince is forwarded unchanged, so its meaning as a filter is decided by
                 // the manager.
-                result = _metaDataManager.ReadMetadata(showBulletins, showPatches, showProducts, _catalogPath, _licensingPassword, (int)_traceLevel, _traceLogPath, modifiedSince);
+                result = Manager.ReadMetadata(showBulletins, showPatches, showProducts, _catalogPath, _licensingPassword, (int)_traceLevel, _traceLogPath, modifiedSince);
             }
             catch (ArgumentNullException ex)
             {

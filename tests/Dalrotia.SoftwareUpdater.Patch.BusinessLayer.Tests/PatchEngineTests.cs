@@ -78,13 +78,13 @@ namespace Dalrotia.SoftwareUpdater.Patch.BusinessLayer.Tests
         [Fact]
         public void CatalogReleaseAndPatchDetailsReadBack()
         {
-            var release = new IvantiMetadata(Licence, ProductInfo.ShavlikCatalogPath).GetCatalogReleaseDetails();
+            var metadata = new IvantiMetadata(Licence, ProductInfo.ShavlikCatalogPath);
+            var release = metadata.GetCatalogReleaseDetails();
             Assert.Equal(("2.0.1", ""), (release.CatalogVersion, release.Error));
 
-            var metadata = MetaDataManager.GetSharedInstance(Licence);
-            var patch = metadata.GetPatchDetails(ProductInfo.ShavlikCatalogPath, Licence, Missing, 0, null).PatchDetails;
+            var patch = metadata.GetPatchDetails(Missing).PatchDetails;
             Assert.Equal(("Acme Tool 1.2", "Q1.2", "acme-1.2.exe"), (patch.Name, patch.KBNumber, patch.LanguageDownloads.Single().ShavlikFilename));
-            var products = metadata.ReadMetadata(true, true, true, ProductInfo.ShavlikCatalogPath, Licence, 0, null, DateTime.MinValue);
+            var products = metadata.ReadMetadata(true, true, true, DateTime.MinValue);
             Assert.Equal((1, 3), (products.ChangedBulletinDetails.Length, products.ChangedPatchesDetails.Length));
             Assert.Equal(new DateTime(2020, 1, 2), products.ChangedProducts.Single().ServicepackLevels.Single().CreatedDate);
         }
