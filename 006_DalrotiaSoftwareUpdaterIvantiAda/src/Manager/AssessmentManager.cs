@@ -144,11 +144,11 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
                     BulletinDetails = bulletin
                 };
 
-                // A new PatchDetectionTestResults is made on every iteration, so only the last
-                // file test's versions are kept. With no file tests the field stays unset.
+                // Each version comes from the last file test that has one, so a later test without
+                // versions keeps the earlier ones. With no file tests the field stays unset.
                 foreach (var testResult in productResultMissingPatch.PatchDetectionTestResults.FileTestResults)
                 {
-                    missingPatch.PatchDetectionTestResults = new PatchDetectionTestResults();
+                    missingPatch.PatchDetectionTestResults = missingPatch.PatchDetectionTestResults ?? new PatchDetectionTestResults();
                     if (testResult.PatchFileVersionFound != null)
                     {
                         missingPatch.PatchDetectionTestResults.PatchFileVersionFound = new PatchFileVersion
