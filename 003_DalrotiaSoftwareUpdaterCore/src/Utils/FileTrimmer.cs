@@ -62,11 +62,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                             // Moves to targetFileSize bytes before the end, e.g. a 12 MB file with
                             // a 5 MB target is read from 7 MB onward.
                             filestream.Seek(-targetFileSize, SeekOrigin.End);
-                            var buffer = new byte[targetFileSize];
-                            int offset = 0, read;
-                            while (offset < targetFileSize && (read = filestream.Read(buffer, offset, targetFileSize - offset)) > 0)
-                                offset += read;
-                            memorystream.Write(buffer, 0, targetFileSize);
+                            // CopyTo reads on to the end, however few bytes each read returns.
+                            filestream.CopyTo(memorystream);
                             // The tail is buffered in memory because the file is then shortened
                             // and rewritten from its start, which would overwrite bytes not yet
                             // read.
