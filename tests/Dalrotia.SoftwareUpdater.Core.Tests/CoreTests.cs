@@ -16,6 +16,15 @@ namespace Dalrotia.SoftwareUpdater.Core.Tests
 {
     public class CoreTests
     {
+        // The machine's telemetry id is in place before any test reads (and the process caches) the machine id.
+        static CoreTests()
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Classes\{80b8c23c-16e0-4cd8-bbc3-cecec9a78b79}"))
+            {
+                key.SetValue("telemetry", "core-tests-machine");
+            }
+        }
+
         private static RegistryKey ProductKey() =>
             RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"Software\Dalrotia\SoftwareUpdater");
 
@@ -153,11 +162,6 @@ namespace Dalrotia.SoftwareUpdater.Core.Tests
         [Fact]
         public void TrackerSendsEventsUnderTheirAnalyticsName()
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Classes\{80b8c23c-16e0-4cd8-bbc3-cecec9a78b79}"))
-            {
-                key.SetValue("telemetry", "core-tests-machine");
-            }
-
             var sent = new List<string>();
             var received = new ManualResetEventSlim();
             MixpanelEventTracker.EventTracked += (name, properties) =>
@@ -174,8 +178,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Tests
         [Fact]
         public void MachineGetsAnABTestGroup()
         {
-            // The machine id, "core-tests-machine" or the fixed fallback id, packs to a number
-            // whose two leading digits (17 or 11) fall in group A.
+            // The machine id "core-tests-machine" packs its first four bytes to 1701998435, whose
+            // two leading digits (17) fall in group A.
             Assert.Equal(EGroupIdentifierType.GroupA, new GroupingSplitter().Identifier);
         }
     }
