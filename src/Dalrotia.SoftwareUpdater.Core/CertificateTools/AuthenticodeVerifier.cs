@@ -11,7 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 
-// One source for Core and the service host, as 001's shared CertificateTools files.
+// One source for Core and the service host, as Dalrotia.Common.Core's shared CertificateTools files.
 #if SERVICEHOST
 namespace Dalrotia.SoftwareUpdater.ServiceHost.CertificateTools
 #else

@@ -1,4 +1,4 @@
-// One source for Core and the service host, as 001's shared CertificateTools files.
+// One source for Core and the service host, as Dalrotia.Common.Core's shared CertificateTools files.
 #if SERVICEHOST
 namespace Dalrotia.SoftwareUpdater.ServiceHost.CertificateTools
 #else
