@@ -76,7 +76,7 @@ namespace Dalrotia.SoftwareUpdater.DiaryStats
             {
                 try
                 {
-                    var diaryRaw = (DiaryEntryRaw)Helper.DeserializeObject<DiaryEntryRaw>(diaryEntry);
+                    var diaryRaw = Helper.DeserializeObject<DiaryEntryRaw>(diaryEntry);
                     if (diaryRaw == null)
                     {
                         continue;
