@@ -152,8 +152,8 @@ namespace Dalrotia.SoftwareUpdater.ServiceHost
             {
                 // These extra names are added to the trusted publisher list alongside the built-in
                 // Dalrotia and Microsoft names.
-                string[] knownMicrosoftCompanyNames = { "Shavlik Technologies", "Shavlik" };
-                var trustedCompanyList = KnownCommonNames.Dalrotia.Concat(KnownCommonNames.Microsoft).Concat(knownMicrosoftCompanyNames).ToArray();
+                string[] knownShavlikCompanyNames = { "Shavlik Technologies", "Shavlik" };
+                var trustedCompanyList = KnownCommonNames.Dalrotia.Concat(KnownCommonNames.Microsoft).Concat(knownShavlikCompanyNames).ToArray();
                 const string eventLogSourceName = "Dalrotia SWU";
                 var assemblyLoadVerifier = new AssemblyLoadVerifier(AppDomain.CurrentDomain, eventLogSourceName, trustedCompanyList);
 
