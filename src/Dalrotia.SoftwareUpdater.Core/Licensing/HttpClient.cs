@@ -118,7 +118,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
                 // can be logged.
                 if (webException.Response != null)
                 {
-                    using (var errorResponse = webException.Response.GetResponseStream() as Stream)
+                    using (var errorResponse = webException.Response.GetResponseStream())
                     {
                         if (errorResponse != null)
                         {
@@ -208,7 +208,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
 
                 string result;
 
-                using (var reader = new StreamReader(((WebResponse)request.GetResponse() as HttpWebResponse).GetResponseStream()))
+                using (var reader = new StreamReader((request.GetResponse() as HttpWebResponse).GetResponseStream()))
                 {
                     result = reader.ReadToEnd();
                 }
@@ -224,7 +224,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
             catch (WebException webException)
             {
                 // The null-conditional covers exceptions that carry no response, such as timeouts.
-                using (var errorResponse = webException.Response?.GetResponseStream() as Stream)
+                using (var errorResponse = webException.Response?.GetResponseStream())
                 {
                     if (errorResponse != null)
                     {
