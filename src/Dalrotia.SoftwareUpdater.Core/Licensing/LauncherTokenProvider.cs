@@ -62,8 +62,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
             try
             {
                 // read all entries in settings.avdata file
-                FileInfo tmpFileInfo = new FileInfo(this.launcherAvSettingsPath);
-                if (tmpFileInfo.Exists == false || tmpFileInfo.Length == 0)
+                FileInfo settingsFileInfo = new FileInfo(this.launcherAvSettingsPath);
+                if (settingsFileInfo.Exists == false || settingsFileInfo.Length == 0)
                 {
                     Log.Error("Launcher config could not be found");
                     return null;
@@ -87,19 +87,19 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
             try
             {
                 // A machine token under Settings/AppSettings takes priority over a user token.
-                XmlNodeList xmlSingleNodeList = launcherAvSettingsXmlDocument.SelectNodes("Settings/AppSettings");
-                token = this.FindToken(xmlSingleNodeList);
+                XmlNodeList nodeList = launcherAvSettingsXmlDocument.SelectNodes("Settings/AppSettings");
+                token = this.FindToken(nodeList);
                 if (token == null)
                 {
                     Log.Error("No machine token found, searching for user token");
-                    xmlSingleNodeList = launcherAvSettingsXmlDocument.SelectNodes("Settings/Users/User");
-                    token = this.FindToken(xmlSingleNodeList);
+                    nodeList = launcherAvSettingsXmlDocument.SelectNodes("Settings/Users/User");
+                    token = this.FindToken(nodeList);
                     // Names are read here from the Users list; the block below reads them again
                     // from the same list.
                     if (token != null) // token can be null if free & unregistered
                     {
-                        this.firstName = this.FindFirstName(xmlSingleNodeList);
-                        this.lastName = this.FindLastName(xmlSingleNodeList);
+                        this.firstName = this.FindFirstName(nodeList);
+                        this.lastName = this.FindLastName(nodeList);
                     }
                     else
                     {
@@ -112,8 +112,8 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
                 if (token != null) // token can be null if free & unregistered
                 {
                     // alway use the user info if there this is a paid license
-                    this.firstName = this.FindFirstName(xmlSingleNodeList);
-                    this.lastName = this.FindLastName(xmlSingleNodeList);
+                    this.firstName = this.FindFirstName(nodeList);
+                    this.lastName = this.FindLastName(nodeList);
                 }
             }
             catch (Exception ex)
@@ -138,10 +138,10 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
 
             foreach (var node in nodeList)
             {
-                var tmpN = ((XmlNode)node).SelectSingleNode("token");
-                if (tmpN != null)
+                var tokenNode = ((XmlNode)node).SelectSingleNode("token");
+                if (tokenNode != null)
                 {
-                    return tmpN.InnerText;
+                    return tokenNode.InnerText;
                 }
             }
 
@@ -157,10 +157,10 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
 
             foreach (var node in nodeList)
             {
-                var tmpN = ((XmlNode)node).SelectSingleNode("FirstName");
-                if (tmpN != null)
+                var firstNameNode = ((XmlNode)node).SelectSingleNode("FirstName");
+                if (firstNameNode != null)
                 {
-                    return tmpN.InnerText;
+                    return firstNameNode.InnerText;
                 }
             }
 
@@ -176,10 +176,10 @@ namespace Dalrotia.SoftwareUpdater.Core.Licensing
 
             foreach (var node in nodeList)
             {
-                var tmpN = ((XmlNode)node).SelectSingleNode("LastName");
-                if (tmpN != null)
+                var lastNameNode = ((XmlNode)node).SelectSingleNode("LastName");
+                if (lastNameNode != null)
                 {
-                    return tmpN.InnerText;
+                    return lastNameNode.InnerText;
                 }
             }
 
