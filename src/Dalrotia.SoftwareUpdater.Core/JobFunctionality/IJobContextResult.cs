@@ -13,6 +13,6 @@ namespace Dalrotia.SoftwareUpdater.Core.JobFunctionality
 
         Action<string> StartExecuter { get; set; }
 
-        void Complete(IJobProgress jobState, object obj = null);
+        void Complete(IJobProgress jobState, object result = null);
     }
 }

@@ -36,9 +36,9 @@ namespace Dalrotia.SoftwareUpdater.Core.JobFunctionality
             StateChanged?.Invoke(this, new StateChangedEventArgs(jobState));
         }
 
-        public void Complete(IJobProgress jobState, object obj = null)
+        public void Complete(IJobProgress jobState, object result = null)
         {
-            Completed?.Invoke(this, new CompletedEventArgs<object>(jobState, obj));
+            Completed?.Invoke(this, new CompletedEventArgs<object>(jobState, result));
         }
     }
 
