@@ -77,7 +77,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                 try
                 {
                     // The machine id is sent both as "Device ID" and as "distinct_id".
-                    string macAddress = DeviceInfo.GetMachineId();
+                    string machineId = DeviceInfo.GetMachineId();
 
                     return new Dictionary<string, object>
                     {
@@ -85,10 +85,10 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                         { "$os", "Windows" },
                         { "Os Language", CultureInfo.InstalledUICulture.Name },
                         { "Os Platform", WindowsInfo.OsPlatform },
-                        { "Os Type", 1 },
+                        { "Os Type", (int)OsType.Desktop },
                         { ".NET Version", DotNetInfo.GetHighestVersionInstalled() },
-                        { "Device ID", macAddress },
-                        { "distinct_id", macAddress},
+                        { "Device ID", machineId },
+                        { "distinct_id", machineId},
                         { "token", DeviceInfo.GetTrackingToken()},
                         { "SoftwareUpdater Version", ProductInfo.CurrentVersion },
                         { "SoftwareUpdater Language", CultureInfo.InstalledUICulture.Name }
