@@ -236,26 +236,26 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
         /// The match is against EnglishName. Misses are cached as an empty string, so an unknown
         /// name is scanned over all cultures only once.
         /// </summary>
-        public static string GetCultureName(string nativeName)
+        public static string GetCultureName(string englishName)
         {
-            if (ListOfLanguages.ContainsKey(nativeName))
+            if (ListOfLanguages.ContainsKey(englishName))
             {
-                Logger.Debug("Language found: Property '{0}' - Lang: {1}", nativeName, ListOfLanguages[nativeName]);
-                return ListOfLanguages[nativeName];
+                Logger.Debug("Language found: Property '{0}' - Lang: {1}", englishName, ListOfLanguages[englishName]);
+                return ListOfLanguages[englishName];
             }
 
             foreach (CultureInfo culture in CultureInfo.GetCultures(CultureTypes.AllCultures))
             {
-                if (culture.EnglishName == nativeName)
+                if (culture.EnglishName == englishName)
                 {
-                    Logger.Debug("Language found: Property '{0}' - Lang: {1}", nativeName, culture.Name);
-                    ListOfLanguages.Add(nativeName, culture.Name);
+                    Logger.Debug("Language found: Property '{0}' - Lang: {1}", englishName, culture.Name);
+                    ListOfLanguages.Add(englishName, culture.Name);
                     return culture.Name;
                 }
             }
 
-            Logger.Debug("No language found for property '{0}'", nativeName);
-            ListOfLanguages.Add(nativeName, string.Empty);
+            Logger.Debug("No language found for property '{0}'", englishName);
+            ListOfLanguages.Add(englishName, string.Empty);
             return string.Empty;
         }
 
@@ -728,14 +728,14 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
 
                 var destinationType = destination.GetType();
                 var sourceProps = source.GetType().GetProperties();
-                foreach (var prop in sourceProps)
+                foreach (var sourceProp in sourceProps)
                 {
-                    if (prop.CanRead && prop.GetIndexParameters().Length == 0)
+                    if (sourceProp.CanRead && sourceProp.GetIndexParameters().Length == 0)
                     {
-                        var p = destinationType.GetProperty(prop.Name);
-                        if (p != null && p.CanWrite && p.PropertyType == prop.PropertyType)
+                        var destinationProp = destinationType.GetProperty(sourceProp.Name);
+                        if (destinationProp != null && destinationProp.CanWrite && destinationProp.PropertyType == sourceProp.PropertyType)
                         {
-                            p.SetValue(destination, prop.GetValue(source, null), null);
+                            destinationProp.SetValue(destination, sourceProp.GetValue(source, null), null);
                         }
                     }
                 }
