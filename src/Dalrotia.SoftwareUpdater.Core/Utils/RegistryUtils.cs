@@ -13,7 +13,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
         /// Returns true when the value is absent afterwards, including when it never existed; false
         /// for a null key or when deletion throws.
         /// </summary>
-        public static bool DeleteRegistryValue(RegistryKey key, string attribute)
+        public static bool DeleteRegistryValue(RegistryKey key, string valueName)
         {
             if (key == null)
             {
@@ -22,9 +22,9 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
 
             try
             {
-                if (key.GetValue(attribute) != null)
+                if (key.GetValue(valueName) != null)
                 {
-                    key.DeleteValue(attribute);
+                    key.DeleteValue(valueName);
                 }
             }
             catch
@@ -108,9 +108,9 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
         /// Registry.GetValue returns null when the key itself is missing and defaultValue only when
         /// the value is missing; the cast throws if the stored type is not T.
         /// </summary>
-        public static T GetValueFromRegistry<T>(string registryKeyPath, string value, T defaultValue = default(T))
+        public static T GetValueFromRegistry<T>(string registryKeyPath, string valueName, T defaultValue = default(T))
         {
-            return (T)Registry.GetValue(registryKeyPath, value, defaultValue);
+            return (T)Registry.GetValue(registryKeyPath, valueName, defaultValue);
         }
 
         /// <summary>
