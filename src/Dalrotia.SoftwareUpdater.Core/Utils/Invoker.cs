@@ -36,10 +36,10 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                 // load below.
                 using (FileLockHandle.CreateFileAndSetWithReadAccess(libpath))
                 {
-                    var v = new AuthenticodeVerifier();
+                    var verifier = new AuthenticodeVerifier();
                     // The assembly is loaded only when its signature verifies for
                     // KnownCommonNames.Dalrotia; otherwise an empty string is returned.
-                    if (!v.VerifySignature(libpath, KnownCommonNames.Dalrotia).IsSuccessful)
+                    if (!verifier.VerifySignature(libpath, KnownCommonNames.Dalrotia).IsSuccessful)
                     {
                         Logger.Error("Invalid signature for file: {0}", libpath);
                     }

@@ -18,11 +18,11 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
             var mutexSecurity = new MutexSecurity();
             // Grants Everyone modify and synchronize rights so processes under other accounts can
             // open and wait on the same named mutex.
-            var rules = new MutexAccessRule(
+            var rule = new MutexAccessRule(
                 new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                 MutexRights.Modify | MutexRights.Synchronize,
                 AccessControlType.Allow);
-            mutexSecurity.AddAccessRule(rules);
+            mutexSecurity.AddAccessRule(rule);
 
             try
             {
