@@ -41,17 +41,17 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                 Logger.Debug("Start modify ACL (Everyone to {0})", folderPath);
                 var accessControl = new DirectoryInfo(folderPath).GetAccessControl();
                 accessControl.SetAccessRuleProtection(true, false);
-                var worldSidType = Helper.GetWindowsAccountName(WellKnownSidType.WorldSid);
+                var everyoneAccount = Helper.GetWindowsAccountName(WellKnownSidType.WorldSid);
                 accessControl.AddAccessRule(
                     new FileSystemAccessRule(
-                        worldSidType,
+                        everyoneAccount,
                         FileSystemRights.FullControl,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                         PropagationFlags.InheritOnly,
                         AccessControlType.Allow));
                 accessControl.AddAccessRule(
                     new FileSystemAccessRule(
-                        worldSidType,
+                        everyoneAccount,
                         FileSystemRights.FullControl,
                         InheritanceFlags.None,
                         PropagationFlags.None,
@@ -256,25 +256,25 @@ namespace Dalrotia.SoftwareUpdater.Core.Utils
                     fileSecurity = new FileSecurity();
                 }
 
-                var worldSidType = Helper.GetWindowsAccountName(WellKnownSidType.WorldSid);
-                fileSecurity.AddAccessRule(new FileSystemAccessRule(worldSidType, FileSystemRights.Read, AccessControlType.Allow));
+                var everyoneAccount = Helper.GetWindowsAccountName(WellKnownSidType.WorldSid);
+                fileSecurity.AddAccessRule(new FileSystemAccessRule(everyoneAccount, FileSystemRights.Read, AccessControlType.Allow));
 
                 if (fullAccessAdmin)
                 {
-                    var builtInAdministratorSidType = Helper.GetWindowsAccountName(WellKnownSidType.BuiltinAdministratorsSid);
-                    fileSecurity.AddAccessRule(new FileSystemAccessRule(builtInAdministratorSidType, FileSystemRights.FullControl, AccessControlType.Allow));
+                    var administratorsAccount = Helper.GetWindowsAccountName(WellKnownSidType.BuiltinAdministratorsSid);
+                    fileSecurity.AddAccessRule(new FileSystemAccessRule(administratorsAccount, FileSystemRights.FullControl, AccessControlType.Allow));
                 }
 
                 if (fullAccessSystem)
                 {
-                    var localSystemIdType = Helper.GetWindowsAccountName(WellKnownSidType.LocalSystemSid);
-                    fileSecurity.AddAccessRule(new FileSystemAccessRule(localSystemIdType, FileSystemRights.FullControl, AccessControlType.Allow));
+                    var localSystemAccount = Helper.GetWindowsAccountName(WellKnownSidType.LocalSystemSid);
+                    fileSecurity.AddAccessRule(new FileSystemAccessRule(localSystemAccount, FileSystemRights.FullControl, AccessControlType.Allow));
                 }
 
                 if (fullAccessService)
                 {
-                    var localServiceType = Helper.GetWindowsAccountName(WellKnownSidType.LocalServiceSid);
-                    fileSecurity.AddAccessRule(new FileSystemAccessRule(localServiceType, FileSystemRights.FullControl, AccessControlType.Allow));
+                    var localServiceAccount = Helper.GetWindowsAccountName(WellKnownSidType.LocalServiceSid);
+                    fileSecurity.AddAccessRule(new FileSystemAccessRule(localServiceAccount, FileSystemRights.FullControl, AccessControlType.Allow));
                 }
 
                 return fileSecurity;
