@@ -105,7 +105,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
                         Id = product.Id,
                         ProductName = product.ProductName,
                         InstanceName = product.InstanceName,
-                        ProductRegion = (int)product.ProductRegion,
+                        ProductRegion = product.ProductRegion,
                         CategoryId = product.CategoryId,
                         MissingPatches = Array.Empty<MissingPatch>(),
                     };

@@ -142,10 +142,10 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
                         {
                             languageDownloadInfos.Add(new LanguageDownloadInfo
                             {
-                                LanguageId = (long) languageDownload.LanguageId,
+                                LanguageId = languageDownload.LanguageId,
                                 ShavlikFilename = languageDownload.ShavlikFileName,
                                 Url = languageDownload.Url.ToString(),
-                                DownloadSize = long.Parse(languageDownload.Size.ToString())
+                                DownloadSize = languageDownload.Size
                             });
                         }
 
@@ -224,10 +224,10 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
                                     DateReleased = shavlikPatchDetail.DateReleased,
                                     LanguageDownloads = shavlikPatchDetail.LanguageDownloads.Select(lang => new LanguageDownloadInfo
                                                         {
-                                                            LanguageId = (long) lang.LanguageId,
+                                                            LanguageId = lang.LanguageId,
                                                             ShavlikFilename = lang.ShavlikFileName,
                                                             Url = lang.Url.ToString(),
-                                                            DownloadSize = long.Parse(lang.Size.ToString())
+                                                            DownloadSize = lang.Size
                                                         }).ToArray()
                                 };
 
@@ -420,7 +420,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
                         {
                             ServicePackName = srvLevel93.ServicePackName,
                             ServicePackId = srvLevel93.ServicePackUid.ToString(),
-                            ServicePackOrdinal = (int) srvLevel93.ServicePackOrdinal,
+                            ServicePackOrdinal = srvLevel93.ServicePackOrdinal,
                             EndOfLifeDate = DateTimeHelper.ShavlikDateToString(srvLevel93.EndOfLifeDate),
                             CreatedDateShavlik = DateTimeHelper.ShavlikDateToString(srvLevel93.CreatedDate),
                             UpdatedDateShavlik = DateTimeHelper.ShavlikDateToString(srvLevel93.UpdatedDate)
