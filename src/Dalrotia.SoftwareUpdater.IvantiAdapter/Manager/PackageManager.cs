@@ -68,18 +68,18 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
                 }
                 // A languageId of 0 means "unspecified" and maps to 1033 here. StartPackaging does
                 // not do this mapping and passes 0 through unchanged.
-                var patches = new PatchSpecifier(patchId, _isServicePack, languageId == 0 ? 1033 : languageId);
+                var specifier = new PatchSpecifier(patchId, _isServicePack, languageId == 0 ? 1033 : languageId);
                 // Deep tracing is written to the product's trace path, capped at 100 files of
                 // about 10 MB each, so roughly 1 GB in total.
                 using (var packager = new DeploymentPackager(
                     new DeploymentPackagerInitParameters.Builder(Guid.NewGuid(), this._catalogPath,
-                            new[] { patches }).SetTraceLevel(SourceLevels.All).SetTracePath(ProductInfo.ShavlikDeployDeepTraceFilePath)
+                            new[] { specifier }).SetTraceLevel(SourceLevels.All).SetTracePath(ProductInfo.ShavlikDeployDeepTraceFilePath)
                             .SetTraceMaxFileCount(100).SetTraceMaxSizeInBytes(10000000).Build()))
 
                 {
                     // Only PackagerException is caught. Any other exception from the engine
                     // reaches the caller.
-                    var info = packager.RetrieveDownloadInformation(patches);
+                    var info = packager.RetrieveDownloadInformation(specifier);
                     result.PatchId = patchId;
                     result.DownloadInformation = new DownloadInformation
                     {
@@ -176,7 +176,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
             {
                 // new Guid throws FormatException on a malformed id. The general catch below turns
                 // that into result.Error.
-                var specifier = new PatchSpecifier(new Guid(patchId), _isServicePack, languageId) { };
+                var specifier = new PatchSpecifier(new Guid(patchId), _isServicePack, languageId);
 
                 this.PackagerScheduler(productId, packagezipFilename, new List<PatchSpecifier>() { specifier });
 
