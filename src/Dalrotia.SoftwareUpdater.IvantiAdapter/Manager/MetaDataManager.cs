@@ -16,7 +16,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
     /// </summary>
     public class MetaDataManager : IMetaDataManager, IDisposable
     {
-        private static readonly int traceLevel = 3;
+        private static readonly int traceLevel = (int) System.Diagnostics.SourceLevels.Error;
         private static readonly string traceFilePath = ProductInfo.ShavlikMetTraceFilePath;
         private static readonly string catalogPath = ProductInfo.ShavlikCatalogPath;
         private static readonly object _lockManiSync = new Object();
