@@ -12,7 +12,6 @@ using Dalrotia.SoftwareUpdater.Patch.Entities.Models.Metadata;
 using NLog;
 using ST.Engines.Interop.Patch;
 using ST.Engines.Metadata;
-using DalrotiaBulletinDetails = Dalrotia.SoftwareUpdater.Patch.Entities.Models.Metadata.DalrotiaBulletinDetail;
 using PatchDetectionTestResults = Dalrotia.SoftwareUpdater.Patch.Entities.Models.Assessment.PatchDetectionTestResults;
 
 namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
@@ -127,7 +126,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiAdapter.Manager
             {
                 // Bulletin details are fixed placeholder values. They are not read from the scan
                 // result.
-                DalrotiaBulletinDetails bulletin = new DalrotiaBulletinDetails {
+                DalrotiaBulletinDetail bulletin = new DalrotiaBulletinDetail {
                     BulletinPage = new Uri("http://www.google.com"),
                     DatePosted = DateTime.Now,
                     DateRevised = DateTime.Now, Id = "1", Summary = "", Title = "", Patches = new List<Guid>()};
