@@ -20,7 +20,7 @@ namespace Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer
         /// The trace level is set to -1 (all bits, PatchTraceLevelEnum.All), and is passed on as
         /// that raw int to every manager call.
         /// </summary>
-        private PatchTraceLevelEnum _traceLevel = unchecked((PatchTraceLevelEnum)(-1));
+        private PatchTraceLevelEnum _traceLevel = PatchTraceLevelEnum.All;
         private string _traceFilePath = ProductInfo.ShavlikSynTraceFilePath;
         private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
 
