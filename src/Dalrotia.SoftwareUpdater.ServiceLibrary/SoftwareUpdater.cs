@@ -393,7 +393,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         {
             try
             {
-                var product = (Product)Helper.DeserializeObject<Product>(serializedProduct);
+                var product = Helper.DeserializeObject<Product>(serializedProduct);
                 return executer.ChangeProductAsync(id, CallbackJobProgress, product, (EProductModficationType)type, silent, true, timeout);
             }
             catch (Exception ex)
@@ -416,7 +416,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         {
             try
             {
-                var product = (Product)Helper.DeserializeObject<Product>(serializedProduct);
+                var product = Helper.DeserializeObject<Product>(serializedProduct);
                 return executer.InstallProductAsync(id, CallbackJobProgress, product, silent, true, timeout);
             }
             catch (Exception ex)
@@ -440,7 +440,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         {
             try
             {
-                var product = (Product)Helper.DeserializeObject<Product>(Helper.DecompressString(serializedProduct));
+                var product = Helper.DeserializeObject<Product>(Helper.DecompressString(serializedProduct));
                 return executer.DownloadProductAndInstallAsync(id, CallbackJobProgress, product, destinationPath, true, true, timeout);
             }
             catch (Exception ex)
@@ -463,7 +463,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         {
             try
             {
-                var product = (Product)Helper.DeserializeObject<Product>(serializedProduct);
+                var product = Helper.DeserializeObject<Product>(serializedProduct);
                 return executer.DownloadProductAsync(id, CallbackJobProgress, product, destinationPath, true, timeout);
             }
             catch (Exception ex)
@@ -540,8 +540,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
             try
             {
                 var drivers =
-                    (List<Product>)
-                        Helper.DeserializeObject<List<Product>>(serializedProduct);
+                    Helper.DeserializeObject<List<Product>>(serializedProduct);
                 return executer.UpdateDriversAsync(id, CallbackJobProgress, drivers, silent, true, timeout);
             }
             catch (Exception ex)
@@ -753,7 +752,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         {
             try
             {
-                Logger.Info("" + "RegisterCallback!");
+                Logger.Info("RegisterCallback!");
                 callbackChannel =
                     OperationContext.Current.GetCallbackChannel<ISoftwareUpdaterServiceCallback>();
                 OperationContext.Current.Channel.Closing += ChannelClosing;
