@@ -194,17 +194,17 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         /// <summary>
         /// Handles the end of the background scan and notifies the user or triggers the automatic updates of outdated apps
         /// </summary>
-        /// <myparam name="obj"></param>
-        public void CallbackBackgroundScanEnd(IJobProgress obj)
+        /// <myparam name="jobProgress"></param>
+        public void CallbackBackgroundScanEnd(IJobProgress jobProgress)
         {
             try
             {
-                if (obj == null)
+                if (jobProgress == null)
                     return;
 
-                CallbackJobProgress(obj);
+                CallbackJobProgress(jobProgress);
 
-                if (!obj.SuccessfullEnd())
+                if (!jobProgress.SuccessfullEnd())
                     return;
 
                 Logger.Debug("SWU Service: background scan done. Checking auto update setting for outdated apps.");
@@ -846,16 +846,16 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         /// <summary>
         /// Backgroundthread for callbacks
         /// </summary>
-        public void CallbackJobProgress(IJobProgress obj)
+        public void CallbackJobProgress(IJobProgress jobProgress)
         {
             //Send data back to softwareUpdater
             try
             {
-                if (obj != null && callbackChannel != null)
+                if (jobProgress != null && callbackChannel != null)
                 {
-                    JobProgress want = new JobProgress(obj.Id);
-                    Helper.CopySameProperties(obj, want);
-                    string jsonResult = Helper.SerializeObject<JobProgress>(want);
+                    JobProgress progress = new JobProgress(jobProgress.Id);
+                    Helper.CopySameProperties(jobProgress, progress);
+                    string jsonResult = Helper.SerializeObject<JobProgress>(progress);
                     callbackChannel.OnCallbackJobProgressToLayer(jsonResult);
                 }
             }
@@ -923,9 +923,9 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                 var checker = new UpdateChecker();
 
                 /* quick action call */
-                var mergedInfo = checker.GetUpdatePackageInfo(LicenseInformationSingleton.Instance.LicenseStatus);
+                var updatePackageInfo = checker.GetUpdatePackageInfo(LicenseInformationSingleton.Instance.LicenseStatus);
 
-                return mergedInfo != null;
+                return updatePackageInfo != null;
             }
             catch (Exception ex)
             {
@@ -1332,11 +1332,11 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
             var checker = new UpdateChecker();
 
             //Download and start the server package
-            var xmlConfigSelfUpdatePackageAvailable = checker.CheckAndStartSelfUpdate(LicenseInformationSingleton.Instance.LicenseStatus);
+            var selfUpdateStarted = checker.CheckAndStartSelfUpdate(LicenseInformationSingleton.Instance.LicenseStatus);
 
             Logger.Info("SWU Service: Checking for self update - DONE");
 
-            return xmlConfigSelfUpdatePackageAvailable;
+            return selfUpdateStarted;
         }
 
         #endregion
@@ -1800,12 +1800,12 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                             ProductSettings.Instance.SaveNotificationTimeStamp();
                         }
 
-                        EventWaitHandle evw;
+                        EventWaitHandle terminatorEvent;
 
-                        if (EventWaitHandle.TryOpenExisting(GlobalConstants.ToastNotificationsTerminator, out evw))
+                        if (EventWaitHandle.TryOpenExisting(GlobalConstants.ToastNotificationsTerminator, out terminatorEvent))
                         {
                             Logger.Info("Signaling event ToastNotificationsTerminator to ToastNotificationBridge");
-                            evw.Set();
+                            terminatorEvent.Set();
                         }
                     }
                     else
