@@ -24,7 +24,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         private readonly string nlogConfigurationName = "NLog.config";
         private readonly string nlogFileConfigurationName = "NLogFile.config";
 
-        private readonly string downloadPakckageName = "DalrotiaSoftwareUpdater.msi";
+        private readonly string downloadPackageName = "DalrotiaSoftwareUpdater.msi";
 
         private readonly object selfUpdateDownload = new object();
 
@@ -91,7 +91,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
 
             // Check if valid signature before updating
             using (var updateHelperHandle = FileLockHandle.CreateFileAndSetWithReadAccess(updatehelperPath))
-            using (var nlogConfigHandle = FileLockHandle.CreateFileAndSetWithReadAccess(nlogPath))
+            using (var nlogDependencyHandle = FileLockHandle.CreateFileAndSetWithReadAccess(nlogPath))
             using (var nlogConfigFileHandle = File.Exists(nlogConfigPath) ? FileLockHandle.CreateFileAndSetWithReadAccess(nlogConfigPath) : null)
             {
                 // The helper and NLog.dll are held open for read while checked, so the files
@@ -102,7 +102,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                     // The handles are released first so the delete calls below can remove the
                     // files.
                     updateHelperHandle.Release();
-                    nlogConfigHandle.Release();
+                    nlogDependencyHandle.Release();
                     nlogConfigFileHandle?.Release();
 
                     try
@@ -454,7 +454,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
         /// </summary>
         internal string GetUpdatePackagePath()
         {
-            return Path.Combine(ProductInfo.FullTempRepositoryPath, downloadPakckageName);
+            return Path.Combine(ProductInfo.FullTempRepositoryPath, downloadPackageName);
         }
     }
 }
