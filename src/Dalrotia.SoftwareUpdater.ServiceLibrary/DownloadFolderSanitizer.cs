@@ -150,18 +150,18 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
             var currentTime = DateTime.Now;
 
             // A null file list from a missing folder throws here.
-            foreach (string t in fileList)
+            foreach (string filePath in fileList)
             {
-                DateTime? fileCreationTime = GetCreationDate(t);
+                DateTime? fileCreationTime = GetCreationDate(filePath);
 
                 if (fileCreationTime != null)
                 {
                     // Creation time, not modification time, decides age; exactly 48 hours is kept.
                     if ((currentTime - fileCreationTime.Value).TotalHours > 48)
                     {
-                        DeleteFile(t);
+                        DeleteFile(filePath);
                         // Logged even when the delete failed or the file was already gone.
-                        Logger.Debug("Sanitizer: Deleting file " + t);
+                        Logger.Debug("Sanitizer: Deleting file " + filePath);
                     }
                 }
             }
