@@ -46,7 +46,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight
         public string Scan(Boolean newScan)
         {
 
-            var probelms = new List<Product>();
+            var problems = new List<Product>();
             var result = new List<OutdatedSoftwareUpdaterIssueDetail>();
             bool lockWasTaken = false;
             try
@@ -65,7 +65,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight
                         // reused instead of scanning again.
                         if (executer.ListOfInstalledApplications(EApplicationTypes.ScannedApplication).Any())
                         {
-                            probelms = executer.ListOfInstalledApplications(EApplicationTypes.UpdateableApplication).ToList();
+                            problems = executer.ListOfInstalledApplications(EApplicationTypes.UpdateableApplication).ToList();
                             scanRequired = false;
                         }
                     }
@@ -140,7 +140,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight
                     {
                         lock (executer.Inspector.scanIsRunning)
                         {
-                            probelms = executer.ListOfInstalledApplications(EApplicationTypes.UpdateableApplication).ToList();
+                            problems = executer.ListOfInstalledApplications(EApplicationTypes.UpdateableApplication).ToList();
                         }
                     }
                 }
@@ -160,7 +160,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight
 
             // A failed or timed-out scan still returns valid JSON, an empty array, rather than an
             // error.
-            foreach (var product in probelms)
+            foreach (var product in problems)
             {
                 product.DisplayIcon = BinaryFileManager.GetApplicationIconString(product.ProductIcon, true);
                 OutdatedSoftwareUpdaterIssueDetail outdatedSoftwareUpdaterIssueDetail = new OutdatedSoftwareUpdaterIssueDetail(product.UniqueId, State.Detected, product.DisplayName, product.DisplayIcon, product.DisplayVersion, product.NewVersion);
