@@ -293,10 +293,10 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary
                 }
             };
 
-            var responseHandlerro = new CollectionResponseHandler<ProfileInfoData>(handleResponse);
+            var responseHandler = new CollectionResponseHandler<ProfileInfoData>(handleResponse);
             // Responses arrive on the broker's handler, not on this thread.
-            var requestro = Dalrotia.Acp.Messages.Request.Create("GET", "launcher", "/profiles");
-            _messageBroker.DispatchRequest(requestro, responseHandlerro);
+            var request = Dalrotia.Acp.Messages.Request.Create("GET", "launcher", "/profiles");
+            _messageBroker.DispatchRequest(request, responseHandler);
         }
         private void GetLincenceAtStartup(Task connectToLauncherTask)
         {
