@@ -88,7 +88,7 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight.IntegratedUi.Busines
         {
             MockedScanResult mockedResultsFileContainer = mockedResultsFileReaderWriter.Read<MockedScanResult>(ProductInfo.FullNewWCFAPIMockedScanResultFilePath);
 
-            ScanResult scanResult = new ScanResult()
+            return new ScanResult()
             {
                 FoundProducts = mockedResultsFileContainer.FoundProductsArray.ToDictionary(kv => kv.Key, kv => kv.Value),
                 Error = mockedResultsFileContainer.Error,
@@ -96,8 +96,6 @@ namespace Dalrotia.SoftwareUpdater.ServiceLibrary.Spotlight.IntegratedUi.Busines
                 RestartRequired = mockedResultsFileContainer.RestartRequired,
                 StateCode = mockedResultsFileContainer.StateCode
             };
-
-            return scanResult;
         }
     }
 }
