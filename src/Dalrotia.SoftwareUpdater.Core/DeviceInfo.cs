@@ -43,15 +43,15 @@ namespace Dalrotia.SoftwareUpdater.Core
                 object machineIdObject = null;
                 using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
                 {
-                    using (var sopCloud = hklm.OpenSubKey(LocalMachineRegistryKey))
+                    using (var telemetryKey = hklm.OpenSubKey(LocalMachineRegistryKey))
                     {
-                        if (sopCloud == null)
+                        if (telemetryKey == null)
                         {
                             Logger.Error("Cannot open registry key to save telemetry to the registry, using temporary values   \n");
                             return null;
                         }
 
-                        machineIdObject = sopCloud.GetValue(telemetry);
+                        machineIdObject = telemetryKey.GetValue(telemetry);
                     }
                 }
 
@@ -75,14 +75,14 @@ namespace Dalrotia.SoftwareUpdater.Core
             {
                 using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
                 {
-                    using (var sopCloud = hklm.OpenSubKey(LocalMachineRegistryKey))
+                    using (var telemetryKey = hklm.OpenSubKey(LocalMachineRegistryKey))
                     {
-                        if (sopCloud == null)
+                        if (telemetryKey == null)
                         {
                             return "MIXPANEL_PROD_TOKEN";
                         }
 
-                        var token = sopCloud.GetValue(trackingProject);
+                        var token = telemetryKey.GetValue(trackingProject);
                         if (token == null)
                         {
                             token = "MIXPANEL_PROD_TOKEN";
@@ -137,16 +137,16 @@ namespace Dalrotia.SoftwareUpdater.Core
             {
                 using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
                 {
-                    using (var sopCloud = hklm.OpenSubKey(LocalMachineRegistryKey))
+                    using (var telemetryKey = hklm.OpenSubKey(LocalMachineRegistryKey))
                     {
-                        if (sopCloud == null)
+                        if (telemetryKey == null)
                         {
                             Logger.Error("Cannot read enable_telemetry value, enabling telemetry \n");
                             tracking_enabled = 1;
                             return tracking_enabled != 0;
                         }
 
-                        var trackingEnabled = sopCloud.GetValue(TelemetryEnabled)?.ToString();
+                        var trackingEnabled = telemetryKey.GetValue(TelemetryEnabled)?.ToString();
 
                         // Only the exact string "0" disables tracking; a missing value or anything
                         // else enables it.
