@@ -19,17 +19,17 @@ namespace Dalrotia.SoftwareUpdater.Core.Products
 		private readonly Dictionary<OfficeComponent, string> officeExeMap;
 		private readonly List<FileSystemObject> fileSystemObjects = new List<FileSystemObject>();
 
-		public Office(Product p)
+		public Office(Product product)
 		{
 			officeExeMap = new Dictionary<OfficeComponent, string>();
 			// Starts the background file scan and fills the map before the component is
 			// identified, because both lookups below rely on them.
 			InitializeOfficeProductDictionary();
-			IdentifyCurrentOfficeProduct(p);
+			IdentifyCurrentOfficeProduct(product);
 
 			if (CurrentOfficeComponent != OfficeComponent.None)
 			{
-				ExtractInformation(p);
+				ExtractInformation(product);
 			}
 		}
 
@@ -90,75 +90,75 @@ namespace Dalrotia.SoftwareUpdater.Core.Products
 		/// Matches the lowercased display name in this order; the first hit wins, so "office" only
 		/// applies when no specific component name appears.
 		/// </summary>
-		internal void IdentifyCurrentOfficeProduct(Product plObject)
+		internal void IdentifyCurrentOfficeProduct(Product product)
 		{
-			if (plObject.DisplayName.ToLower().Contains("word"))
+			if (product.DisplayName.ToLower().Contains("word"))
 			{
 				CurrentOfficeComponent = OfficeComponent.Word;
 				return;
 			}
 
-			if (plObject.DisplayName.ToLower().Contains("excel"))
+			if (product.DisplayName.ToLower().Contains("excel"))
 			{
 				CurrentOfficeComponent = OfficeComponent.Excel;
 				return;
 			}
 
-			if (plObject.DisplayName.ToLower().Contains("powerpoint"))
+			if (product.DisplayName.ToLower().Contains("powerpoint"))
 			{
 				CurrentOfficeComponent = OfficeComponent.PowerPoint;
 				return;
 			}
 
-			if (plObject.DisplayName.ToLower().Contains("access"))
+			if (product.DisplayName.ToLower().Contains("access"))
 			{
 				CurrentOfficeComponent = OfficeComponent.Access;
 				return;
 			}
 
-			if (plObject.DisplayName.ToLower().Contains("outlook"))
+			if (product.DisplayName.ToLower().Contains("outlook"))
 			{
 				CurrentOfficeComponent = OfficeComponent.Outlook;
 				return;
 			}
 
-			if (plObject.DisplayName.ToLower().Contains("infopath"))
+			if (product.DisplayName.ToLower().Contains("infopath"))
 			{
 				CurrentOfficeComponent = OfficeComponent.InfoPath;
 				return;
 			}
 
-			if (plObject.DisplayName.ToLower().Contains("onenote"))
+			if (product.DisplayName.ToLower().Contains("onenote"))
 			{
 				CurrentOfficeComponent = OfficeComponent.OneNote;
 				return;
 			}
 
-			if (plObject.DisplayName.ToLower().Contains("powerpoint"))
+			if (product.DisplayName.ToLower().Contains("powerpoint"))
 			{
 				CurrentOfficeComponent = OfficeComponent.PowerPoint;
 				return;
 			}
 
-			if (plObject.DisplayName.ToLower().Contains("publisher"))
+			if (product.DisplayName.ToLower().Contains("publisher"))
 			{
 				CurrentOfficeComponent = OfficeComponent.Publisher;
 				return;
 			}
 
-			if (plObject.DisplayName.ToLower().Contains("groove") || plObject.DisplayName.ToLower().Contains("onedrive"))
+			if (product.DisplayName.ToLower().Contains("groove") || product.DisplayName.ToLower().Contains("onedrive"))
 			{
 				CurrentOfficeComponent = OfficeComponent.Groove;
 				return;
 			}
 
-            if (plObject.DisplayName.ToLower().Contains("lync") || plObject.DisplayName.ToLower().Contains("skype business"))
+            if (product.DisplayName.ToLower().Contains("lync") || product.DisplayName.ToLower().Contains("skype business"))
             {
                 CurrentOfficeComponent = OfficeComponent.Lync;
                 return;
             }
 
-			if (plObject.DisplayName.ToLower().Contains("office"))
+			if (product.DisplayName.ToLower().Contains("office"))
 			{
 				CurrentOfficeComponent = OfficeComponent.Office;
 				return;
@@ -228,9 +228,9 @@ namespace Dalrotia.SoftwareUpdater.Core.Products
 		internal void TryGetFileFromFileSystem(OfficeComponent component, ref string fullPath)
 		{
 			lock (fileSystemObjects)
-				foreach (var obj in fileSystemObjects)
+				foreach (var fileSystemObject in fileSystemObjects)
 				{
-					var exeName = Path.GetFileName(obj.ProgramIcon);
+					var exeName = Path.GetFileName(fileSystemObject.ProgramIcon);
 
 					if (exeName == null)
 					{
@@ -241,13 +241,13 @@ namespace Dalrotia.SoftwareUpdater.Core.Products
 					// e.g. "word.exe" inside "winword.exe", also matches.
 					if (officeExeMap[component].Contains(exeName.ToLower()))
 					{
-						fullPath = obj.ProgramIcon;
+						fullPath = fileSystemObject.ProgramIcon;
 						return;
 					}
 				}
 		}
 
-		private void ExtractInformation(Product p)
+		private void ExtractInformation(Product product)
 		{
 			var fullPath = GetComponentPath(CurrentOfficeComponent);
 
@@ -260,13 +260,13 @@ namespace Dalrotia.SoftwareUpdater.Core.Products
 			{
 				// Only empty fields of the passed product are filled; existing values are kept,
 				// except the download page, which is always set.
-				p.InstallPath = p.InstallPath.IsEmpty() ? Path.GetDirectoryName(fullPath) : p.InstallPath;
-				p.DisplayIcon = p.DisplayIcon.IsEmpty() ? fullPath : p.DisplayIcon;
-				p.ProductIcon = p.ProductIcon.IsEmpty() ? fullPath : p.ProductIcon;
-				p.DisplayVersion = p.DisplayVersion.IsEmpty() ? BinaryFileManager.GetVersionInformation(fullPath) : p.DisplayVersion;
-				p.Publisher = p.Publisher.IsEmpty() ? BinaryFileManager.GetPublisher(fullPath) : p.Publisher;
-				p.Version = p.Version.IsEmpty() ? p.DisplayVersion : p.Version;
-				p.ProductDefaultUrl = "https://www.microsoft.com/download";
+				product.InstallPath = product.InstallPath.IsEmpty() ? Path.GetDirectoryName(fullPath) : product.InstallPath;
+				product.DisplayIcon = product.DisplayIcon.IsEmpty() ? fullPath : product.DisplayIcon;
+				product.ProductIcon = product.ProductIcon.IsEmpty() ? fullPath : product.ProductIcon;
+				product.DisplayVersion = product.DisplayVersion.IsEmpty() ? BinaryFileManager.GetVersionInformation(fullPath) : product.DisplayVersion;
+				product.Publisher = product.Publisher.IsEmpty() ? BinaryFileManager.GetPublisher(fullPath) : product.Publisher;
+				product.Version = product.Version.IsEmpty() ? product.DisplayVersion : product.Version;
+				product.ProductDefaultUrl = "https://www.microsoft.com/download";
 			}
 		}
 
