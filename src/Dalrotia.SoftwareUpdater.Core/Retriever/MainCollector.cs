@@ -10,7 +10,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Retriever {
   /// </summary>
   public class MainCollector {
 
-    private string DESKTOP_FOLDER = "";
+    private string desktopFolder = "";
 
     private static List<string> fileList = new List<string> {
       @"ProgramData\Dalrotia\SoftwareUpdater\Dalrotia.SoftwareUpdater.Diary.json",
@@ -32,7 +32,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Retriever {
       var tempFolderName = this.CreateTempFolder();
 
       // Must be set before CreateZipArchive, which builds the target path from it.
-      DESKTOP_FOLDER = desktopFolder;
+      this.desktopFolder = desktopFolder;
 
       if (tempFolderName != null) {
         try {
@@ -83,7 +83,7 @@ namespace Dalrotia.SoftwareUpdater.Core.Retriever {
     
     private void CreateZipArchive(string folder)
     {
-      var destinationFileName = DESKTOP_FOLDER + @"\SwuData.zip";
+      var destinationFileName = desktopFolder + @"\SwuData.zip";
 
       // CreateFromDirectory throws if the target exists, so an older archive is removed first.
       if (System.IO.File.Exists(destinationFileName))
