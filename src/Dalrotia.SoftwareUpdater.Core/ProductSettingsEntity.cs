@@ -116,7 +116,7 @@ namespace Dalrotia.SoftwareUpdater.Core
         }
 
         [OnDeserializing()]
-        void OnDeserialized(StreamingContext context)
+        void OnDeserializing(StreamingContext context)
         {
             this.ChromeBrowser = true;
         }
