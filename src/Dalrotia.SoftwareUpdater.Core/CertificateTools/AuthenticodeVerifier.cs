@@ -176,17 +176,17 @@ namespace Dalrotia.SoftwareUpdater.Core.CertificateTools
 
         private WinVerifyTrustDelegate LoadVerifyTrustDelegate()
         {
-            IntPtr handle, ptr;
+            IntPtr wintrust, functionPointer;
             try
             {
-                handle = NativeMethods.LoadLibraryEx(Path.Combine(Environment.SystemDirectory, "wintrust.dll"), IntPtr.Zero, 0);
+                wintrust = NativeMethods.LoadLibraryEx(Path.Combine(Environment.SystemDirectory, "wintrust.dll"), IntPtr.Zero, 0);
 
-                if (handle == IntPtr.Zero)
+                if (wintrust == IntPtr.Zero)
                 {
                     return null;
                 }
 
-                ptr = NativeMethods.GetProcAddress(handle, "WinVerifyTrust");
+                functionPointer = NativeMethods.GetProcAddress(wintrust, "WinVerifyTrust");
             }
             catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
             {
@@ -194,12 +194,12 @@ namespace Dalrotia.SoftwareUpdater.Core.CertificateTools
                 return null;
             }
 
-            if (ptr == IntPtr.Zero)
+            if (functionPointer == IntPtr.Zero)
             {
                 return null;
             }
 
-            return (WinVerifyTrustDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(WinVerifyTrustDelegate));
+            return (WinVerifyTrustDelegate)Marshal.GetDelegateForFunctionPointer(functionPointer, typeof(WinVerifyTrustDelegate));
         }
 
         private string GetExecutingAssemblyCertificatePublicKey()
