@@ -46,9 +46,9 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.Acp
 
         public void Update(ActionWrapper quickAction)
         {
-            var acpQuickActions = ToAcpQuickAction(quickAction);
+            var acpQuickAction = ToAcpQuickAction(quickAction);
             actions[quickAction.Id] = quickAction.Action;
-            acpHandler.QuickActionRepository.UpdateResource(quickAction.Id, acpQuickActions);
+            acpHandler.QuickActionRepository.UpdateResource(quickAction.Id, acpQuickAction);
         }
 
         private QuickAction ToAcpQuickAction(ActionWrapper action)

@@ -288,7 +288,7 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
                         var tmpLocalPath = pathTolocalFile + "-tmp";
                         // A leftover temporary file is removed before the component is skipped or
                         // synced, so a download never appends to or collides with an old one.
-                        CheckFileExist(tmpLocalPath);
+                        DeleteFileIfExists(tmpLocalPath);
                         if (CheckComponentOemCatalogWpd(component))
                             continue;
 
@@ -327,15 +327,15 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
 
             // True when every dependency file exists. Missing files fail the result even when
             // every sync succeeded.
-            var missingIvantiDependencies = CheckIvantiFileDependencies();
-            if (!missingIvantiDependencies)
+            var hasIvantiDependencies = CheckIvantiFileDependencies();
+            if (!hasIvantiDependencies)
                 listOfLogMessages.Append(" - Missing Ivanti Dep.");
 
-            var brStatus = !success.Contains(false) && missingIvantiDependencies;
+            var isConfigurationUpdated = !success.Contains(false) && hasIvantiDependencies;
 
             // Telemetry goes out only on failure, carrying the reasons gathered along the way. A
             // missing network returns false earlier and sends nothing.
-            if (!brStatus)
+            if (!isConfigurationUpdated)
             {
                 var requestJsonData = new Dictionary<string, object>
                 {
@@ -344,7 +344,7 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
                 Tracker.Instance.SendEventAsync(EventType.ConfigurationUpdates, requestJsonData);
             }
 
-            return brStatus;
+            return isConfigurationUpdated;
         }
 
         public static bool CheckIvantiFileDependencies()
@@ -476,7 +476,7 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
             return false;
         }
 
-        private static void CheckFileExist(string tmpLocalPath)
+        private static void DeleteFileIfExists(string tmpLocalPath)
         {
             if (File.Exists(tmpLocalPath))
                 File.Delete(tmpLocalPath);
@@ -724,14 +724,14 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
 
                 ReplaceFile(tmpLocalPath, pathTolocalFile, component);
 
-                var requestJsonData2 = new Dictionary<string, object>
+                var requestJsonData = new Dictionary<string, object>
                 {
                     { "Configuration Updated", DateTime.UtcNow.ToString(System.Globalization.CultureInfo.CurrentCulture)},
                     { "Component name", component.ComponentName},
                     { "LicenseType", LicenseInformationSingleton.Instance.LicenseStatus.LicenseType.ToString()},
                     { "UpdateType", "DownloadFile"}
                 };
-                Tracker.Instance.SendEventAsync(EventType.UpdateDevelopment, requestJsonData2);
+                Tracker.Instance.SendEventAsync(EventType.UpdateDevelopment, requestJsonData);
             }
             catch (Exception e)
             {
@@ -758,8 +758,8 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
                         // inherited rules as explicit ones.
                         if (Directory.Exists(ProductInfo.ShavlikFolderPath) && Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)))
                         {
-                            var shavlikFolderInfo = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-                            var directorySecurity = shavlikFolderInfo.GetAccessControl();
+                            var commonApplicationDataInfo = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+                            var directorySecurity = commonApplicationDataInfo.GetAccessControl();
                             directorySecurity.SetAccessRuleProtection(true, true);
                             Directory.SetAccessControl(ProductInfo.ShavlikFolderPath, directorySecurity);
                         }
@@ -1090,14 +1090,14 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
                         ReplaceFile(tmpLocalPath, pathTolocalFile, component);
                         Console.WriteLine(pathTolocalFile + " ended");
 
-                        var requestJsonData2 = new Dictionary<string, object>
+                        var requestJsonData = new Dictionary<string, object>
                 {
                     { "Configuration Updated", DateTime.UtcNow.ToString(System.Globalization.CultureInfo.CurrentCulture)},
                     { "Component name", component.ComponentName},
                     { "LicenseType", LicenseInformationSingleton.Instance.LicenseStatus.LicenseType.ToString()},
                     { "UpdateType", "SyncComponent"}
                 };
-                        Tracker.Instance.SendEventAsync(EventType.UpdateDevelopment, requestJsonData2);
+                        Tracker.Instance.SendEventAsync(EventType.UpdateDevelopment, requestJsonData);
                     }
                     catch (Exception e)
                     {
