@@ -443,8 +443,7 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
         {
             try
             {
-                var installParameter = pii.InstallParameter;
-                var localPath = Path.Combine(ProductInfo.ShavlikPatchesPath, installParameter);
+                var localPath = Path.Combine(ProductInfo.ShavlikPatchesPath, pii.InstallParameter);
                 var isSignatureValid = ValidatePatch(pii.PackageId, int.Parse(pii.Language), localPath, appendLogger);
 
                 if (isSignatureValid)
@@ -1044,11 +1043,11 @@ namespace Dalrotia.SoftwareUpdater.CommunicationManager.BackendCommunication
                         Console.WriteLine(pathTolocalFile + " started");
                         Task.WaitAll(syncResult.LocalFileInfo.VersionDifferencesDownloadInfo.Select(delta => Task.Factory.StartNew(() =>
                         {
-                            var isDeltaSuccessful = false;
                             // A null target path saves each delta in the patch folder under the
                             // last segment of its URI. DeleteDownloadedFileInShavlikFolder derives
                             // the same name, so both must keep using that rule.
-                            innerResult.Add(isDeltaSuccessful = DownloadFileToShavlikFolder(delta.Uri, null));
+                            var isDeltaSuccessful = DownloadFileToShavlikFolder(delta.Uri, null);
+                            innerResult.Add(isDeltaSuccessful);
                             Logger.Info("Delta download: {0} {1}", delta.Uri, isDeltaSuccessful);
                         })).ToArray());
 
