@@ -69,8 +69,7 @@ namespace Dalrotia.SoftwareUpdater.Patch.BusinessLayer
 
         public static IManifest GetManifest()
         {
-            var manifest = new Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer.IvantiManifest(ProductInfo.ShavlikManifestPath, null);
-            return manifest;
+            return new Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer.IvantiManifest(ProductInfo.ShavlikManifestPath, null);
         }
 
         public static IManifest GetManifestForTests(string manifestFilename, string downloadDirectory, PatchTraceLevelEnum traceLevel, string traceFilePath, string logResultXmlFilename)
@@ -80,17 +79,13 @@ namespace Dalrotia.SoftwareUpdater.Patch.BusinessLayer
 
         public static IMetadata GetMetadata()
         {
-            var metadata = new Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer.IvantiMetadata(ProductInfo.ShavlikLicensingPwd);
-
-            return metadata;
+            return new Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer.IvantiMetadata(ProductInfo.ShavlikLicensingPwd);
         }
 
         public static IMetadata GetMetadata(string catalogPath)
         {
             // Same as the parameterless overload, but with the catalog file given by the caller.
-            var metadata = new Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer.IvantiMetadata(ProductInfo.ShavlikLicensingPwd, catalogPath);
-
-            return metadata;
+            return new Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer.IvantiMetadata(ProductInfo.ShavlikLicensingPwd, catalogPath);
         }
 
         public static IAssessment GetAssessment(string logFile, bool traceEnabled, string tracefilePath)
@@ -109,8 +104,7 @@ namespace Dalrotia.SoftwareUpdater.Patch.BusinessLayer
 
         public static IPackaging GetPackaging()
         {
-            var packaging = new Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer.IvantiPackaging(ProductInfo.ShavlikCatalogPath);
-            return packaging;
+            return new Dalrotia.SoftwareUpdater.IvantiNetWrapper.BusinessLayer.IvantiPackaging(ProductInfo.ShavlikCatalogPath);
         }
 
         public static IPackaging GetPackagingForTests(string catalogPath, string onlineTrackingServiceUri, string logResultXmlFilename, string eventHandlerDll, PatchTraceLevelEnum shavlikTraceLevel, string traceFilePath = null)
