@@ -203,7 +203,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI
         public void InvokeIfNecessary(MethodInvoker action)
         {
             if (this.InvokeRequired)
-                this.BeginInvoke((Delegate)action);
+                this.BeginInvoke(action);
             else
                 action();
         }

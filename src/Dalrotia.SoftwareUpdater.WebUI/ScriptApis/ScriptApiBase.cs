@@ -998,7 +998,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                         "FeatureUsed", "UpdateSoftwareRequest", new Dictionary<string, object>
                                                 {
                                                     {"kind", "manual_url"},
-                                                    {"software_count", (object) 1}
+                                                    {"software_count", 1}
                                                 });
 
                         Tracker.Instance.SendEventAsync(EventType.SoftwareUpdateVendorClick, new Dictionary<string, object>
@@ -1383,7 +1383,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                         "FeatureUsed", "UpdateDriversRequest", new Dictionary<string, object>
                                                 {
                                                     {"kind", "update"},
-                                                    {"drivers_count", (object)1}
+                                                    {"drivers_count", 1}
                                                 });
             }
             
