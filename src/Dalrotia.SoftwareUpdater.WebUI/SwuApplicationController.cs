@@ -178,7 +178,6 @@ namespace Dalrotia.SoftwareUpdater.WebUI
             string apiIdentifier = String.Format("{0}WebViews/{1}", "custom://", pageNameNormalized);
 
             GetDataFromUrl(apiIdentifier, out pageName, out anchorIdentifier, out paramStr);
-            String pageNameLower = pageName.ToLower();
 
             if (ScriptApiControl != null)
             {
@@ -193,8 +192,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI
                 ScriptApiControl = CreateChromBrowserInstance(pageName);
                 if (ScriptApiControl != null)
                 {
-                    IBrowserControl browser = ScriptApiControl.Browser;
-                    MainUserControl.AddBrowserControl((Control)browser);
+                    MainUserControl.AddBrowserControl((Control)ScriptApiControl.Browser);
                     ScriptApiControl.ActionCompleted += OnActionCompletedApi;
                     ScriptApiControl.PostInitializeView();
 
@@ -352,13 +350,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI
                 browser = new IeBrowser(splittedUrl) { Dock = DockStyle.Fill };
             }
 
-            IScriptApi scriptApi;
-
-            string pageNameLower = pageNameNormalized.ToLower();
-
-            scriptApi = new Dalrotia.SoftwareUpdater.WebUI.ScriptApis.ScriptApiDefault(this, browser, pageId);
-
-            return scriptApi;
+            return new Dalrotia.SoftwareUpdater.WebUI.ScriptApis.ScriptApiDefault(this, browser, pageId);
         }
 
 

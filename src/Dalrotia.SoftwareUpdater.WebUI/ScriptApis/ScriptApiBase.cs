@@ -273,7 +273,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                 new ProductSettings(null);
                 // The parameterless constructor registers nothing with a browser or controller, so
                 // this throwaway instance gets no script or action calls.
-                var sas = new ScriptApiBase();
+                new ScriptApiBase();
                 return GetCurrentGlobalStringTranslation(strId, parameters);
             }
             catch (Exception ex)
@@ -391,8 +391,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
             {
                 // Prepare path.
                 var filenameAndPath = "Lng\\versionUpdateV1toV2.json";
-                var output = Helper.GetFileContentFromResource(filenameAndPath, true);
-                return output;
+                return Helper.GetFileContentFromResource(filenameAndPath, true);
 
             }
             catch (Exception ex)
@@ -482,8 +481,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                     if (outdated > 0) info.CountOfOutdatedProducts = outdated;
                     if (installed > 0) info.CountOfManagedProducts = installed;
                     Infoex = new LastScanInfoEx(info);
-                    var serializedinfo = ScriptSerializer.Serialize(Infoex);
-                    return serializedinfo;
+                    return ScriptSerializer.Serialize(Infoex);
                 }
             }
             catch (Exception ex)
@@ -520,8 +518,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                     if (outdated > 0) info.CountOfOutdatedProducts = outdated;
                     if (installed > 0) info.CountOfManagedProducts = installed;
                     Infoex = new LastScanInfoEx(info);
-                    var serializedinfo = ScriptSerializer.Serialize(Infoex);
-                    return serializedinfo;
+                    return ScriptSerializer.Serialize(Infoex);
                 }
             }
             catch (Exception ex)
@@ -871,8 +868,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
 
                 // Prepare path.
                 var filenameAndPath = $"Lng\\{lng.Replace("-", "_")}\\{category}.json";
-                var output = Helper.GetFileContentFromResource(filenameAndPath, true);
-                return output;
+                return Helper.GetFileContentFromResource(filenameAndPath, true);
 
             }
             catch (Exception ex)
