@@ -327,19 +327,19 @@ namespace Dalrotia.SoftwareUpdater.WebUI
             // name without a dot makes IndexOf return -1 and Substring throw.
             string pageId = pageNameNormalized.Substring(0, pageNameNormalized.IndexOf('.'));
 
-            string splittedUrl = String.Format("{0}WebViews\\{1}?lng={2}&pageId={3}", "custom://", pageNameNormalized, culture, pageId);
+            string viewUrl = String.Format("{0}WebViews\\{1}?lng={2}&pageId={3}", "custom://", pageNameNormalized, culture, pageId);
 
 
             if (betaVersion)
             {
-                splittedUrl = splittedUrl + "&" +
+                viewUrl = viewUrl + "&" +
                                        "beta=1";
             }
             
            
             if (IsChromBrowser)
             {
-                browser = new ChromBrowser(splittedUrl ) { Dock = DockStyle.Fill };
+                browser = new ChromBrowser(viewUrl ) { Dock = DockStyle.Fill };
                 // The zoom is applied at 120% scaling only, after each frame load, since it is
                 // applied per loaded frame.
                 if (Math.Abs(DpiX - 1.2) < 0.01) //at 120%
@@ -347,7 +347,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI
             }
             else
             {
-                browser = new IeBrowser(splittedUrl) { Dock = DockStyle.Fill };
+                browser = new IeBrowser(viewUrl) { Dock = DockStyle.Fill };
             }
 
             return new Dalrotia.SoftwareUpdater.WebUI.ScriptApis.ScriptApiDefault(this, browser, pageId);

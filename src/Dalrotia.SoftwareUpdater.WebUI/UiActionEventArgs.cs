@@ -13,14 +13,14 @@ namespace Dalrotia.SoftwareUpdater.WebUI
     {
         public UiActionEventArgs(Core.Enums.EuiActionName action,
                                 EventArgs args = null,
-                                Product p = null,
-                                IApplicationController apictrl = null,
+                                Product product = null,
+                                IApplicationController applicationController = null,
                                 bool useService = false)
         {
             Action = action;
             Arguments = args;
-            Product = p;
-            ApplicationController = apictrl;
+            Product = product;
+            ApplicationController = applicationController;
             ScanOverService = useService;
         }
 

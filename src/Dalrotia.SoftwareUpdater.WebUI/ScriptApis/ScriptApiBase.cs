@@ -634,10 +634,10 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                 // The value is in seconds, 10 * 60 = 600, and is compared with TotalSeconds. A
                 // scan 300 seconds ago skips the rescan and reports done at once. A LastScanTime
                 // in the future gives a negative difference and also skips.
-                const int minutesUntilNextScan = 10 * 60; // 10 Min.
+                const int secondsUntilNextScan = 10 * 60; // 10 Min.
                 var info = ApplicationController.Layer.GetLastScanInfo(ScanOverService);
                 if (info != null
-                    && (DateTime.UtcNow - info.LastScanTime).TotalSeconds < minutesUntilNextScan)
+                    && (DateTime.UtcNow - info.LastScanTime).TotalSeconds < secondsUntilNextScan)
                 {
                     // Short time so we skip scanning
                     OnScanDone(initialScan);
@@ -1209,22 +1209,22 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
         {
             SendActionEvent(new UiActionEventArgs(EuiActionName.ChangeBegin));
             EMessageType messageType = EMessageType.Information;
-            var text = string.Empty;
+            var resourceId = string.Empty;
             int time = 6000;
             // For any other modification type the resource id stays empty.
             switch (type)
             {
                 case EProductModficationType.Deinstallation:
-                    text = "global.rescanAfterDeinstallation";
+                    resourceId = "global.rescanAfterDeinstallation";
                     break;
                 case EProductModficationType.Repair:
-                    text = "global.rescanAfterRepair";
+                    resourceId = "global.rescanAfterRepair";
                     break;
                 case EProductModficationType.Modification:
-                    text = "global.rescanAfterModify";
+                    resourceId = "global.rescanAfterModify";
                     break;
             }
-            DisplayTimedNotification(messageType, null, text, null, time);
+            DisplayTimedNotification(messageType, null, resourceId, null, time);
 
             var result = ApplicationController.Layer.ChangeProductAsync(null, false, product, type);
             // Job end states are mapped as follows: Completed becomes Updated, Cancelled stays
@@ -1473,12 +1473,12 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                     var result = ApplicationController.Layer.UpdateDriversAsync(null, true, drivers.ToList(),true);
                     result.Completed += (sender, args) =>
                     {
-                        DriverUpdateResultInfo ret = args.Result as DriverUpdateResultInfo;
+                        DriverUpdateResultInfo updateResult = args.Result as DriverUpdateResultInfo;
                         // Success requires both a successful end and a DriverUpdateResultInfo
                         // result.
-                        if (args.State.SuccessfullEnd() && ret != null)
+                        if (args.State.SuccessfullEnd() && updateResult != null)
                         {
-                            var info = ScriptSerializer.Serialize(ret);
+                            var info = ScriptSerializer.Serialize(updateResult);
                             this.DisplayTimedNotification(EMessageType.Information, GetCurrentGlobalStringTranslation("driver.notification.endUpdateAll"), null, null, 4000);
                             CallJavascriptMethod("ExternalDriverUpdateFinished", info, false);
                         }
@@ -1545,15 +1545,15 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                         // Mixpanel - update driver perform by user individually
                         this.UpdateDriverClicked(1, false);
 
-                        var result2 = this.ApplicationController.Layer.UpdateDriversAsync(null, true, new List<Product> { product }, true);
-                        result2.Completed += (sender, args) =>
+                        var driverUpdateJob = this.ApplicationController.Layer.UpdateDriversAsync(null, true, new List<Product> { product }, true);
+                        driverUpdateJob.Completed += (sender, args) =>
                         {
-                            DriverUpdateResultInfo ret = args.Result as DriverUpdateResultInfo;
+                            DriverUpdateResultInfo updateResult = args.Result as DriverUpdateResultInfo;
                             // A result without device ids counts as an error even when the job
                             // ended successfully.
-                            if (args.State.SuccessfullEnd() && ret?.DeviceIds != null && ret.DeviceIds.Length > 0)
+                            if (args.State.SuccessfullEnd() && updateResult?.DeviceIds != null && updateResult.DeviceIds.Length > 0)
                             {
-                                var info = ScriptSerializer.Serialize(ret);
+                                var info = ScriptSerializer.Serialize(updateResult);
                                 this.DisplayTimedNotification(EMessageType.Information, GetCurrentGlobalStringTranslation("driver.notification.endUpdate"), null, null, 4000);
                                 CallJavascriptMethod("ExternalDriverUpdateFinished", info, false);
                             }
@@ -1608,8 +1608,8 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                         CallJavascriptMethod("ExternalSetProductActionState",
                             string.Format("{{\"id\":\"{0}\",\"state\":8 }}", product.UniqueId));
 
-                        var res = this.ApplicationController.InstallProductAsync(true, product);
-                        if (res)
+                        var installStarted = this.ApplicationController.InstallProductAsync(true, product);
+                        if (installStarted)
                         {
                             // Send a UI Event.
                             SendActionEvent(new UiActionEventArgs(EuiActionName.UpdateAbort, null, product));
@@ -1668,8 +1668,8 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                 // to be returned ... encoded in JSON
                 if (!string.IsNullOrWhiteSpace(newProductGuid) && !newProductGuid.Equals(product.Guid))
                 {
-                    string obj = $"{{'OldGuid':'{product.Guid}','NewGuid':'{newProductGuid}'}}";
-                    CallJavascriptMethod("ExternalUpdateProductGuid", obj, false);
+                    string guidChange = $"{{'OldGuid':'{product.Guid}','NewGuid':'{newProductGuid}'}}";
+                    CallJavascriptMethod("ExternalUpdateProductGuid", guidChange, false);
                 }
             });
         }
@@ -1787,7 +1787,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
         {
             // Updated maps to Information and Cancelled to Warning. Every other state maps to
             // Error unless a case below overrides it.
-            var stop = productChangeState == EProductChangeState.Updated;
+            var succeeded = productChangeState == EProductChangeState.Updated;
             var abortIndicator = productChangeState == EProductChangeState.Cancelled;
             var type = EMessageType.Information;
             var overlay = false;
@@ -1795,7 +1795,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
             {
                 type = EMessageType.Warning;
             }
-            else if (!stop)
+            else if (!succeeded)
             {
                 type = EMessageType.Error;
             }
@@ -1809,7 +1809,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                 // Install is the only job type that reports success. For the other types a
                 // successful end leaves resourceId null, so nothing is shown.
                 case EJobType.Install:
-                    if (stop)
+                    if (succeeded)
                     {
                         resourceId = "global.info.installSuccesfull";
                     }
@@ -1832,7 +1832,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                     break;
 
                 case EJobType.Modification:
-                    if (stop)
+                    if (succeeded)
                     {
                     }
                     else if (abortIndicator)
@@ -1847,7 +1847,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
 
                 case EJobType.Change:
 
-                    if (stop)
+                    if (succeeded)
                     {
                     }
                     else if (abortIndicator)
@@ -1862,7 +1862,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
                     break;
 
                 case EJobType.Deinstallation:
-                    if (stop)
+                    if (succeeded)
                     {
                     }
                     else if (abortIndicator)
@@ -1886,7 +1886,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
 
                 case EJobType.Repair:
 
-                    if (stop)
+                    if (succeeded)
                     {
                     }
                     else if (abortIndicator)
@@ -1902,7 +1902,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI.ScriptApis
 
                 default:
                     
-                    if (stop)
+                    if (succeeded)
                     {
                     }
                     else if (abortIndicator)
