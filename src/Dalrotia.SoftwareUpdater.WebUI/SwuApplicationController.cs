@@ -310,7 +310,7 @@ namespace Dalrotia.SoftwareUpdater.WebUI
                 }
 
                 checkServiceTimer.Stop();
-                SetGlobalError(1);
+                SetGlobalError((int)ErrorState.GeneralError);
             }
         }
 
